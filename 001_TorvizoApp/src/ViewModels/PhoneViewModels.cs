@@ -1,0 +1,27 @@
+using System.Windows;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Win32;
+using Torvizo.App.Services;
+using Torvizo.Core.Backup;
+using Torvizo.Core.Backup.Sources;
+using Torvizo.Core.Common;
+using Torvizo.Core.Common.Json;
+using Torvizo.Core.Security;
+using Torvizo.Core.Storage;
+using Torvizo.Phone;
+
+namespace Torvizo.App.ViewModels;
+
+public sealed record Choice<T>(T Value, string Text);
+
+public sealed partial class DayOption : ObservableObject
+{
+    /// <summary>
+    /// The display name is taken once at construction and does not follow later changes.
+    /// </summary>
+    public DayOption(DayOfWeek day, bool selected) { Day = day; Name = JobCardViewModel.DayName(day); IsSelected = selected; }
+    public DayOfWeek Day { get; }
+    public string Name { get; }
+    [ObservableProperty] private bool _isSelected;
+}

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+using Torvizo.App.ViewModels.Rescue;
+
+namespace Torvizo.App.Views.Rescue;
+
+public partial class AccountResetView : UserControl
+{
+    /// <summary>
+    /// Only loads the XAML; the DataContext is inherited from the hosting element.
+    /// </summary>
+    public AccountResetView() => InitializeComponent();
+}

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+using Torvizo.App.ViewModels;
+
+namespace Torvizo.App.Views;
+
+public partial class SettingsView : UserControl
+{
+    /// <summary>
+    /// Only loads the XAML; the DataContext is inherited from the hosting element.
+    /// </summary>
+    public SettingsView() => InitializeComponent();
+}
