@@ -1,0 +1,23 @@
+namespace Torvizo.Phone;
+
+/// <summary>Un telefono associato: il token è conservato solo come hash.</summary>
+public sealed class PairedDevice
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+    public string Name { get; set; } = "";
+    public string Model { get; set; } = "";
+    public string TokenHash { get; set; } = "";
+    /// <summary>Cartella dei suoi backup sotto "Telefoni".</summary>
+    public string FolderName { get; set; } = "";
+    public DateTime PairedUtc { get; set; } = DateTime.UtcNow;
+    public DateTime? LastSeenUtc { get; set; }
+    public DateTime? LastBackupUtc { get; set; }
+    public string? LastBackupSummary { get; set; }
+}
+
+public sealed class PhoneSettings
+{
+    public bool Enabled { get; set; }
+    /// <summary>Dove vanno i backup dei telefoni (nella sottocartella "Telefoni").</summary>
+    public Core.Backup.DestinationSpec Destination { get; set; } = new();
+}
