@@ -22,11 +22,11 @@ public sealed partial class JobCardViewModel : ObservableObject
         Enabled = job.Enabled;
         ModeText = BackupModes.Name(job.Mode)
             + (BackupModes.IsChain(job.Mode) ? job.Archive.Format == StorageFormat.Zip ? " (ZIP)" : " (cartella)" : "")
-            + (job.Archive.Encrypt && (BackupModes.IsChain(job.Mode) || job.Mode == BackupMode.Copia) ? ", cifrato" : "")
-            + (job.Destination.Kind == DestinationKind.Remote && job.Mode != BackupMode.Clona ? ", remoto" : "");
-        // Clona shows CloneTarget rather than Destination, and ModeText leaves out "remoto" for
+            + (job.Archive.Encrypt && (BackupModes.IsChain(job.Mode) || job.Mode == BackupMode.DiskImage) ? ", cifrato" : "")
+            + (job.Destination.Kind == DestinationKind.Remote && job.Mode != BackupMode.Clone ? ", remoto" : "");
+        // Clone shows CloneTarget rather than Destination, and ModeText leaves out "remoto" for
         // it.
-        DestinationText = job.Mode == BackupMode.Clona ? job.CloneTarget.ToString()! : job.Destination.ToString();
+        DestinationText = job.Mode == BackupMode.Clone ? job.CloneTarget.ToString()! : job.Destination.ToString();
         SourcesText = BackupModes.IsFileLevel(job.Mode) ? string.Join("  •  ", job.Sources) : job.DiskSource.ToString();
         ScheduleText = DescribeSchedule(job);
 
@@ -38,7 +38,7 @@ public sealed partial class JobCardViewModel : ObservableObject
         {
             _ when st.LastAttemptUtc is null => ((Brush)Application.Current.Resources["TextSecondary"], "\uE9CE"),
             RunOutcome.Success => ((Brush)Application.Current.Resources["Success"], "\uE930"),
-            RunOutcome.Warning => ((Brush)Application.Current.Resources["Warning"], "\uE7BA"),
+            RunOutcome.Warnings => ((Brush)Application.Current.Resources["Warning"], "\uE7BA"),
             RunOutcome.Failed  => ((Brush)Application.Current.Resources["Danger"], "\uEA39"),
             _ => ((Brush)Application.Current.Resources["TextSecondary"], "\uE9CE"),
         };
@@ -53,11 +53,11 @@ public sealed partial class JobCardViewModel : ObservableObject
         string text = s.Kind switch
         {
             ScheduleKind.Manual => "Solo manuale",
-            ScheduleKind.OnLogon => "All'accesso a Windows",
+            ScheduleKind.AtLogon => "All'accesso a Windows",
             ScheduleKind.Daily => $"Ogni giorno alle {s.Time:HH\\:mm}",
             ScheduleKind.Weekly => $"Ogni settimana ({string.Join(", ", s.Days.Select(DayName))}) alle {s.Time:HH\\:mm}",
             ScheduleKind.Interval => "Ogni " + FormatInterval(s.IntervalMinutes),
-            ScheduleKind.OnDriveConnect => $"Quando il disco viene collegato (al massimo ogni {s.MinHoursBetweenRuns} ore)",
+            ScheduleKind.WhenDeviceConnected => $"Quando il disco viene collegato (al massimo ogni {s.MinHoursBetweenRuns} ore)",
             _ => "",
         };
         var st = AppServices.Current.Jobs.GetState(job.Id);

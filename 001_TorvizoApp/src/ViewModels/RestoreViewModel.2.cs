@@ -439,7 +439,7 @@ public sealed partial class RestoreViewModel : PageViewModel
         ClearPoint();
         if (value is null || _service is null) return;
 
-        IsImagePoint = value.Mode == BackupMode.Image;
+        IsImagePoint = value.Mode == BackupMode.DiskImage;
         // Image points can never be restored to their original place.
         CanRestoreToOriginal = !IsImagePoint && _service.Info.Sources.Count > 0;
         if (IsImagePoint)

@@ -53,14 +53,14 @@ public sealed partial class RescueMediaViewModel : PageViewModel
 
     /// <summary>
     /// The source kind is chosen by comparing the label text with the first entry, so reordering or
-    /// editing SourceModes changes which source is used. The licence key is sent only for Paid and
+    /// editing SourceModes changes which source is used. The licence key is sent only for Licensed and
     /// the trial end only for Trial; any other kind sends neither.
     /// </summary>
     private RescueOptions MakeOptions() => new()
     {
         Source = SourceMode == SourceModes[0] ? WinPeSourceKind.Local : WinPeSourceKind.Microsoft,
         IncludeDrivers = IncludeDrivers,
-        LicenseKey = App.License.Status.Kind == LicenseKind.Paid ? ReadLicenseKey() : null,
+        LicenseKey = App.License.Status.Kind == LicenseKind.Licensed ? ReadLicenseKey() : null,
         TrialEndsUtc = App.License.Status.Kind == LicenseKind.Trial ? App.License.Status.ExpiresUtc : null
     };
 
@@ -256,7 +256,7 @@ public sealed partial class RescueMediaViewModel : PageViewModel
         // Administrator rights are checked before the module. A failure in either check returns
         // false and stops the command.
         if (!RequireAdmin()) return false;
-        if (!App.IsEnabled(Module.RescueMedia))
+        if (!App.IsEnabled(Module.Rescue))
         {
             Dialogs.Error("Funzione non attiva", "Il supporto di emergenza richiede il modulo " +
                 "\"Supporto di emergenza\" nella licenza. Il ripristino dei dati dal supporto resta comunque sempre gratuito.");
