@@ -1,0 +1,42 @@
+namespace Torvizo.Core.Disks;
+
+public enum PartitionStyle { Raw, Mbr, Gpt }
+
+/// <summary>Un disco fisico come lo vede Windows.</summary>
+public sealed class DiskInfo
+{
+    public int Number { get; init; }
+    public string FriendlyName { get; init; } = "";
+    public string Serial { get; init; } = "";
+    public long Size { get; init; }
+    public string BusType { get; init; } = "";
+    public PartitionStyle Style { get; init; }
+    /// <summary>Il disco da cui gira Windows: le operazioni distruttive sono bloccate.</summary>
+    public bool IsProtected { get; init; }
+    public bool IsOffline { get; init; }
+    public bool IsReadOnly { get; init; }
+    public bool IsRemovableBus { get; init; }
+    public long UnallocatedSize { get; init; }
+    public List<PartitionEntry> Partitions { get; init; } = [];
+}
+
+/// <summary>Una partizione di un disco; Volume è null quando non contiene un volume.</summary>
+public sealed class PartitionEntry
+{
+    public int PartitionNumber { get; init; }
+    public char? DriveLetter { get; init; }
+    public PartitionVolume? Volume { get; init; }
+    public string TypeDescription { get; init; } = "";
+    /// <summary>Partizione di sistema (avvio EFI o riservata per il sistema).</summary>
+    public bool IsSystem { get; init; }
+    /// <summary>Partizione che contiene Windows.</summary>
+    public bool IsBoot { get; init; }
+    public bool IsActive { get; init; }
+    public long Offset { get; init; }
+    public long Size { get; init; }
+    /// <summary>Percorso \\?\Volume{guid}\ del volume, stabile anche se cambia la lettera.</summary>
+    public string VolumeGuidPath { get; init; } = "";
+}
+
+/// <summary>Il volume di una partizione: FileSystem vuoto se non formattato.</summary>
+public sealed record PartitionVolume(string Label, string FileSystem, long Free, string Serial);

@@ -1,0 +1,82 @@
+// Stand-in for the Windows host's storage: the machine folder named by TORVIZO_MACHINE (default
+// <data folder>/machine). machine.json describes the disks, disk<N>.img holds each disk's bytes
+// (a sparse file) and volumes/<letter>/ holds the files of each volume with a drive letter.
+using Torvizo.Core.Common;
+
+namespace Torvizo.Core.Disks;
+
+/// <summary>La macchina simulata: i dischi di machine.json e i criteri di Windows che li riguardano.</summary>
+public sealed class Machine
+{
+    public static string Dir => Environment.GetEnvironmentVariable("TORVIZO_MACHINE") is { Length: > 0 } d
+        ? d : Path.Combine(AppPaths.DefaultRoot, "machine");
+    public static string FilePath => Path.Combine(Dir, "machine.json");
+    public static string DiskImagePath(int number) => Path.Combine(Dir, $"disk{number}.img");
+    public static string VolumeDir(char letter) => Path.Combine(Dir, "volumes", char.ToUpperInvariant(letter).ToString());
+
+    /// <summary>machine.json; se manca, una macchina senza dischi.</summary>
+    public static Machine Load() => JsonFile.Read(FilePath, () => new Machine());
+    public void Save() => JsonFile.Write(FilePath, this);
+
+    public List<MachineDisk> Disks { get; set; } = [];
+    /// <summary>Criterio di Windows che nega la scrittura sui dispositivi rimovibili.</summary>
+    public bool RemovableWriteDenied { get; set; }
+
+    public MachineDisk Disk(int number) => Disks.FirstOrDefault(d => d.Number == number)
+        ?? throw new InvalidOperationException($"Il disco {number} non esiste.");
+
+    /// <summary>Byte occupati dai file di una cartella (0 se non esiste).</summary>
+    public static long FolderBytes(string dir) => Directory.Exists(dir)
+        ? new DirectoryInfo(dir).EnumerateFiles("*", SearchOption.AllDirectories).Sum(f => f.Length) : 0;
+}
+
+public sealed class MachineDisk
+{
+    public int Number { get; set; }
+    public string Name { get; set; } = "";
+    public string Bus { get; set; } = "SATA";
+    public string Serial { get; set; } = "";
+    public long Size { get; set; }
+    public PartitionStyle Style { get; set; }
+    public bool Offline { get; set; }
+    public bool ReadOnly { get; set; }
+    public bool Removable { get; set; }
+    /// <summary>Il disco da cui gira Windows.</summary>
+    public bool System { get; set; }
+    /// <summary>Protezione fisica (levetta della scheda SD, controller bloccato): nessun software la toglie.</summary>
+    public bool WriteProtectSwitch { get; set; }
+    public MachineHealth Health { get; set; } = new();
+    public List<MachinePartition> Partitions { get; set; } = [];
+}
+
+public sealed class MachineHealth
+{
+    public string MediaType { get; set; } = "SSD";
+    public bool? PredictFailure { get; set; }
+    public int? TemperatureC { get; set; }
+    public int? WearPercent { get; set; }
+    public long? PowerOnHours { get; set; }
+    public long? ReadErrors { get; set; }
+    public long? WriteErrors { get; set; }
+}
+
+public sealed class MachinePartition
+{
+    public int Number { get; set; }
+    public long Offset { get; set; }
+    public long Size { get; set; }
+    /// <summary>Basic, EFI, MSR o Recovery.</summary>
+    public string Type { get; set; } = "Basic";
+    public char? Letter { get; set; }
+    public string Label { get; set; } = "";
+    public string FileSystem { get; set; } = "";
+    public string VolumeSerial { get; set; } = "";
+    public string VolumeGuidPath { get; set; } = "";
+    public bool System { get; set; }
+    public bool Boot { get; set; }
+    public bool Active { get; set; }
+    /// <summary>Attributo di sola lettura del volume.</summary>
+    public bool ReadOnly { get; set; }
+    /// <summary>Stato BitLocker: vuoto (nessuno), Locked o Unlocked.</summary>
+    public string BitLocker { get; set; } = "";
+}
