@@ -1,11 +1,13 @@
 // Stand-in for the Windows host's storage: the machine folder named by TORVIZO_MACHINE (default
 // <data folder>/machine). machine.json describes the disks, disk<N>.img holds each disk's bytes
 // (a sparse file) and volumes/<letter>/ holds the files of each volume with a drive letter.
+using System.Security.Cryptography;
+using System.Text;
 using Torvizo.Core.Common;
 
 namespace Torvizo.Core.Disks;
 
-/// <summary>La macchina simulata: i dischi di machine.json e i criteri di Windows che li riguardano.</summary>
+/// <summary>La macchina simulata: machine.json.</summary>
 public sealed class Machine
 {
     public static string Dir => Environment.GetEnvironmentVariable("TORVIZO_MACHINE") is { Length: > 0 } d
@@ -14,18 +16,28 @@ public sealed class Machine
     public static string DiskImagePath(int number) => Path.Combine(Dir, $"disk{number}.img");
     public static string VolumeDir(char letter) => Path.Combine(Dir, "volumes", char.ToUpperInvariant(letter).ToString());
 
-    /// <summary>machine.json; se manca, una macchina senza dischi.</summary>
-    public static Machine Load() => JsonFile.Read(FilePath, () => new Machine());
+    /// <summary>volumes/&lt;lettera&gt;, o volumes/&lt;guid&gt; senza lettera.</summary>
+    public static string FolderOf(MachinePartition p) => p.Letter is { } l ? VolumeDir(l)
+        : Path.Combine(Dir, "volumes", p.VolumeGuidPath.Split('{', '}') is [_, var g, ..] ? g : "senza-lettera");
+
+    /// <summary>machine.json (se manca, nessun disco); chi non ha un percorso di volume ne riceve uno stabile.</summary>
+    public static Machine Load()
+    {
+        var m = JsonFile.Read(FilePath, () => new Machine());
+        foreach (var d in m.Disks)
+            foreach (var p in d.Partitions.Where(p => p.VolumeGuidPath.Length == 0))
+                p.VolumeGuidPath = $@"\\?\Volume{{{new Guid(MD5.HashData(Encoding.UTF8.GetBytes($"{d.Serial}/{d.Name}/{p.Offset}")))}}}\";
+        return m;
+    }
     public void Save() => JsonFile.Write(FilePath, this);
 
     public List<MachineDisk> Disks { get; set; } = [];
-    /// <summary>Criterio di Windows che nega la scrittura sui dispositivi rimovibili.</summary>
+    /// <summary>Criterio di Windows che nega la scrittura sui rimovibili.</summary>
     public bool RemovableWriteDenied { get; set; }
 
     public MachineDisk Disk(int number) => Disks.FirstOrDefault(d => d.Number == number)
         ?? throw new InvalidOperationException($"Il disco {number} non esiste.");
 
-    /// <summary>Byte occupati dai file di una cartella (0 se non esiste).</summary>
     public static long FolderBytes(string dir) => Directory.Exists(dir)
         ? new DirectoryInfo(dir).EnumerateFiles("*", SearchOption.AllDirectories).Sum(f => f.Length) : 0;
 }
@@ -41,9 +53,8 @@ public sealed class MachineDisk
     public bool Offline { get; set; }
     public bool ReadOnly { get; set; }
     public bool Removable { get; set; }
-    /// <summary>Il disco da cui gira Windows.</summary>
     public bool System { get; set; }
-    /// <summary>Protezione fisica (levetta della scheda SD, controller bloccato): nessun software la toglie.</summary>
+    /// <summary>Protezione fisica (levetta, controller bloccato).</summary>
     public bool WriteProtectSwitch { get; set; }
     public MachineHealth Health { get; set; } = new();
     public List<MachinePartition> Partitions { get; set; } = [];
@@ -75,7 +86,6 @@ public sealed class MachinePartition
     public bool System { get; set; }
     public bool Boot { get; set; }
     public bool Active { get; set; }
-    /// <summary>Attributo di sola lettura del volume.</summary>
     public bool ReadOnly { get; set; }
     /// <summary>Stato BitLocker: vuoto (nessuno), Locked o Unlocked.</summary>
     public string BitLocker { get; set; } = "";

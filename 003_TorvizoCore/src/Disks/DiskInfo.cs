@@ -11,7 +11,7 @@ public sealed class DiskInfo
     public long Size { get; init; }
     public string BusType { get; init; } = "";
     public PartitionStyle Style { get; init; }
-    /// <summary>Il disco da cui gira Windows: le operazioni distruttive sono bloccate.</summary>
+    /// <summary>Il disco da cui gira Windows.</summary>
     public bool IsProtected { get; init; }
     public bool IsOffline { get; init; }
     public bool IsReadOnly { get; init; }
@@ -27,16 +27,19 @@ public sealed class PartitionEntry
     public char? DriveLetter { get; init; }
     public PartitionVolume? Volume { get; init; }
     public string TypeDescription { get; init; } = "";
-    /// <summary>Partizione di sistema (avvio EFI o riservata per il sistema).</summary>
+    /// <summary>Partizione di sistema (EFI o riservata).</summary>
     public bool IsSystem { get; init; }
     /// <summary>Partizione che contiene Windows.</summary>
     public bool IsBoot { get; init; }
     public bool IsActive { get; init; }
     public long Offset { get; init; }
     public long Size { get; init; }
-    /// <summary>Percorso \\?\Volume{guid}\ del volume, stabile anche se cambia la lettera.</summary>
+    /// <summary>\\?\Volume{guid}\, stabile anche se cambia la lettera.</summary>
     public string VolumeGuidPath { get; init; } = "";
 }
 
-/// <summary>Il volume di una partizione: FileSystem vuoto se non formattato.</summary>
+/// <summary>FileSystem vuoto: non formattato.</summary>
 public sealed record PartitionVolume(string Label, string FileSystem, long Free, string Serial);
+
+/// <summary>Il dispositivo rifiuta la scrittura (attributo, criterio o protezione fisica).</summary>
+public sealed class DeviceWriteProtectedException(string message) : Exception(message);
