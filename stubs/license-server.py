@@ -1,5 +1,4 @@
 # Stand-in for the Torvizo licence server: bound to 127.0.0.1, it refuses every request (403, JSON {"error": ...}).
-# Usage: python3 stubs/license-server.py [port]   (default 47900), then TORVIZO_LICENSE_URL=http://127.0.0.1:<port>
 import json
 import sys
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer

@@ -26,7 +26,6 @@ public sealed class LicenseServer
         public bool Revoked { get; set; }
         public bool AutoRenew { get; set; }
         public bool Subscription { get; set; }
-        /// <summary>Una chiave rinnovata, se il server ne ha una più recente.</summary>
         public string? Key { get; set; }
     }
 
@@ -37,14 +36,11 @@ public sealed class LicenseServer
     public Task CancelRenewalAsync(string key, string machineId) =>
         PostAsync<JsonElement>("cancel-renewal", new { key, machineId }, default);
 
-    /// <summary>Il server rispedisce la chiave all'indirizzo usato per l'acquisto.</summary>
     public Task RecoverAsync(string email) => PostAsync<JsonElement>("recover", new { email = email.Trim() }, default);
 
-    /// <summary>Registra l'attivazione della chiave su questo PC.</summary>
     public Task ActivateAsync(string key, string machineId) =>
         PostAsync<JsonElement>("activate", new { key, machineId, waiver = Waiver }, default);
 
-    /// <summary>Invia i secondi di utilizzo della prova.</summary>
     public Task ReportUsageAsync(string? key, string machineId, long seconds, string appVersion, CancellationToken ct) =>
         PostAsync<JsonElement>("usage", new { key, machineId, seconds, appVersion }, ct);
 
