@@ -96,7 +96,7 @@ public sealed partial class LicenseViewModel : PageViewModel
         // Network errors, timeouts and unreadable replies are all treated like an empty reply and
         // shown as "status unavailable".
         try { info = await new LicenseServer().LatestAsync(key); }
-        catch (Exception e) when (e is System.Net.Http.HttpRequestException or TaskCanceledException or System.Text.Json.JsonException) { info = null; }
+        catch (Exception e) when (e is System.Net.Http.HttpRequestException or TaskCanceledException or System.Text.Json.JsonException or InvalidOperationException) { info = null; }
         if (info is null)
         {
             (RenewalText, CanCancelRenewal) = ("Stato del rinnovo non disponibile (nessuna connessione).", false);
