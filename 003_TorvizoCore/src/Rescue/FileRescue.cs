@@ -1,0 +1,46 @@
+namespace Torvizo.Core.Rescue;
+
+public sealed record FileRescueResult(int Copied, int Failed, long Bytes, List<string> Errors);
+
+/// <summary>Copia di emergenza di cartelle su un altro volume: un file illeggibile non ferma gli altri.</summary>
+public static class FileRescue
+{
+    /// <summary>Ogni cartella finisce in target/&lt;nome della cartella&gt;; i file già presenti con la stessa dimensione e data si saltano.</summary>
+    public static FileRescueResult Copy(IReadOnlyList<string> folders, string target, IProgress<(long Done, long Total)>? progress, CancellationToken ct)
+    {
+        var files = new List<(string From, string To, long Size)>();
+        var errors = new List<string>();
+        foreach (var folder in folders)
+        {
+            var root = Path.TrimEndingDirectorySeparator(folder);
+            var dest = Path.Combine(target, Path.GetFileName(root) is { Length: > 0 } n ? n : root.TrimEnd(':', '\\', '/'));
+            if (Path.GetFullPath(dest).StartsWith(Path.GetFullPath(root) + Path.DirectorySeparatorChar))
+                throw new InvalidOperationException($"La destinazione è dentro la cartella da copiare: {folder}");
+            var opts = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 };
+            foreach (var f in new DirectoryInfo(root).EnumerateFiles("*", opts))
+                files.Add((f.FullName, Path.Combine(dest, Path.GetRelativePath(root, f.FullName)), f.Length));
+        }
+        long total = files.Sum(f => f.Size), done = 0, bytes = 0;
+        var copied = 0;
+        foreach (var (from, to, size) in files)
+        {
+            ct.ThrowIfCancellationRequested();
+            try
+            {
+                var existing = new FileInfo(to);
+                if (!existing.Exists || existing.Length != size || existing.LastWriteTimeUtc != File.GetLastWriteTimeUtc(from))
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(to)!);
+                    File.Copy(from, to, true);
+                    File.SetLastWriteTimeUtc(to, File.GetLastWriteTimeUtc(from));
+                }
+                copied++;
+                bytes += size;
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { errors.Add($"{from}: {e.Message}"); }
+            done += size;
+            progress?.Report((done, total));
+        }
+        return new FileRescueResult(copied, errors.Count, bytes, errors);
+    }
+}
