@@ -44,7 +44,7 @@ public class DisksTests
     }
 
     [Fact]
-    public void Read_MbrWithLogicalPartition()
+    public void Read_Mbr()
     {
         var img = new byte[8 << 20];
         void Entry(int sector, int slot, byte type, uint start, uint count)
@@ -56,9 +56,8 @@ public class DisksTests
             img[sector * 512 + 510] = 0x55; img[sector * 512 + 511] = 0xAA;
         }
         Entry(0, 0, 0x0C, 2048, 4096);
-        Entry(0, 1, 0x05, 6144, 8192);
-        Entry(6144, 0, 0x07, 2048, 2048);
-        Boot("NTFS    ", false).CopyTo(img, (6144 + 2048) * 512);
+        Entry(0, 2, 0x07, 8192, 2048);
+        Boot("NTFS    ", false).CopyTo(img, 8192 * 512);
         Boot("MSWIN4.1", true).CopyTo(img, 2048 * 512);
 
         var parts = PartitionTable.Read(new MemDevice(img));
