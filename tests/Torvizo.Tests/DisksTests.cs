@@ -6,15 +6,14 @@ using Torvizo.Core.Recovery;
 
 namespace Torvizo.Tests;
 
-/// <summary>Un dispositivo in memoria.</summary>
-internal class MemDevice(byte[] data) : BlockDevice
+/// <summary>Un dispositivo sopra un flusso (immagine in memoria o su file).</summary>
+internal class StreamDevice(Stream stream) : BlockDevice
 {
-    public byte[] Data => data;
-    public override long Length => data.Length;
+    public override long Length => stream.Length;
     protected override int ReadAligned(long offset, Span<byte> buffer)
     {
-        data.AsSpan((int)offset, buffer.Length).CopyTo(buffer);
-        return buffer.Length;
+        stream.Position = offset;
+        return stream.ReadAtLeast(buffer, buffer.Length, false);
     }
 }
 
@@ -60,7 +59,7 @@ public class DisksTests
         Boot("NTFS    ", false).CopyTo(img, 8192 * 512);
         Boot("MSWIN4.1", true).CopyTo(img, 2048 * 512);
 
-        var parts = PartitionTable.Read(new MemDevice(img));
+        var parts = PartitionTable.Read(new StreamDevice(new MemoryStream(img)));
         Assert.Equal([(1, 2048L * 512, 4096L * 512, FileSystemType.Fat32), (2, 8192L * 512, 2048L * 512, FileSystemType.Ntfs)],
             parts.Select(p => (p.Index, p.Offset, p.Length, p.FileSystem)));
         Assert.All(parts, p => Assert.Equal("Basic", p.Type));
@@ -87,7 +86,7 @@ public class DisksTests
         Entry(2, "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7", 4096, 8191, "Dati");
         Boot("NTFS    ", false).CopyTo(img, 4096 * 512);
 
-        var parts = PartitionTable.Read(new MemDevice(img));
+        var parts = PartitionTable.Read(new StreamDevice(new MemoryStream(img)));
         Assert.Equal([("EFI", 2048L * 512, FileSystemType.Unknown), ("Basic", 4096L * 512, FileSystemType.Ntfs)],
             parts.Select(p => (p.Type, p.Offset, p.FileSystem)));
         Assert.Equal(4096L * 512, parts[1].Length);

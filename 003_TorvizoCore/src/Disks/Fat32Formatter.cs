@@ -1,12 +1,9 @@
-using System.Buffers.Binary;
 using System.Text;
+using static System.Buffers.Binary.BinaryPrimitives;
 
 namespace Torvizo.Core.Disks;
 
-/// <summary>
-/// Formattazione FAT32 propria: Windows la rifiuta oltre 32 GB, il formato no (fino a 2 TB).
-/// Scrive settore di avvio e copia, FSInfo, le due FAT e la cartella principale.
-/// </summary>
+/// <summary>FAT32 anche oltre i 32 GB che Windows rifiuta (fino a 2 TB): avvio e copia, FSInfo, due FAT, cartella principale.</summary>
 public static class Fat32Formatter
 {
     private const int Sector = 512, Reserved = 32;
@@ -41,34 +38,35 @@ public static class Fat32Formatter
 
         var name = Encoding.ASCII.GetBytes((label.Length == 0 ? "NO NAME" : label.ToUpperInvariant()).PadRight(11)[..11]);
         var head = new byte[Reserved * Sector];
+        void W16(int at, int v) => WriteUInt16LittleEndian(head.AsSpan(at), (ushort)v);
+        void W32(int at, long v) => WriteUInt32LittleEndian(head.AsSpan(at), (uint)v);
         var boot = head.AsSpan(0, Sector);
         boot[0] = 0xEB; boot[1] = 0x58; boot[2] = 0x90;
         Encoding.ASCII.GetBytes("MSWIN4.1", boot[3..]);
-        BinaryPrimitives.WriteUInt16LittleEndian(boot[11..], Sector);
+        W16(11, Sector);
         boot[13] = (byte)spc;
-        BinaryPrimitives.WriteUInt16LittleEndian(boot[14..], Reserved);
+        W16(14, Reserved);
         boot[16] = 2;
         boot[21] = 0xF8;
-        BinaryPrimitives.WriteUInt16LittleEndian(boot[24..], 63);
-        BinaryPrimitives.WriteUInt16LittleEndian(boot[26..], 255);
-        BinaryPrimitives.WriteUInt32LittleEndian(boot[28..], (uint)hiddenSectors);
-        BinaryPrimitives.WriteUInt32LittleEndian(boot[32..], (uint)total);
-        BinaryPrimitives.WriteUInt32LittleEndian(boot[36..], (uint)fatSectors);
-        BinaryPrimitives.WriteUInt32LittleEndian(boot[44..], 2);
-        BinaryPrimitives.WriteUInt16LittleEndian(boot[48..], 1);
-        BinaryPrimitives.WriteUInt16LittleEndian(boot[50..], 6);
+        W16(24, 63);
+        W16(26, 255);
+        W32(28, hiddenSectors);
+        W32(32, total);
+        W32(36, fatSectors);
+        W32(44, 2);
+        W16(48, 1);
+        W16(50, 6);
         boot[64] = 0x80;
         boot[66] = 0x29;
-        BinaryPrimitives.WriteUInt32LittleEndian(boot[67..], serial);
+        W32(67, serial);
         name.CopyTo(boot[71..]);
         Encoding.ASCII.GetBytes("FAT32   ", boot[82..]);
         boot[510] = 0x55; boot[511] = 0xAA;
-        var info = head.AsSpan(Sector, Sector);
-        BinaryPrimitives.WriteUInt32LittleEndian(info, 0x41615252);
-        BinaryPrimitives.WriteUInt32LittleEndian(info[484..], 0x61417272);
-        BinaryPrimitives.WriteUInt32LittleEndian(info[488..], (uint)(clusters - 1));
-        BinaryPrimitives.WriteUInt32LittleEndian(info[492..], 3);
-        BinaryPrimitives.WriteUInt32LittleEndian(info[508..], 0xAA550000);
+        W32(512, 0x41615252);
+        W32(996, 0x61417272);
+        W32(1000, clusters - 1);
+        W32(1004, 3);
+        W32(1020, 0xAA550000);
         head.AsSpan(0, 2 * Sector).CopyTo(head.AsSpan(6 * Sector));
 
         var work = head.Length + 2 * fatSectors * Sector + cluster;
@@ -91,9 +89,9 @@ public static class Fat32Formatter
                 if (pos == start)
                 {
                     // Voci 0 e 1 riservate, voce 2 = fine catena della cartella principale.
-                    BinaryPrimitives.WriteUInt32LittleEndian(chunk, 0x0FFFFFF8);
-                    BinaryPrimitives.WriteUInt32LittleEndian(chunk.AsSpan(4), 0x0FFFFFFF);
-                    BinaryPrimitives.WriteUInt32LittleEndian(chunk.AsSpan(8), 0x0FFFFFFF);
+                    WriteUInt32LittleEndian(chunk, 0x0FFFFFF8);
+                    WriteUInt32LittleEndian(chunk.AsSpan(4), 0x0FFFFFFF);
+                    WriteUInt32LittleEndian(chunk.AsSpan(8), 0x0FFFFFFF);
                 }
                 Put(pos, chunk.AsSpan(0, n));
             }
