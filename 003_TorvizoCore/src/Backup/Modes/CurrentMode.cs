@@ -1,0 +1,71 @@
+namespace Torvizo.Core.Backup;
+
+/// <summary>
+/// Copia aggiornata: Corrente/ uguale alle sorgenti; un file cambiato o tolto va prima in
+/// Storico/&lt;stamp&gt;/. L'ultimo stamp di storico eliminato resta in PurgedFile.
+/// </summary>
+public static class CurrentMode
+{
+    public const string PurgedFile = "storico-rimosso.txt";
+
+    public static string Run(RunContext ctx)
+    {
+        var history = Path.Combine(ctx.JobFolder, BackupLayout.HistoryDir, ctx.Stamp);
+        var msg = LiveCopy.Run(ctx, BackupMode.Current, BackupLayout.CurrentDir,
+            (file, rel) => FileOps.Move(file, Path.Combine(history, BackupLayout.ToDisk(rel))));
+        PurgeHistory(ctx.JobFolder, ctx.Job.Retention.KeepHistoryDays, DateTime.UtcNow);
+        return msg;
+    }
+
+    /// <summary>Elimina le cartelle dello storico più vecchie di keepDays giorni.</summary>
+    public static void PurgeHistory(string jobFolder, int keepDays, DateTime nowUtc)
+    {
+        var last = FileOps.PurgeStamps(Path.Combine(jobFolder, BackupLayout.HistoryDir), nowUtc.AddDays(-Math.Max(0, keepDays)));
+        var file = Path.Combine(jobFolder, PurgedFile);
+        if (last is not null && string.CompareOrdinal(last, PurgedStamp(jobFolder)) > 0) File.WriteAllText(file, last);
+    }
+
+    /// <summary>Lo stamp più recente dello storico eliminato ("" se nessuno).</summary>
+    public static string PurgedStamp(string jobFolder)
+    {
+        var file = Path.Combine(jobFolder, PurgedFile);
+        return File.Exists(file) ? File.ReadAllText(file).Trim() : "";
+    }
+}
+
+/// <summary>Specchio: Specchio/ uguale alle sorgenti, senza storico; resta solo l'ultimo punto.</summary>
+public static class MirrorMode
+{
+    public static string Run(RunContext ctx)
+    {
+        var msg = LiveCopy.Run(ctx, BackupMode.Mirror, BackupLayout.MirrorDir, (file, _) => File.Delete(file));
+        foreach (var s in BackupLayout.Stamps(ctx.JobFolder).Where(s => s != ctx.Stamp))
+            File.Delete(BackupLayout.ManifestPath(ctx.JobFolder, s));
+        return msg;
+    }
+}
+
+/// <summary>Una cartella mantenuta uguale alle sorgenti; displace toglie la versione da sostituire o eliminare.</summary>
+internal static class LiveCopy
+{
+    public static string Run(RunContext ctx, BackupMode mode, string dataDir, Action<string, string> displace)
+    {
+        var r = new ModeRun(ctx, mode);
+        var data = Path.Combine(ctx.JobFolder, dataDir);
+        var old = FileOps.List(data);
+        r.Each(f =>
+        {
+            var dest = Path.Combine(data, BackupLayout.ToDisk(f.Rel));
+            old.Remove(f.Rel);
+            if (r.Unchanged(f, dest, out var hash)) { r.Add(f.Rel, dest, hash); return; }
+            if (File.Exists(dest)) displace(dest, f.Rel);
+            r.Copy(f, dest);
+        });
+        var removed = 0;
+        foreach (var (rel, file) in old)
+            r.Try(rel, () => { displace(file, rel); removed++; ctx.Log.Info("Tolto " + rel); });
+        Directory.CreateDirectory(data);
+        FileOps.SyncDirs(data, r.Scan.Directories);
+        return r.Finish($", {removed} tolti");
+    }
+}
