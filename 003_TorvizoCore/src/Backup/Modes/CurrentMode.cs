@@ -13,14 +13,14 @@ public static class CurrentMode
         var history = Path.Combine(ctx.JobFolder, BackupLayout.HistoryDir, ctx.Stamp);
         var msg = LiveCopy.Run(ctx, BackupMode.Current, BackupLayout.CurrentDir,
             (file, rel) => FileOps.Move(file, Path.Combine(history, BackupLayout.ToDisk(rel))));
-        PurgeHistory(ctx.JobFolder, ctx.Job.Retention.KeepHistoryDays, DateTime.UtcNow);
+        PurgeHistory(ctx.JobFolder, ctx.Job.Retention.KeepHistoryDays, BackupLayout.StampTime(ctx.Stamp));
         return msg;
     }
 
-    /// <summary>Elimina le cartelle dello storico più vecchie di keepDays giorni.</summary>
-    public static void PurgeHistory(string jobFolder, int keepDays, DateTime nowUtc)
+    /// <summary>Elimina le cartelle dello storico più vecchie di keepDays giorni prima di fromUtc.</summary>
+    public static void PurgeHistory(string jobFolder, int keepDays, DateTime fromUtc)
     {
-        var last = FileOps.PurgeStamps(Path.Combine(jobFolder, BackupLayout.HistoryDir), nowUtc.AddDays(-Math.Max(0, keepDays)));
+        var last = FileOps.PurgeStamps(Path.Combine(jobFolder, BackupLayout.HistoryDir), fromUtc.AddDays(-Math.Max(0, keepDays)));
         var file = Path.Combine(jobFolder, PurgedFile);
         if (last is not null && string.CompareOrdinal(last, PurgedStamp(jobFolder)) > 0) File.WriteAllText(file, last);
     }

@@ -1,0 +1,181 @@
+using System.Security.Cryptography;
+
+namespace Torvizo.Core.Backup;
+
+public enum ConflictPolicy { ReplaceIfDifferent, Keep, ReplaceAlways, Skip }
+
+public sealed class RestoreOptions
+{
+    /// <summary>Null: nelle posizioni originali.</summary>
+    public string? TargetFolder { get; set; }
+    public ConflictPolicy Conflict { get; set; }
+    /// <summary>Percorsi del punto da ripristinare (una cartella vale con tutto il contenuto); null: tutto.</summary>
+    public List<string>? Selection { get; set; }
+    public string? Password { get; set; }
+}
+
+public sealed class RestoreResult
+{
+    public int Restored { get; set; }
+    public long Bytes { get; set; }
+    public int Skipped { get; set; }
+    public int Failed { get; set; }
+    public List<string> Errors { get; } = [];
+}
+
+public sealed class VerifyResult
+{
+    public bool IsOk => Problems.Count == 0;
+    public int Checked { get; set; }
+    public List<string> Problems { get; } = [];
+}
+
+/// <summary>Da dove leggere i dati dei file di un punto.</summary>
+internal interface IPointReader : IDisposable
+{
+    Stream Open(ManifestFile file);
+}
+
+/// <summary>Un punto i cui file sono file normali in una cartella del backup.</summary>
+internal sealed class FolderReader(Func<ManifestFile, string> locate) : IPointReader
+{
+    public Stream Open(ManifestFile file) => new FileStream(locate(file), FileMode.Open, FileAccess.Read, FileShare.Read);
+    public void Dispose() { }
+}
+
+/// <summary>Ripristino e verifica dei punti di un backup a file.</summary>
+public sealed class RestoreService
+{
+    private readonly string _folder;
+
+    public RestoreService(BackupLocation location)
+    {
+        _folder = location.JobFolder;
+        Info = BackupLayout.ReadInfo(_folder) ?? throw new InvalidOperationException("In questa cartella non c'è un backup di Torvizo leggibile.");
+    }
+
+    public BackupInfo Info { get; }
+
+    /// <summary>I punti di ripristino, dal più vecchio.</summary>
+    public List<RestorePoint> ListPoints() => BackupLayout.Stamps(_folder).Select(s => new RestorePoint
+    {
+        Stamp = s, Display = BackupLayout.Display(s), Mode = Info.Mode, Available = IsAvailable(s, Info.Mode),
+    }).ToList();
+
+    public Manifest LoadManifest(string stamp) => BackupLayout.ReadManifest(_folder, stamp);
+
+    public RestoreResult Restore(string stamp, RestoreOptions o, IProgress<BackupProgress> progress, CancellationToken ct)
+    {
+        var m = LoadManifest(stamp);
+        var result = new RestoreResult();
+        void Fail(string path, Exception e) { result.Failed++; result.Errors.Add($"{path}: {e.Message}"); }
+        using var reader = OpenPoint(m, o.Password);
+        foreach (var d in m.Directories.Where(d => Selected(o.Selection, d)))
+            try { Directory.CreateDirectory(Target(m, d, o.TargetFolder)); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Fail(d, e); }
+        var files = m.Files.Where(f => Selected(o.Selection, f.Path)).ToList();
+        long total = files.Sum(f => f.Size), done = 0;
+        for (var i = 0; i < files.Count; i++)
+        {
+            var f = files[i];
+            ct.ThrowIfCancellationRequested();
+            progress.Report(new BackupProgress("Ripristino", i, files.Count, done, total));
+            done += f.Size;
+            try
+            {
+                var target = Target(m, f.Path, o.TargetFolder);
+                if (File.Exists(target))
+                {
+                    if (o.Conflict == ConflictPolicy.Skip || o.Conflict == ConflictPolicy.ReplaceIfDifferent
+                        && new FileInfo(target).Length == f.Size && FileOps.Hash(target) == f.Hash) { result.Skipped++; continue; }
+                    if (o.Conflict == ConflictPolicy.Keep) target = FreeName(target);
+                }
+                using (var data = reader.Open(f)) FileOps.Write(data, target, f.MtimeUtc, ct, f.Hash);
+                result.Restored++;
+                result.Bytes += f.Size;
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException) { Fail(f.Path, e); }
+        }
+        progress.Report(new BackupProgress("Ripristino", files.Count, files.Count, total, total));
+        return result;
+    }
+
+    /// <summary>Rilegge ogni file del punto: elenca quelli mancanti o diversi dall'hash salvato.</summary>
+    public VerifyResult Verify(string stamp, string? password, IProgress<BackupProgress> progress, CancellationToken ct)
+    {
+        var m = LoadManifest(stamp);
+        var result = new VerifyResult();
+        using var reader = OpenPoint(m, password);
+        long total = m.Files.Sum(f => f.Size), done = 0;
+        foreach (var f in m.Files)
+        {
+            ct.ThrowIfCancellationRequested();
+            progress.Report(new BackupProgress("Verifica", result.Checked, m.Files.Count, done, total));
+            done += f.Size;
+            result.Checked++;
+            try
+            {
+                using var s = reader.Open(f);
+                if (Convert.ToHexStringLower(SHA256.HashData(s)) != f.Hash) result.Problems.Add("Contenuto danneggiato: " + f.Path);
+            }
+            catch (Exception e) when (e is FileNotFoundException or DirectoryNotFoundException) { result.Problems.Add("File mancante: " + f.Path); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException) { result.Problems.Add($"{f.Path}: {e.Message}"); }
+        }
+        return result;
+    }
+
+    /// <summary>Dove ogni modalità tiene i dati dei file di un punto; qui si aggiungono le altre modalità.</summary>
+    private IPointReader OpenPoint(Manifest m, string? password) => m.Mode switch
+    {
+        BackupMode.Current => CurrentReader(m.Stamp),
+        BackupMode.Mirror => InFolder(BackupLayout.MirrorDir),
+        BackupMode.Snapshot => InFolder(Path.Combine(BackupLayout.SnapshotDir, m.Stamp)),
+        BackupMode.Sync => InFolder(BackupLayout.SyncDir),
+        _ => throw new InvalidOperationException("Questo tipo di backup non si ripristina da qui: " + BackupModes.Name(m.Mode)),
+    };
+
+    /// <summary>False quando i dati del punto non sono più completi.</summary>
+    private bool IsAvailable(string stamp, BackupMode mode) => mode switch
+    {
+        BackupMode.Current => string.CompareOrdinal(stamp, CurrentMode.PurgedStamp(_folder)) >= 0,
+        BackupMode.Snapshot => Directory.Exists(Path.Combine(_folder, BackupLayout.SnapshotDir, stamp)),
+        _ => true,
+    };
+
+    private FolderReader InFolder(string dir) => new(f => Path.Combine(_folder, dir, BackupLayout.ToDisk(f.Path)));
+
+    /// <summary>
+    /// Punto Si di una copia aggiornata: il file f è nel primo Storico/Sj con Sj &gt; Si che lo
+    /// contiene (la versione sostituita dall'esecuzione Sj), altrimenti in Corrente/.
+    /// </summary>
+    private FolderReader CurrentReader(string stamp)
+    {
+        var history = Path.Combine(_folder, BackupLayout.HistoryDir);
+        var later = Directory.Exists(history)
+            ? Directory.GetDirectories(history).Select(d => Path.GetFileName(d)).Where(s => string.CompareOrdinal(s, stamp) > 0).Order(StringComparer.Ordinal).ToList()
+            : [];
+        return new FolderReader(f => later.Select(s => Path.Combine(history, s, BackupLayout.ToDisk(f.Path))).FirstOrDefault(File.Exists)
+            ?? Path.Combine(_folder, BackupLayout.CurrentDir, BackupLayout.ToDisk(f.Path)));
+    }
+
+    private static bool Selected(List<string>? selection, string path) => selection is null
+        || selection.Any(s => path.Equals(s, StringComparison.OrdinalIgnoreCase) || path.StartsWith(s + "\\", StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>Dove ripristinare rel: sotto folder, o nella posizione originale della sua cartella principale.</summary>
+    private static string Target(Manifest m, string rel, string? folder)
+    {
+        if (folder is not null) return Path.Combine(folder, BackupLayout.ToDisk(rel));
+        var cut = rel.IndexOf('\\');
+        var top = cut < 0 ? rel : rel[..cut];
+        if (!m.Sources.TryGetValue(top, out var real)) throw new IOException("posizione originale sconosciuta");
+        return cut < 0 ? real : Path.Combine(real, BackupLayout.ToDisk(rel[(cut + 1)..]));
+    }
+
+    /// <summary>"nome (2).ext", "nome (3).ext"… il primo libero.</summary>
+    private static string FreeName(string path)
+    {
+        var (dir, name, ext) = (Path.GetDirectoryName(path)!, Path.GetFileNameWithoutExtension(path), Path.GetExtension(path));
+        for (var i = 2; ; i++)
+            if (Path.Combine(dir, $"{name} ({i}){ext}") is var c && !File.Exists(c)) return c;
+    }
+}
