@@ -10,6 +10,9 @@ public sealed class BackupInfo
     public string JobName { get; set; } = "";
     public BackupMode Mode { get; set; }
     public bool Encrypted { get; set; }
+    /// <summary>Backup cifrati: sale (base64) della chiave ricavata dalla password e il suo controllo (PasswordKey); da conservare tra le esecuzioni.</summary>
+    public string? KeySalt { get; set; }
+    public string? KeyCheck { get; set; }
     /// <summary>Cartella principale nel backup → percorso reale da cui proviene.</summary>
     public Dictionary<string, string> Sources { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 }

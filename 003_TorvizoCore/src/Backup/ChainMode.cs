@@ -1,0 +1,215 @@
+using System.Security.Cryptography;
+using Torvizo.Core.Backup.Sources;
+using Torvizo.Core.Common;
+using Torvizo.Core.Security;
+using Torvizo.Core.Storage;
+
+namespace Torvizo.Core.Backup;
+
+/// <summary>
+/// Backup a catena (Completo, Incrementale, Differenziale): ogni esecuzione scrive un set in Set/ e il punto
+/// punti/&lt;stamp&gt;.json, che elenca tutti i file presenti in quel momento, ciascuno col set che ne contiene i
+/// dati. Una catena è un set completo e i set che ne dipendono; se ne conservano Retention.KeepCount.
+/// </summary>
+public static class ChainMode
+{
+    /// <summary>Esegue il backup e restituisce il messaggio di riepilogo.</summary>
+    public static string Run(RunContext ctx)
+    {
+        var job = ctx.Job;
+        var a = job.Archive;
+        var folder = ctx.JobFolder;
+        var scan = SourceReader.Scan(job, ctx.Ct, ctx.ReadRoot);
+        foreach (var e in scan.Errors) ctx.Log.Warn(e);
+
+        var info = BackupLayout.ReadInfo(folder)
+            ?? new BackupInfo { JobId = job.Id, JobName = job.Name, Mode = job.Mode, Sources = new(scan.Tops, StringComparer.OrdinalIgnoreCase) };
+        var points = LoadPoints(ctx);
+        byte[]? key = null;
+        var newKey = false;
+        if (a.Encrypt)
+        {
+            if (string.IsNullOrEmpty(ctx.Password)) throw new InvalidOperationException("Serve la password");
+            if (info.KeySalt is null || info.KeyCheck is null)
+            {
+                info.KeySalt = PasswordKey.NewSalt();
+                key = PasswordKey.Derive(ctx.Password, info.KeySalt);
+                info.KeyCheck = PasswordKey.Check(key);
+                info.Encrypted = newKey = true;
+                BackupLayout.WriteInfo(folder, info);
+            }
+            else
+            {
+                try { key = PasswordKey.Unlock(ctx.Password, info.KeySalt, info.KeyCheck); }
+                catch (InvalidOperationException)
+                {
+                    throw new InvalidOperationException("Password errata: non è quella dei backup cifrati già presenti in questa destinazione.");
+                }
+            }
+        }
+
+        // Un set completo quando manca una base utilizzabile o lo chiedono FullEveryDays / FullEveryRuns.
+        var lastFull = points.FindLastIndex(p => p.SetType == ChainSetType.Full);
+        var basePoint = job.Mode switch
+        {
+            BackupMode.Incremental => points.LastOrDefault(),
+            BackupMode.Differential when lastFull >= 0 => points[lastFull],
+            _ => null,
+        };
+        if (basePoint is not null && (lastFull < 0 || newKey || basePoint.Format != a.Format || basePoint.Encrypted != a.Encrypt
+            || a.FullEveryDays > 0 && DateTime.UtcNow - BackupLayout.StampTime(points[lastFull].Stamp) >= TimeSpan.FromDays(a.FullEveryDays)
+            || a.FullEveryRuns > 0 && points.Count - lastFull >= a.FullEveryRuns
+            || !ChainStore.HasData(folder, basePoint)))
+            basePoint = null;
+        var type = basePoint is null ? ChainSetType.Full : job.Mode == BackupMode.Incremental ? ChainSetType.Incremental : ChainSetType.Differential;
+        var typeName = type switch { ChainSetType.Full => "completo", ChainSetType.Incremental => "incrementale", _ => "differenziale" };
+        ctx.Log.Info($"Set {typeName} {ctx.Stamp}" + (basePoint is null ? "" : $", basato su {basePoint.Stamp}"));
+
+        var prev = basePoint?.Files.ToDictionary(f => f.Path, StringComparer.Ordinal) ?? [];
+        var setsDir = Path.Combine(folder, BackupLayout.SetsDir);
+        var files = new List<ManifestFile>();
+        var written = new List<ManifestFile>();
+        long bytes = 0, done = 0, total = scan.Files.Sum(f => f.Size);
+        try
+        {
+            using (var writer = new SetWriter(setsDir, ctx.Stamp, a.Format, a.Compress, key))
+                for (var i = 0; i < scan.Files.Count; i++)
+                {
+                    ctx.Ct.ThrowIfCancellationRequested();
+                    var sf = scan.Files[i];
+                    prev.TryGetValue(sf.Rel, out var old);
+                    try
+                    {
+                        if (old is not null && old.Size == sf.Size && (job.CompareByHash ? HashFile(sf.FullPath) == old.Hash : old.MtimeUtc == sf.MtimeUtc))
+                            files.Add(new ManifestFile { Path = sf.Rel, Size = sf.Size, MtimeUtc = sf.MtimeUtc, Hash = old.Hash, Set = old.Set ?? basePoint!.Stamp });
+                        else
+                        {
+                            using var src = File.OpenRead(sf.FullPath);
+                            var (hash, size) = writer.Add(sf.Rel, src, sf.MtimeUtc);
+                            var f = new ManifestFile { Path = sf.Rel, Size = size, MtimeUtc = sf.MtimeUtc, Hash = hash, Set = ctx.Stamp };
+                            files.Add(f);
+                            written.Add(f);
+                            bytes += size;
+                        }
+                    }
+                    catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+                    {
+                        ctx.Log.Warn($"{sf.FullPath}: {e.Message}" + (old is null ? "" : " (resta la versione precedente)"));
+                        if (old is not null)
+                        {
+                            old.Set ??= basePoint!.Stamp;
+                            files.Add(old);
+                        }
+                    }
+                    done += sf.Size;
+                    ctx.Progress.Report(new BackupProgress("Salvataggio", i + 1, scan.Files.Count, done, total));
+                }
+            if (job.VerifyAfterCopy) Verify(ctx, setsDir, key, written);
+        }
+        catch
+        {
+            SetStore.Delete(setsDir, ctx.Stamp);
+            throw;
+        }
+
+        var point = new Manifest
+        {
+            Stamp = ctx.Stamp, Mode = job.Mode, CreatedUtc = DateTime.UtcNow, SetType = type, BaseStamp = basePoint?.Stamp,
+            Format = a.Format, Encrypted = a.Encrypt, Files = files, Directories = scan.Directories,
+            Sources = new(scan.Tops, StringComparer.OrdinalIgnoreCase),
+        };
+        BackupLayout.WriteManifest(folder, point);
+        points.Add(point);
+        var removed = Prune(folder, setsDir, points, job.Retention.KeepCount);
+        var encrypted = points.Any(p => p.Encrypted);
+        if (info.Encrypted != encrypted)
+        {
+            info.Encrypted = encrypted;
+            BackupLayout.WriteInfo(folder, info);
+        }
+
+        var current = files.Select(f => f.Path).ToHashSet(StringComparer.Ordinal);
+        var msg = type == ChainSetType.Full
+            ? $"Set completo: {written.Count} file salvati ({Fmt.Bytes(bytes)})"
+            : $"Set {typeName}: {written.Count} file nuovi o modificati ({Fmt.Bytes(bytes)}), {files.Count - written.Count} invariati, {prev.Keys.Count(k => !current.Contains(k))} eliminati";
+        return removed > 0 ? $"{msg}; {removed} punti vecchi rimossi" : msg;
+    }
+
+    /// <summary>I punti a catena precedenti a questa esecuzione, dal più vecchio.</summary>
+    private static List<Manifest> LoadPoints(RunContext ctx)
+    {
+        var list = new List<Manifest>();
+        foreach (var s in BackupLayout.Stamps(ctx.JobFolder).Where(s => string.CompareOrdinal(s, ctx.Stamp) < 0))
+        {
+            try
+            {
+                var m = BackupLayout.ReadManifest(ctx.JobFolder, s);
+                if (m.SetType is not null) list.Add(m);
+            }
+            catch (InvalidOperationException e) { ctx.Log.Warn(e.Message); }
+        }
+        return list;
+    }
+
+    /// <summary>Rilegge dal set i file appena scritti e li confronta con l'impronta dell'originale.</summary>
+    private static void Verify(RunContext ctx, string setsDir, byte[]? key, List<ManifestFile> written)
+    {
+        foreach (var f in written)
+        {
+            ctx.Ct.ThrowIfCancellationRequested();
+            try
+            {
+                using var s = SetStore.OpenRead(setsDir, ctx.Stamp, ctx.Job.Archive.Format, key, f.Path);
+                if (Convert.ToHexStringLower(SHA256.HashData(s)) != f.Hash) ctx.Log.Warn($"Verifica: {f.Path} non corrisponde all'originale");
+            }
+            catch (Exception e) when (e is IOException or InvalidDataException) { ctx.Log.Warn($"Verifica: {f.Path}: {e.Message}"); }
+        }
+    }
+
+    /// <summary>Toglie i punti delle catene oltre le ultime keepCount (0 = tutte) e i set che nessun punto rimasto usa.</summary>
+    private static int Prune(string folder, string setsDir, List<Manifest> points, int keepCount)
+    {
+        var fulls = Enumerable.Range(0, points.Count).Where(i => points[i].SetType == ChainSetType.Full).ToList();
+        if (keepCount <= 0 || fulls.Count <= keepCount) return 0;
+        var first = fulls[^keepCount];
+        var needed = points.Skip(first).SelectMany(p => p.Files.Select(f => f.Set ?? p.Stamp).Append(p.Stamp)).ToHashSet();
+        foreach (var p in points.Take(first))
+        {
+            File.Delete(BackupLayout.ManifestPath(folder, p.Stamp));
+            if (!needed.Contains(p.Stamp)) SetStore.Delete(setsDir, p.Stamp);
+        }
+        points.RemoveRange(0, first);
+        return first;
+    }
+
+    private static string HashFile(string path)
+    {
+        using var s = File.OpenRead(path);
+        return Convert.ToHexStringLower(SHA256.HashData(s));
+    }
+}
+
+/// <summary>Lettura dei dati di una catena per il ripristino e la verifica.</summary>
+public static class ChainStore
+{
+    /// <summary>Nulla se il backup non è cifrato; altrimenti InvalidOperationException "Serve la password" o "Password errata".</summary>
+    public static void CheckPassword(string jobFolder, string? password) => Key(jobFolder, password);
+
+    /// <summary>Il contenuto in chiaro di un file del punto, letto dal set che lo contiene.</summary>
+    public static Stream OpenFile(string jobFolder, Manifest point, ManifestFile file, string? password)
+    {
+        var key = point.Encrypted
+            ? Key(jobFolder, password) ?? throw new InvalidOperationException($"Mancano i dati della chiave del backup cifrato ({BackupLayout.InfoFile}).")
+            : null;
+        return SetStore.OpenRead(SetsDir(jobFolder), file.Set ?? point.Stamp, point.Format.GetValueOrDefault(), key, file.Path);
+    }
+
+    /// <summary>True se esistono tutti i set da cui il punto legge i suoi file.</summary>
+    public static bool HasData(string jobFolder, Manifest point) =>
+        point.Files.Select(f => f.Set ?? point.Stamp).Distinct().All(s => SetStore.Exists(SetsDir(jobFolder), s, point.Format.GetValueOrDefault()));
+
+    private static string SetsDir(string jobFolder) => Path.Combine(jobFolder, BackupLayout.SetsDir);
+
+    private static byte[]? Key(string jobFolder, string? password) =>
+        BackupLayout.ReadInfo(jobFolder) is { KeySalt: { } salt, KeyCheck: { } check } ? PasswordKey.Unlock(password, salt, check) : null;
+}

@@ -1,0 +1,126 @@
+using System.IO.Compression;
+using Torvizo.Core.Backup;
+using Torvizo.Core.Security;
+
+namespace Torvizo.Tests;
+
+public class ChainModeTests
+{
+    private static string Run(BackupJob job, string folder, string? password = null)
+    {
+        var ctx = new RunContext
+        {
+            Job = job, JobFolder = folder, Stamp = BackupLayout.NewStamp(folder), Log = new RunLog(null),
+            Progress = new Progress<BackupProgress>(), Password = password,
+        };
+        ChainMode.Run(ctx);
+        return ctx.Stamp;
+    }
+
+    private static void Write(TempDir t, string name, string text, int day)
+    {
+        File.WriteAllText(t.Sub("src", name), text);
+        File.SetLastWriteTimeUtc(t.Sub("src", name), new DateTime(2024, 1, day, 0, 0, 0, DateTimeKind.Utc));
+    }
+
+    private static string[] SetFiles(TempDir t, string stamp) =>
+        Directory.GetFiles(t.Sub("dst", "Set", stamp)).Select(Path.GetFileName).Order().ToArray()!;
+
+    private static string Read(string folder, Manifest point, string rel, string? password = null)
+    {
+        using var s = ChainStore.OpenFile(folder, point, point.Files.Single(f => f.Path == rel), password);
+        return new StreamReader(s).ReadToEnd();
+    }
+
+    [Fact]
+    public void FullThenIncrementalThenDifferential()
+    {
+        using var t = new TempDir();
+        Directory.CreateDirectory(t.Sub("src"));
+        Write(t, "a.txt", "a1", 1); Write(t, "b.txt", "b1", 1); Write(t, "d.txt", "d1", 1);
+        var job = new BackupJob { Mode = BackupMode.Incremental, Sources = [t.Sub("src")] };
+        job.Archive.Format = StorageFormat.Folder;
+        var dst = t.Sub("dst");
+        var s1 = Run(job, dst);
+        Assert.Equal(["a.txt", "b.txt", "d.txt"], SetFiles(t, Path.Combine(s1, "src")));
+
+        Write(t, "a.txt", "a2", 2); Write(t, "c.txt", "c2", 2); File.Delete(t.Sub("src", "b.txt"));
+        var s2 = Run(job, dst);
+        Assert.Equal(["a.txt", "c.txt"], SetFiles(t, Path.Combine(s2, "src")));
+        var p2 = BackupLayout.ReadManifest(dst, s2);
+        Assert.Equal((ChainSetType?)ChainSetType.Incremental, p2.SetType);
+        Assert.Equal(s1, p2.BaseStamp);
+        Assert.Equal(["src\\a.txt:" + s2, "src\\c.txt:" + s2, "src\\d.txt:" + s1], p2.Files.Select(f => f.Path + ":" + f.Set).Order());
+        Assert.Equal("a2", Read(dst, p2, "src\\a.txt"));
+        Assert.Equal("d1", Read(dst, p2, "src\\d.txt"));
+
+        job.Mode = BackupMode.Differential;
+        Write(t, "d.txt", "d3", 3);
+        var s3 = Run(job, dst);
+        Assert.Equal(["a.txt", "c.txt", "d.txt"], SetFiles(t, Path.Combine(s3, "src")));
+        var p3 = BackupLayout.ReadManifest(dst, s3);
+        Assert.Equal((ChainSetType?)ChainSetType.Differential, p3.SetType);
+        Assert.Equal(s1, p3.BaseStamp);
+        Assert.Equal("d3", Read(dst, p3, "src\\d.txt"));
+    }
+
+    [Fact]
+    public void EncryptedZipNeedsTheRightPassword()
+    {
+        using var t = new TempDir();
+        Directory.CreateDirectory(t.Sub("src"));
+        var secret = string.Concat(Enumerable.Repeat("contenuto riservato ", 5000));
+        Write(t, "x.txt", secret, 1);
+        var job = new BackupJob { Mode = BackupMode.Full, Sources = [t.Sub("src")] };
+        job.Archive.Encrypt = true;
+        var dst = t.Sub("dst");
+        var s1 = Run(job, dst, "password-giusta");
+
+        Assert.True(BackupLayout.ReadInfo(dst)!.Encrypted);
+        var point = BackupLayout.ReadManifest(dst, s1);
+        Assert.True(point.Encrypted);
+        using (var zip = ZipFile.OpenRead(Path.Combine(dst, "Set", s1 + ".zip")))
+        using (var raw = new StreamReader(zip.GetEntry("src/x.txt")!.Open()))
+            Assert.DoesNotContain("riservato", raw.ReadToEnd());
+
+        Assert.Equal("Serve la password", Assert.Throws<InvalidOperationException>(() => ChainStore.CheckPassword(dst, null)).Message);
+        Assert.Equal("Password errata", Assert.Throws<InvalidOperationException>(() => ChainStore.CheckPassword(dst, "sbagliata")).Message);
+        Assert.Throws<InvalidOperationException>(() => Read(dst, point, "src\\x.txt", "sbagliata"));
+        Assert.StartsWith("Password errata", Assert.Throws<InvalidOperationException>(() => Run(job, dst, "sbagliata")).Message);
+        ChainStore.CheckPassword(dst, "password-giusta");
+        Assert.Equal(secret, Read(dst, point, "src\\x.txt", "password-giusta"));
+
+        // Un dato cifrato troncato (qui dell'ultimo blocco) è riconosciuto come danneggiato.
+        var key = PasswordKey.Derive("password-giusta", BackupLayout.ReadInfo(dst)!.KeySalt!);
+        var ms = new MemoryStream();
+        using (var enc = new EncryptStream(ms, key)) enc.Write(new byte[70000]);
+        var cut = new MemoryStream(ms.ToArray()[..(4 + 8 + 65536 + 16)]);
+        Assert.Throws<InvalidDataException>(() => new DecryptStream(cut, key).CopyTo(Stream.Null));
+    }
+
+    [Fact]
+    public void KeepCountPrunesWholeChainsOnly()
+    {
+        using var t = new TempDir();
+        Directory.CreateDirectory(t.Sub("src"));
+        Write(t, "a.txt", "a1", 1); Write(t, "b.txt", "b1", 1);
+        var job = new BackupJob { Mode = BackupMode.Incremental, Sources = [t.Sub("src")] };
+        job.Archive.Format = StorageFormat.Folder;
+        job.Archive.FullEveryRuns = 2;
+        job.Retention.KeepCount = 1;
+        var dst = t.Sub("dst");
+        var stamps = new List<string>();
+        for (var day = 1; day <= 4; day++)
+        {
+            Write(t, "a.txt", "a" + day, day);
+            stamps.Add(Run(job, dst));
+        }
+        // Catene [1,2] e [3,4]: resta solo l'ultima, con il set completo da cui il punto 4 legge b.txt.
+        Assert.Equal(stamps[2..], BackupLayout.Stamps(dst));
+        Assert.Equal(stamps[2..], Directory.GetDirectories(t.Sub("dst", "Set")).Select(Path.GetFileName).Order());
+        var p4 = BackupLayout.ReadManifest(dst, stamps[3]);
+        Assert.True(ChainStore.HasData(dst, p4));
+        Assert.Equal("b1", Read(dst, p4, "src\\b.txt"));
+        Assert.Equal("a4", Read(dst, p4, "src\\a.txt"));
+    }
+}
