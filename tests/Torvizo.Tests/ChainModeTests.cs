@@ -1,17 +1,17 @@
 using System.IO.Compression;
 using Torvizo.Core.Backup;
+using Torvizo.Core.Common;
 using Torvizo.Core.Security;
 
 namespace Torvizo.Tests;
 
 public class ChainModeTests
 {
-    private static string Run(BackupJob job, string folder, string? password = null)
+    private static string Run(BackupJob job, string folder)
     {
         var ctx = new RunContext
         {
-            Job = job, JobFolder = folder, Stamp = BackupLayout.NewStamp(folder), Log = new RunLog(null),
-            Progress = new Progress<BackupProgress>(), Password = password,
+            Job = job, JobFolder = folder, Stamp = BackupLayout.NewStamp(folder), Log = new RunLog(null), Progress = new Progress<BackupProgress>(),
         };
         ChainMode.Run(ctx);
         return ctx.Stamp;
@@ -26,9 +26,9 @@ public class ChainModeTests
     private static string[] SetFiles(TempDir t, string stamp) =>
         Directory.GetFiles(t.Sub("dst", "Set", stamp)).Select(Path.GetFileName).Order().ToArray()!;
 
-    private static string Read(string folder, Manifest point, string rel, string? password = null)
+    private static string Read(string folder, Manifest point, string rel)
     {
-        using var s = ChainStore.OpenFile(folder, point, point.Files.Single(f => f.Path == rel), password);
+        using var s = ChainStore.OpenFile(folder, point, point.Files.Single(f => f.Path == rel), null);
         return new StreamReader(s).ReadToEnd();
     }
 
@@ -67,28 +67,34 @@ public class ChainModeTests
     [Fact]
     public void EncryptedZipNeedsTheRightPassword()
     {
-        using var t = new TempDir();
-        Directory.CreateDirectory(t.Sub("src"));
+        using var e = new EngineEnv();
         var secret = string.Concat(Enumerable.Repeat("contenuto riservato ", 5000));
-        Write(t, "x.txt", secret, 1);
-        var job = new BackupJob { Mode = BackupMode.Full, Sources = [t.Sub("src")] };
+        EngineEnv.Write(e.Src("x.txt"), secret);
+        var job = e.Job(BackupMode.Full);
         job.Archive.Encrypt = true;
-        var dst = t.Sub("dst");
-        var s1 = Run(job, dst, "password-giusta");
+        job.Archive.ProtectedPassword = Secrets.Protect("password-giusta");
+        e.Jobs.Save(job);
+        Assert.Equal(RunOutcome.Success, e.Run(job).Outcome);
 
-        Assert.True(BackupLayout.ReadInfo(dst)!.Encrypted);
-        var point = BackupLayout.ReadManifest(dst, s1);
-        Assert.True(point.Encrypted);
-        using (var zip = ZipFile.OpenRead(Path.Combine(dst, "Set", s1 + ".zip")))
+        var dst = e.Folder(job);
+        var service = new RestoreService(new BackupLocation(dst));
+        Assert.True(service.Info.Encrypted);
+        var stamp = service.ListPoints().Single().Stamp;
+        using (var zip = ZipFile.OpenRead(Path.Combine(dst, "Set", stamp + ".zip")))
         using (var raw = new StreamReader(zip.GetEntry("src/x.txt")!.Open()))
             Assert.DoesNotContain("riservato", raw.ReadToEnd());
 
-        Assert.Equal("Serve la password", Assert.Throws<InvalidOperationException>(() => ChainStore.CheckPassword(dst, null)).Message);
-        Assert.Equal("Password errata", Assert.Throws<InvalidOperationException>(() => ChainStore.CheckPassword(dst, "sbagliata")).Message);
-        Assert.Throws<InvalidOperationException>(() => Read(dst, point, "src\\x.txt", "sbagliata"));
-        Assert.StartsWith("Password errata", Assert.Throws<InvalidOperationException>(() => Run(job, dst, "sbagliata")).Message);
-        ChainStore.CheckPassword(dst, "password-giusta");
-        Assert.Equal(secret, Read(dst, point, "src\\x.txt", "password-giusta"));
+        var none = new Progress<BackupProgress>();
+        RestoreOptions To(string? pw) => new() { TargetFolder = e.T.Sub("out"), Password = pw };
+        Assert.Equal("Serve la password", Assert.Throws<InvalidOperationException>(() => service.Verify(stamp, null, none, default)).Message);
+        Assert.Equal("Password errata", Assert.Throws<InvalidOperationException>(() => service.Restore(stamp, To("sbagliata"), none, default)).Message);
+        Assert.True(service.Verify(stamp, "password-giusta", none, default).IsOk);
+        Assert.Equal(1, service.Restore(stamp, To("password-giusta"), none, default).Restored);
+        Assert.Equal(secret, File.ReadAllText(e.T.Sub("out", "src", "x.txt")));
+
+        job.Archive.ProtectedPassword = Secrets.Protect("un'altra");
+        e.Jobs.Save(job);
+        Assert.StartsWith("Password errata", e.Run(job).Message);
 
         // Un dato cifrato troncato (qui dell'ultimo blocco) è riconosciuto come danneggiato.
         var key = PasswordKey.Derive("password-giusta", BackupLayout.ReadInfo(dst)!.KeySalt!);

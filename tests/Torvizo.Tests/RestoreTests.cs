@@ -9,6 +9,7 @@ public class RestoreTests
     [Theory]
     [InlineData(BackupMode.Current)]
     [InlineData(BackupMode.Snapshot)]
+    [InlineData(BackupMode.Incremental)]
     public void AnOlderPointRestoresTheFilesAsTheyWere(BackupMode mode)
     {
         using var e = new EngineEnv();

@@ -187,6 +187,7 @@ public sealed class BackupEngine
         BackupMode.Mirror => MirrorMode.Run(ctx),
         BackupMode.Snapshot => SnapshotMode.Run(ctx),
         BackupMode.Sync => SyncMode.Run(ctx),
+        BackupMode.Full or BackupMode.Incremental or BackupMode.Differential => ChainMode.Run(ctx),
         _ => throw new InvalidOperationException("Modalità non supportata: " + BackupModes.Name(ctx.Job.Mode)),
     };
 

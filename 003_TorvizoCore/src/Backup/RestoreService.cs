@@ -131,6 +131,7 @@ public sealed class RestoreService
         BackupMode.Mirror => InFolder(BackupLayout.MirrorDir),
         BackupMode.Snapshot => InFolder(Path.Combine(BackupLayout.SnapshotDir, m.Stamp)),
         BackupMode.Sync => InFolder(BackupLayout.SyncDir),
+        BackupMode.Full or BackupMode.Incremental or BackupMode.Differential => ChainReader(m, password),
         _ => throw new InvalidOperationException("Questo tipo di backup non si ripristina da qui: " + BackupModes.Name(m.Mode)),
     };
 
@@ -139,8 +140,23 @@ public sealed class RestoreService
     {
         BackupMode.Current => string.CompareOrdinal(stamp, CurrentMode.PurgedStamp(_folder)) >= 0,
         BackupMode.Snapshot => Directory.Exists(Path.Combine(_folder, BackupLayout.SnapshotDir, stamp)),
+        BackupMode.Full or BackupMode.Incremental or BackupMode.Differential =>
+            Common.JsonFile.Read<Manifest?>(BackupLayout.ManifestPath(_folder, stamp), () => null) is { } m && ChainStore.HasData(_folder, m),
         _ => true,
     };
+
+    /// <summary>Un punto di una catena: la password si controlla prima di leggere, i dati vengono dai set.</summary>
+    private ChainPointReader ChainReader(Manifest m, string? password)
+    {
+        ChainStore.CheckPassword(_folder, password);
+        return new ChainPointReader(f => ChainStore.OpenFile(_folder, m, f, password));
+    }
+
+    private sealed class ChainPointReader(Func<ManifestFile, Stream> open) : IPointReader
+    {
+        public Stream Open(ManifestFile file) => open(file);
+        public void Dispose() { }
+    }
 
     private FolderReader InFolder(string dir) => new(f => Path.Combine(_folder, dir, BackupLayout.ToDisk(f.Path)));
 
