@@ -6,7 +6,7 @@ using Torvizo.Core.Common;
 namespace Torvizo.Core.Disks;
 
 /// <summary>La macchina simulata: i dischi di machine.json e i criteri di Windows che li riguardano.</summary>
-public sealed class Machine
+public sealed partial class Machine
 {
     public static string Dir => Environment.GetEnvironmentVariable("TORVIZO_MACHINE") is { Length: > 0 } d
         ? d : Path.Combine(AppPaths.DefaultRoot, "machine");
@@ -60,7 +60,7 @@ public sealed class MachineHealth
     public long? WriteErrors { get; set; }
 }
 
-public sealed class MachinePartition
+public sealed partial class MachinePartition
 {
     public int Number { get; set; }
     public long Offset { get; set; }

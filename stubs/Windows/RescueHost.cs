@@ -1,0 +1,61 @@
+// Stand-in for what the rescue features ask of Windows: the mounted volumes, the Windows PE flag and
+// firmware type (see MachineRescue.cs), the WinRE / Windows PE source, the PC's drivers and the boot
+// configuration store (BCD). In the machine folder: winre/ (this PC's recovery environment), winpe/
+// (Windows PE as downloaded from Microsoft), drivers/ (the PC's drivers, one folder each), and the BCD
+// store as a JSON file on the system partition (EFI/Microsoft/Boot/BCD with UEFI, Boot/BCD with BIOS).
+using Torvizo.Core.Common;
+using Torvizo.Core.Disks;
+
+namespace Torvizo.Core.Rescue;
+
+internal sealed class BcdStore
+{
+    public string? Default { get; set; }
+    /// <summary>La voce da avviare una sola volta al prossimo riavvio.</summary>
+    public string? BootSequence { get; set; }
+    public List<BcdEntry> Entries { get; set; } = [];
+}
+
+internal sealed record BcdEntry(string Id, string Description, string Device, string Path);
+
+internal static class RescueHost
+{
+    public static bool IsWinPE => Machine.Load().WinPE;
+    public static string Firmware => Machine.Load().Firmware;
+
+    /// <summary>I volumi montati e leggibili (non bloccati da BitLocker), come "E:" e la loro cartella.</summary>
+    public static IEnumerable<(string Drive, string Root, MachineDisk Disk, MachinePartition Part)> Volumes() =>
+        from d in Machine.Load().Disks where !d.Offline
+        from p in d.Partitions where p.Letter is not null && p.BitLocker != "Locked"
+        orderby p.Letter
+        select ($"{p.Letter}:", Root($"{p.Letter}:"), d, p);
+
+    public static string Root(string drive) => Machine.VolumeDir(drive[0]);
+
+    public static string WinPeSource(WinPeSourceKind kind)
+    {
+        var dir = Path.Combine(Machine.Dir, kind == WinPeSourceKind.Local ? "winre" : "winpe");
+        if (Directory.Exists(dir)) return dir;
+        throw new InvalidOperationException(kind == WinPeSourceKind.Local
+            ? "L'ambiente di ripristino di Windows (WinRE) non è presente su questo PC: scegli Windows PE da Microsoft."
+            : "Download di Windows PE da Microsoft non riuscito: controlla la connessione a Internet.");
+    }
+
+    /// <summary>Esporta i driver installati sul PC, una cartella per driver.</summary>
+    public static void ExportDrivers(string target, CancellationToken ct)
+    {
+        var dir = Path.Combine(Machine.Dir, "drivers");
+        Directory.CreateDirectory(target);
+        if (Directory.Exists(dir)) RescueMediaService.CopyTree(dir, target, null, ct);
+    }
+
+    /// <summary>La partizione di sistema del disco da cui gira Windows.</summary>
+    public static MachinePartition? SystemPartition(Machine m) =>
+        m.Disks.FirstOrDefault(d => d.System)?.Partitions.FirstOrDefault(p => p.System);
+
+    public static string BcdPath(MachinePartition system, bool uefi) =>
+        Path.Combine(Machine.FolderOf(system), uefi ? "EFI/Microsoft/Boot/BCD" : "Boot/BCD");
+
+    public static BcdStore ReadBcd(string path) => JsonFile.Read(path, () => new BcdStore());
+    public static void WriteBcd(string path, BcdStore store) => JsonFile.Write(path, store);
+}

@@ -1,0 +1,109 @@
+// Stand-in for drvload, the BitLocker unlock API (manage-bde -unlock) and offline editing of an
+// installation's SAM hive. Drivers: each .inf with a signed [Version] section loads, and is recorded in
+// machine.json's DriversLoaded. BitLocker: a Locked partition of machine.json unlocks when the secret's
+// SHA-256 matches BitLockerPasswordHash or, for 48 digits, BitLockerRecoveryKeyHash. Accounts: the SAM
+// stands as <volume>/Windows/System32/config/SAM.json, a list of { Name, Enabled, PasswordHash }.
+using System.Security.Cryptography;
+using System.Text;
+using Torvizo.Core.Common;
+using Torvizo.Core.Disks;
+
+namespace Torvizo.Core.Rescue;
+
+/// <summary>Carica nell'ambiente di ripristino i driver (.inf) di una cartella e delle sue sottocartelle.</summary>
+public static class DriverTools
+{
+    public static List<DriverLoadResult> LoadDrivers(string dir, Action<string>? output, CancellationToken ct)
+    {
+        var m = Machine.Load();
+        var results = new List<DriverLoadResult>();
+        foreach (var inf in Directory.EnumerateFiles(dir, "*.inf", SearchOption.AllDirectories).Order())
+        {
+            ct.ThrowIfCancellationRequested();
+            var version = VersionSection(inf);
+            var r = version is null ? new DriverLoadResult(false, inf, "Sezione [Version] mancante: non è un driver.")
+                : version.GetValueOrDefault("Signature")?.ToLowerInvariant() is not ("$windows nt$" or "$chicago$")
+                    ? new DriverLoadResult(false, inf, "Firma del file INF non valida.")
+                    : new DriverLoadResult(true, inf, $"Caricato (classe {version.GetValueOrDefault("Class") ?? "sconosciuta"}).");
+            if (r.Ok && !m.DriversLoaded.Contains(inf)) m.DriversLoaded.Add(inf);
+            output?.Invoke($"{Path.GetFileName(inf)}: {r.Message}");
+            results.Add(r);
+        }
+        m.Save();
+        return results;
+    }
+
+    private static Dictionary<string, string>? VersionSection(string inf)
+    {
+        Dictionary<string, string>? section = null;
+        foreach (var raw in File.ReadLines(inf))
+        {
+            var line = raw.Split(';')[0].Trim();
+            if (line.StartsWith('['))
+            {
+                if (section is not null) break;
+                if (line.Equals("[Version]", StringComparison.OrdinalIgnoreCase)) section = new(StringComparer.OrdinalIgnoreCase);
+            }
+            else if (section is not null && line.Split('=', 2) is [var key, var value])
+                section[key.Trim()] = value.Trim().Trim('"');
+        }
+        return section;
+    }
+}
+
+/// <summary>I volumi cifrati con BitLocker e il loro sblocco con password o chiave di ripristino.</summary>
+public static class BitLockerTools
+{
+    public static List<BitLockerVolume> List() =>
+        [.. from d in Machine.Load().Disks where !d.Offline
+            from p in d.Partitions where p.BitLocker.Length > 0
+            select new BitLockerVolume(p.VolumeGuidPath, p.Letter is { } l ? $"{l}:" : "", p.Label, p.Size, p.BitLocker == "Locked")];
+
+    /// <summary>secret: la password, o la chiave di ripristino di 48 cifre (trattini e spazi ammessi).</summary>
+    public static void Unlock(string deviceId, string secret)
+    {
+        var m = Machine.Load();
+        var p = m.Disks.SelectMany(d => d.Partitions).FirstOrDefault(p => p.VolumeGuidPath == deviceId && p.BitLocker.Length > 0)
+            ?? throw new InvalidOperationException("Volume BitLocker non trovato.");
+        if (p.BitLocker != "Locked") return;
+        var digits = new string(secret.Where(char.IsAsciiDigit).ToArray());
+        var isKey = digits.Length == 48 && secret.All(c => char.IsAsciiDigit(c) || c is '-' or ' ');
+        var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(isKey ? digits : secret)));
+        if (!hash.Equals(isKey ? p.BitLockerRecoveryKeyHash : p.BitLockerPasswordHash, StringComparison.OrdinalIgnoreCase))
+            throw new InvalidOperationException(isKey ? "Chiave di ripristino errata." : "Password errata.");
+        p.BitLocker = "Unlocked";
+        m.Save();
+    }
+}
+
+/// <summary>Gli account locali di un'installazione di Windows non avviata, e la rimozione della password di uno.</summary>
+public static class AccountReset
+{
+    private sealed class SamAccount
+    {
+        public string Name { get; set; } = "";
+        public bool Enabled { get; set; } = true;
+        public string? PasswordHash { get; set; }
+    }
+
+    /// <summary>windowsDrive: il volume dell'installazione, come "C:".</summary>
+    public static List<LocalAccount> List(string windowsDrive) =>
+        [.. Read(windowsDrive, out _).Select(a => new LocalAccount(a.Name, a.Enabled, a.PasswordHash is not null))];
+
+    /// <summary>L'account resta con la password vuota: al prossimo accesso non la chiede.</summary>
+    public static void ClearPassword(string windowsDrive, string account)
+    {
+        var list = Read(windowsDrive, out var path);
+        var a = list.FirstOrDefault(a => a.Name.Equals(account, StringComparison.OrdinalIgnoreCase))
+            ?? throw new InvalidOperationException($"L'account {account} non esiste in {windowsDrive}.");
+        a.PasswordHash = null;
+        JsonFile.Write(path, list);
+    }
+
+    private static List<SamAccount> Read(string drive, out string path)
+    {
+        path = Path.Combine(RescueHost.Root(drive), "Windows", "System32", "config", "SAM.json");
+        if (!File.Exists(path)) throw new InvalidOperationException($"Database degli account (SAM) non trovato in {drive}\\Windows\\System32\\config.");
+        return JsonFile.Read<List<SamAccount>>(path, () => []);
+    }
+}
