@@ -46,7 +46,7 @@ public static class BootRepair
         var id = "{" + Guid.NewGuid() + "}";
         bcd.Entries.Add(new BcdEntry(id, "Windows", device, efi ? @"\Windows\system32\winload.efi" : @"\Windows\system32\winload.exe"));
         bcd.Default = id;
-        RescueHost.WriteBcd(bcdPath, bcd);
+        JsonFile.Write(bcdPath, bcd);
         output($"Configurazione di avvio (BCD) scritta: voce predefinita Windows su {drive}.");
         return $"File di avvio ricreati ({(efi ? "UEFI" : "BIOS")}). Riavvia il PC senza il supporto di emergenza.";
     }, ct);
@@ -155,6 +155,6 @@ public sealed class BootMenuEntry(AppPaths paths)
         if (BcdPath() is not { } path) return;
         var s = RescueHost.ReadBcd(path);
         change(s);
-        RescueHost.WriteBcd(path, s);
+        JsonFile.Write(path, s);
     }
 }

@@ -57,5 +57,4 @@ internal static class RescueHost
         Path.Combine(Machine.FolderOf(system), uefi ? "EFI/Microsoft/Boot/BCD" : "Boot/BCD");
 
     public static BcdStore ReadBcd(string path) => JsonFile.Read(path, () => new BcdStore());
-    public static void WriteBcd(string path, BcdStore store) => JsonFile.Write(path, store);
 }

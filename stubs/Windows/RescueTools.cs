@@ -1,5 +1,5 @@
 // Stand-in for drvload, the BitLocker unlock API (manage-bde -unlock) and offline editing of an
-// installation's SAM hive. Drivers: each .inf with a signed [Version] section loads, and is recorded in
+// installation's SAM hive. Drivers: each .inf with a [Version] section loads, and is recorded in
 // machine.json's DriversLoaded. BitLocker: a Locked partition of machine.json unlocks when the secret's
 // SHA-256 matches BitLockerPasswordHash or, for 48 digits, BitLockerRecoveryKeyHash. Accounts: the SAM
 // stands as <volume>/Windows/System32/config/SAM.json, a list of { Name, Enabled, PasswordHash }.
@@ -22,9 +22,7 @@ public static class DriverTools
             ct.ThrowIfCancellationRequested();
             var version = VersionSection(inf);
             var r = version is null ? new DriverLoadResult(false, inf, "Sezione [Version] mancante: non è un driver.")
-                : version.GetValueOrDefault("Signature")?.ToLowerInvariant() is not ("$windows nt$" or "$chicago$")
-                    ? new DriverLoadResult(false, inf, "Firma del file INF non valida.")
-                    : new DriverLoadResult(true, inf, $"Caricato (classe {version.GetValueOrDefault("Class") ?? "sconosciuta"}).");
+                : new DriverLoadResult(true, inf, $"Caricato (classe {version.GetValueOrDefault("Class") ?? "sconosciuta"}).");
             if (r.Ok && !m.DriversLoaded.Contains(inf)) m.DriversLoaded.Add(inf);
             output?.Invoke($"{Path.GetFileName(inf)}: {r.Message}");
             results.Add(r);
