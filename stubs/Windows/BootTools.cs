@@ -9,14 +9,11 @@ using Torvizo.Core.Disks;
 
 namespace Torvizo.Core.Rescue;
 
-/// <summary>Riparazione dell'avvio di un'installazione di Windows non avviata (dall'ambiente di ripristino).</summary>
+/// <summary>Riparazione dell'avvio di un'installazione di Windows, dall'ambiente di ripristino.</summary>
 public static class BootRepair
 {
-    public static List<WindowsInstallation> FindWindows() =>
-        [.. from v in RescueHost.Volumes()
-            where Directory.Exists(Path.Combine(v.Root, "Windows", "System32"))
-            select new WindowsInstallation(v.Drive, $"Windows su {v.Drive} ({(v.Part.Label.Length > 0 ? v.Part.Label + ", " : "")}" +
-                $"{Fmt.Bytes(v.Part.Size)}, disco {v.Disk.Number})")];
+    public static List<WindowsInstallation> FindWindows() => [.. Installations().Select(v => new WindowsInstallation(v.Drive,
+        $"Windows su {v.Drive} ({(v.Part.Label.Length > 0 ? v.Part.Label + ", " : "")}{Fmt.Bytes(v.Part.Size)}, disco {v.Disk.Number})"))];
 
     /// <summary>Come bcdboot: boot manager e BCD nella partizione di sistema del disco di Windows; uefi null = il firmware di questo PC.</summary>
     public static Task<string> RebuildBootFiles(string drive, bool? uefi, Action<string> output, CancellationToken ct) => Task.Run(() =>
@@ -39,12 +36,11 @@ public static class BootRepair
         var fallback = Path.Combine(root, efi ? "EFI/Boot/bootx64.efi" : "bootmgr");
         Directory.CreateDirectory(Path.GetDirectoryName(fallback)!);
         File.Copy(Path.Combine(src, mgrName), fallback, true);
-        output($"Boot manager copiato in {(efi ? @"\EFI\Boot\bootx64.efi" : @"\bootmgr")}.");
         var bcd = RescueHost.ReadBcd(bcdPath);
         var device = "partition=" + v.Part.VolumeGuidPath;
         bcd.Entries.RemoveAll(e => e.Device == device);
         var id = "{" + Guid.NewGuid() + "}";
-        bcd.Entries.Add(new BcdEntry(id, "Windows", device, efi ? @"\Windows\system32\winload.efi" : @"\Windows\system32\winload.exe"));
+        bcd.Entries.Add(new BcdEntry(id, "Windows", device, @"\Windows\system32\winload." + (efi ? "efi" : "exe")));
         bcd.Default = id;
         JsonFile.Write(bcdPath, bcd);
         output($"Configurazione di avvio (BCD) scritta: voce predefinita Windows su {drive}.");
@@ -83,10 +79,12 @@ public static class BootRepair
         return SHA256.HashData(s);
     }
 
+    private static IEnumerable<(string Drive, string Root, MachineDisk Disk, MachinePartition Part)> Installations() =>
+        RescueHost.Volumes().Where(v => Directory.Exists(Path.Combine(v.Root, "Windows", "System32")));
+
     private static (string Drive, string Root, MachineDisk Disk, MachinePartition Part) Installation(string drive) =>
-        RescueHost.Volumes().Where(v => v.Drive.Equals(drive.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)
-            && Directory.Exists(Path.Combine(v.Root, "Windows", "System32"))).ToList() is [var v, ..] ? v
-            : throw new InvalidOperationException($"Nessuna installazione di Windows in {drive}.");
+        Installations().FirstOrDefault(v => v.Drive.Equals(drive.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)) is { Root: not null } v
+            ? v : throw new InvalidOperationException($"Nessuna installazione di Windows in {drive}.");
 }
 
 /// <summary>La voce "Torvizo Rescue" nel menu di avvio di Windows: i file del supporto in &lt;disco di sistema&gt;\TorvizoRescue.</summary>
@@ -94,8 +92,8 @@ public sealed class BootMenuEntry(AppPaths paths)
 {
     private const string Folder = "TorvizoRescue";
     /// <summary>L'identificatore della voce creata, per ritrovarla e toglierla.</summary>
-    private string IdFile => Path.Combine(paths.Root, "bootmenu.json");
-    private string? InstalledId => File.Exists(IdFile) ? JsonFile.Read<string?>(IdFile, () => null) : null;
+    private string IdFile => Path.Combine(paths.Root, "bootmenu-id.txt");
+    private string? InstalledId => File.Exists(IdFile) ? File.ReadAllText(IdFile) : null;
     private static string Dir => Path.Combine(RescueHost.Root(SystemDrive), Folder);
 
     /// <summary>Il disco di Windows, come "C:".</summary>
@@ -104,8 +102,8 @@ public sealed class BootMenuEntry(AppPaths paths)
 
     /// <summary>Perché la voce non si può aggiungere, o null.</summary>
     public static string? CannotInstallReason() =>
-        RescueEnvironment.IsWinPE ? "Nell'ambiente di ripristino la voce del menu di avvio non si può aggiungere."
-        : BcdPath() is null ? "Configurazione di avvio (BCD) non trovata nella partizione di sistema: la voce non si può aggiungere."
+        RescueEnvironment.IsWinPE ? "Non disponibile nell'ambiente di ripristino."
+        : BcdPath() is null ? "Configurazione di avvio (BCD) non trovata nella partizione di sistema."
         : null;
 
     public bool IsInstalled => InstalledId is { } id && BcdPath() is { } b && RescueHost.ReadBcd(b).Entries.Any(e => e.Id == id);
@@ -118,10 +116,9 @@ public sealed class BootMenuEntry(AppPaths paths)
         media.WriteMedia(Dir, o, build, jobsFile, status, progress, ct);
         status("Aggiunta della voce al menu di avvio…");
         var id = "{" + Guid.NewGuid() + "}";
-        var loader = RescueHost.Firmware == "UEFI" ? "winload.efi" : "winload.exe";
-        ChangeBcd(s => s.Entries.Add(new BcdEntry(id, "Torvizo Rescue",
-            $@"ramdisk=[{SystemDrive}]\{Folder}\sources\boot.wim", $@"\Windows\system32\boot\{loader}")));
-        JsonFile.Write(IdFile, id);
+        var loader = @"\Windows\system32\boot\winload." + (RescueHost.Firmware == "UEFI" ? "efi" : "exe");
+        ChangeBcd(s => s.Entries.Add(new BcdEntry(id, "Torvizo Rescue", $@"ramdisk=[{SystemDrive}]\{Folder}\sources\boot.wim", loader)));
+        File.WriteAllText(IdFile, id);
     }
 
     public void Remove()

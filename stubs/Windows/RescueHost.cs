@@ -11,7 +11,6 @@ namespace Torvizo.Core.Rescue;
 internal sealed class BcdStore
 {
     public string? Default { get; set; }
-    /// <summary>La voce da avviare una sola volta al prossimo riavvio.</summary>
     public string? BootSequence { get; set; }
     public List<BcdEntry> Entries { get; set; } = [];
 }
@@ -44,9 +43,7 @@ internal static class RescueHost
     /// <summary>Esporta i driver installati sul PC, una cartella per driver.</summary>
     public static void ExportDrivers(string target, CancellationToken ct)
     {
-        var dir = Path.Combine(Machine.Dir, "drivers");
-        Directory.CreateDirectory(target);
-        if (Directory.Exists(dir)) RescueMediaService.CopyTree(dir, target, null, ct);
+        if (Path.Combine(Machine.Dir, "drivers") is var dir && Directory.Exists(dir)) RescueMediaService.CopyTree(dir, target, null, ct);
     }
 
     /// <summary>La partizione di sistema del disco da cui gira Windows.</summary>

@@ -77,12 +77,7 @@ public static class BitLockerTools
 /// <summary>Gli account locali di un'installazione di Windows non avviata, e la rimozione della password di uno.</summary>
 public static class AccountReset
 {
-    private sealed class SamAccount
-    {
-        public string Name { get; set; } = "";
-        public bool Enabled { get; set; } = true;
-        public string? PasswordHash { get; set; }
-    }
+    private sealed record SamAccount(string Name, bool Enabled, string? PasswordHash);
 
     /// <summary>windowsDrive: il volume dell'installazione, come "C:".</summary>
     public static List<LocalAccount> List(string windowsDrive) =>
@@ -92,9 +87,9 @@ public static class AccountReset
     public static void ClearPassword(string windowsDrive, string account)
     {
         var list = Read(windowsDrive, out var path);
-        var a = list.FirstOrDefault(a => a.Name.Equals(account, StringComparison.OrdinalIgnoreCase))
-            ?? throw new InvalidOperationException($"L'account {account} non esiste in {windowsDrive}.");
-        a.PasswordHash = null;
+        var i = list.FindIndex(a => a.Name.Equals(account, StringComparison.OrdinalIgnoreCase));
+        if (i < 0) throw new InvalidOperationException($"L'account {account} non esiste in {windowsDrive}.");
+        list[i] = list[i] with { PasswordHash = null };
         JsonFile.Write(path, list);
     }
 

@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Text;
 using DiscUtils.Iso9660;
 using Torvizo.Core.Common;
 using Torvizo.Core.Disks;
@@ -87,5 +89,21 @@ public sealed class RescueTests : IDisposable
         var old = Assert.Single(RescueMediaService.FindConnectedMedia());
         Assert.True(old.NeedsRebuild);
         Assert.Throws<InvalidOperationException>(() => _svc.UpdateMedia(old, _o, _paths.JobsFile, _ => { }, default));
+    }
+
+    [Fact]
+    public void BitLockerUnlock_TakesOnlyTheRightPasswordOrRecoveryKey()
+    {
+        static string H(string s) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(s)));
+        var key = string.Join("-", Enumerable.Repeat("111111", 8));
+        var m = Machine.Load();
+        m.Disks[0].Partitions.Add(new() { Number = 1, Letter = 'D', VolumeGuidPath = "vol1", BitLocker = "Locked",
+            BitLockerPasswordHash = H("segreto"), BitLockerRecoveryKeyHash = H(key.Replace("-", "")) });
+        m.Save();
+        Assert.Throws<InvalidOperationException>(() => BitLockerTools.Unlock("vol1", "sbagliata"));
+        Assert.Throws<InvalidOperationException>(() => BitLockerTools.Unlock("vol1", key.Replace('1', '2')));
+        Assert.True(Assert.Single(BitLockerTools.List()).IsLocked);
+        BitLockerTools.Unlock("vol1", key);
+        Assert.False(Assert.Single(BitLockerTools.List()).IsLocked);
     }
 }

@@ -14,10 +14,8 @@ public sealed class RescueMediaService(DiskManager disks, AppPaths paths)
     /// <summary>Una chiavetta venduta come 8 GB ne contiene circa 7,5 miliardi di byte.</summary>
     private const long MinDiskBytes = 7_000_000_000;
 
-    private const string Launcher = "@echo off\r\n" +
-        "for %%d in (C D E F G H I J K L M N O P Q R S T U V W Y Z) do if exist %%d:\\Torvizo\\manifest.json (\r\n" +
-        "  start \"\" \"%%d:\\Torvizo\\app\\Torvizo.exe\" --rescue\r\n  exit /b 0)\r\n" +
-        "echo Supporto Torvizo non trovato.\r\nexit /b 1\r\n";
+    private const string Launcher = "@echo off\r\nfor %%d in (C D E F G H I J K L M N O P Q R S T U V W Y Z) do " +
+        "if exist %%d:\\Torvizo\\manifest.json (start \"\" %%d:\\Torvizo\\app\\Torvizo.exe --rescue & exit /b)\r\n";
 
     /// <summary>La versione di questa app (principale.secondaria.revisione).</summary>
     public static string AppVersion => typeof(RescueMediaService).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
@@ -70,8 +68,9 @@ public sealed class RescueMediaService(DiskManager disks, AppPaths paths)
         disks.ClearDisk(disk);
         disks.InitializeDisk(disk, PartitionStyle.Mbr);
         var part = disks.CreatePartition(disk, null, null, true, true);
+        // FAT32 anche oltre i 32 GB che Windows rifiuta: il firmware UEFI avvia solo da FAT
         status("Formattazione FAT32…");
-        disks.Format(disk, part, "FAT32", "TORVIZO", true);
+        Fat32Formatter.FormatPartition(disks, disk, part, "TORVIZO", null, null);
         var letter = disks.GetDisk(disk).Partitions.First(p => p.PartitionNumber == part).DriveLetter
             ?? throw new InvalidOperationException("Nessuna lettera di unità libera per la chiavetta.");
         WriteMedia(RescueHost.Root($"{letter}:"), o, build, jobsFile, status, progress, ct);

@@ -1,5 +1,3 @@
-using Torvizo.Core.Common;
-
 namespace Torvizo.Core.Rescue;
 
 public enum WinPeSourceKind { Local, Microsoft }
@@ -18,25 +16,17 @@ public sealed record RescueManifest(DateTime CreatedUtc, string CreatedOn, strin
     bool IncludesDrivers, string? LicenseKey, DateTime? TrialEndsUtc);
 
 /// <summary>Un supporto collegato; NeedsRebuild: creato con una versione principale diversa, va ricreato.</summary>
-public sealed record RescueMediaInfo(string Drive, string Version, bool NeedsRebuild, string TorvizoDir, DateTime CreatedUtc)
-{
-    public override string ToString() => $"{Drive} Torvizo {Version}, creato il {CreatedUtc.ToLocalTime():d}" + (NeedsRebuild ? " (da ricreare)" : "");
-}
+public sealed record RescueMediaInfo(string Drive, string Version, bool NeedsRebuild, string TorvizoDir, DateTime CreatedUtc);
 
 /// <summary>La cartella con i file del supporto pronti: Windows PE alla radice, Torvizo/app, Torvizo/drivers.</summary>
 public sealed record RescueBuild(string Dir, WinPeSourceKind Source, bool IncludesDrivers);
 
 public sealed record DriverLoadResult(bool Ok, string Inf, string Message);
 
-public sealed record BitLockerVolume(string DeviceId, string Drive, string Label, long Size, bool IsLocked)
-{
-    public override string ToString() => $"{(Drive.Length > 0 ? Drive : "(senza lettera)")} {Label} {Fmt.Bytes(Size)}, {(IsLocked ? "bloccato" : "sbloccato")}";
-}
+/// <summary>Drive vuoto se il volume non ha lettera.</summary>
+public sealed record BitLockerVolume(string DeviceId, string Drive, string Label, long Size, bool IsLocked);
 
-public sealed record WindowsInstallation(string Drive, string Display)
-{
-    public override string ToString() => Display;
-}
+public sealed record WindowsInstallation(string Drive, string Display);
 
 /// <summary>Un account locale di un'installazione di Windows.</summary>
 public sealed record LocalAccount(string Name, bool Enabled, bool HasPassword);
