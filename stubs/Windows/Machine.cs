@@ -8,7 +8,7 @@ using Torvizo.Core.Common;
 namespace Torvizo.Core.Disks;
 
 /// <summary>La macchina simulata: machine.json.</summary>
-public sealed class Machine
+public sealed partial class Machine
 {
     public static string Dir => Environment.GetEnvironmentVariable("TORVIZO_MACHINE") is { Length: > 0 } d
         ? d : Path.Combine(AppPaths.DefaultRoot, "machine");
@@ -71,7 +71,7 @@ public sealed class MachineHealth
     public long? WriteErrors { get; set; }
 }
 
-public sealed class MachinePartition
+public sealed partial class MachinePartition
 {
     public int Number { get; set; }
     public long Offset { get; set; }
