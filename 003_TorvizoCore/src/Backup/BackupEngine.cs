@@ -1,6 +1,7 @@
 using Torvizo.Core.Common;
 using Torvizo.Core.Disks;
 using Torvizo.Core.Licensing;
+using Torvizo.Core.Remote;
 
 namespace Torvizo.Core.Backup;
 
@@ -146,6 +147,18 @@ public sealed class BackupEngine
         }
         var jobFolder = Path.Combine(dest.RootPath, job.DestinationFolderName);
         Directory.CreateDirectory(jobFolder);
+        // Remota: l'appoggio riceve prima ciò che manca dei metadati del server, i dati nuovi vanno sul server dopo la modalità.
+        using var remote = job.Destination.IsRemote ? RemoteStores.Create(job.Destination.Remote) : null;
+        if (remote is not null)
+        {
+            if (_jobs.Get(job.Id) is { } saved && saved.Destination.Remote.HostKeyFingerprint != job.Destination.Remote.HostKeyFingerprint)
+            {
+                saved.Destination.Remote.HostKeyFingerprint = job.Destination.Remote.HostKeyFingerprint;
+                _jobs.Save(saved);
+            }
+            RemoteMirror.PrepareStaging(remote, new BackupLocation(jobFolder), job, ct);
+        }
+        var before = RemoteMirror.Entries(jobFolder);
         var info = BackupLayout.ReadInfo(jobFolder) ?? new BackupInfo();
         info.JobId = job.Id;
         info.JobName = job.Name;
@@ -168,6 +181,12 @@ public sealed class BackupEngine
                 ReadRoot = shadow is null ? null : shadow.Map,
             };
             var summary = RunMode(ctx);
+            if (remote is not null)
+            {
+                Progress?.Invoke(job.Id, new BackupProgress("Invio al server", 0, 0, 0, 0));
+                RemoteMirror.Push(remote, jobFolder, job.DestinationFolderName, before, ct);
+                log.Info($"Inviato a {job.Destination.Remote}");
+            }
             (run.Outcome, run.Message) = log.Warnings > 0
                 ? (RunOutcome.Warnings, $"{summary} ({log.Warnings} avvisi)") : (RunOutcome.Success, summary);
             log.Info("Esito: " + run.Message);
