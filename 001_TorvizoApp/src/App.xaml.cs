@@ -50,7 +50,7 @@ public partial class App : Application
                 if (e.Args.Contains("--setup"))
                 {
                     Autostart.Enable();
-                    Firewall.EnsureRules(47820, 47821, 47819);
+                    Firewall.EnsureRules(47820, 47821, 47819, false);
                 }
                 else
                 {
@@ -158,7 +158,7 @@ public partial class App : Application
             args.Cancel = true;
             _window.Hide();
             if (_services.Settings.Notifications)
-                _services.Tray?.ShowBalloon("Torvizo è ancora attivo", "I backup pianificati continuano. Fai doppio clic sull'icona per riaprire.");
+                _services.Tray?.ShowBalloon("Torvizo è ancora attivo", "I backup pianificati continuano. Fai doppio clic sull'icona per riaprire.", false);
         };
         _window.Closed += (_, _) => { if (!_exiting) ExitApp(); };
 

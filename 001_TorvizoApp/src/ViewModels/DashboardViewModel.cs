@@ -109,7 +109,7 @@ public sealed partial class DashboardViewModel : PageViewModel
         if (!Dialogs.Confirm("Interrompere il backup?",
                 $"Il backup \"{card.Name}\" verrà interrotto. I file già salvati restano validi; "
                 + $"quelli mancanti verranno copiati alla prossima esecuzione.",
-                "Interrompi", danger: false, cancel: "Continua il backup"))
+                "Interrompi", destructive: false, cancel: "Continua il backup"))
             return;
         App.Scheduler.CurrentRunCancellation?.Cancel();
     }

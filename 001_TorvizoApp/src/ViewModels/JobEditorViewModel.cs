@@ -323,7 +323,7 @@ public sealed partial class JobEditorViewModel : ObservableObject
     {
         // Sync works on a single folder: only one may be picked and it replaces any existing
         // source.
-        var folders = Pickers.Folders("Cartelle", multiple: M != BackupMode.Sync);
+        var folders = Pickers.Folders("Cartelle", multiselect: M != BackupMode.Sync);
         if (folders is null) return;
         if (M == BackupMode.Sync) Sources.Clear();
         foreach (var f in folders)
@@ -333,7 +333,7 @@ public sealed partial class JobEditorViewModel : ObservableObject
     [RelayCommand]
     private void AddFile()
     {
-        var files = Pickers.Files("File da salvare", multiple: true);
+        var files = Pickers.Files("File da salvare", multiselect: true);
         foreach (var f in files ?? [])
             if (!Sources.Contains(f, StringComparer.OrdinalIgnoreCase)) Sources.Add(f);
     }

@@ -107,7 +107,7 @@ namespace Torvizo.App.ViewModels
             if (!Dialogs.Confirm("Eliminare il backup?",
                 "Il backup \"" + Selected.Name + "\" verrà rimosso dall'elenco. I dati già salvati sulla destinazione " +
                 "NON vengono cancellati e restano ripristinabili da Ripristino → Apri cartella di backup.",
-                "Elimina", danger: true, "Annulla")) return;
+                "Elimina", destructive: true, "Annulla")) return;
             App.Jobs.Delete(id);
         }
 

@@ -231,7 +231,7 @@ public sealed partial class RestoreViewModel : PageViewModel
             // senza di questo sembrano cartelle aggiuntive del backup.
             if (slash < 0 && m.Sources.TryGetValue(rel, out var junction))
                 name = $"{rel}   ({junction})";
-            var node = new FileNode(name, rel, isFolder: true, parent);
+            var node = new FileNode(name, rel, isDir: true, parent);
             (parent?.Children ?? Tree).Add(node);
             dirs[rel] = node;
             return node;
@@ -354,7 +354,7 @@ public sealed partial class RestoreViewModel : PageViewModel
         if (!Dialogs.Confirm("Ripristinare?",
                 $"Verranno ripristinati i file selezionati del {SelectedPoint.Display} {where}.\n" +
                 $"File già presenti: {Conflict.Text.ToLowerInvariant()}.",
-                "Ripristina", isDanger: false, cancel: "Annulla")) return;
+                "Ripristina", destructive: false, cancel: "Annulla")) return;
 
         // The stamp is captured before the background work, so changing the selected point during
         // the run has no effect.
@@ -530,7 +530,7 @@ public sealed partial class RestoreViewModel : PageViewModel
 
         foreach (var (root, dev, files) in found)
         {
-            var rootNode = new FileNode(root, root, isFolder: true);
+            var rootNode = new FileNode(root, root, isDir: true, null);
             Tree.Add(rootNode);
             // The empty relative path maps to the partition node, so top-level files and folders
             // attach directly under it.

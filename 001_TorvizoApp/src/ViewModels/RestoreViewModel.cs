@@ -10,7 +10,7 @@ namespace Torvizo.App.ViewModels;
 /// <param name="Job">Which backup the entry belongs to.</param>
 public sealed record RestoreSource(
     string Display,
-    Func<BackupLocation> Resolve,
+    Func<BackupLocation?> Resolve,
     BackupJob? Job)
 {
     /// <summary>A snapshot held at a remote destination rather than on this machine.</summary>

@@ -28,9 +28,9 @@ public partial class JobEditorWindow : Window
     }
 
     /// <summary>null se annullato.</summary>
-    public static BackupJob? Edit(BackupJob job, bool isNew)
+    public static BackupJob? Edit(BackupJob job, bool create)
     {
-        var vm = new JobEditorViewModel(job, isNew);
+        var vm = new JobEditorViewModel(job, create);
         var win = new JobEditorWindow(vm) { Owner = Application.Current.MainWindow };
         // Blocks until the window closes, so _saved already holds the final result.
         win.ShowDialog();
