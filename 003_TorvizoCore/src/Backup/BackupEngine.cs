@@ -1,3 +1,4 @@
+using System.Globalization;
 using Torvizo.Core.Common;
 using Torvizo.Core.Disks;
 using Torvizo.Core.Licensing;
@@ -88,7 +89,7 @@ public sealed class BackupEngine
             Progress?.Invoke(jobId, new BackupProgress("Preparazione", 0, 0, 0, 0));
             if (MissingModule(job) is { } need)
                 (run.Outcome, run.Message) = (RunOutcome.Failed, $"La funzione \"{ModuleInfo.Name(need)}\" non è inclusa nella licenza attiva.");
-            else if (await ResolveAsync(job, ct) is not { } dest)
+            else if ((job.Mode == BackupMode.Clone ? null : await ResolveAsync(job, ct)) is var dest && dest is null && job.Mode != BackupMode.Clone)
                 (run.Outcome, run.Message) = (RunOutcome.Skipped, "Destinazione non collegata: backup saltato.");
             else await Task.Run(() => Execute(job, dest, run, ct), CancellationToken.None);
         }
@@ -133,38 +134,23 @@ public sealed class BackupEngine
         finally { _interaction.HideWaiting(job); }
     }
 
-    private void Execute(BackupJob job, ResolvedDestination dest, RunRecord run, CancellationToken ct)
+    /// <summary>dest null: Clone, senza cartella del lavoro.</summary>
+    private void Execute(BackupJob job, ResolvedDestination? dest, RunRecord run, CancellationToken ct)
     {
-        if (job.DestinationFolderName.Length == 0)
-        {
-            var name = Fmt.SafeFileName(job.Name);
-            var folder = name;
-            for (var i = 2; Directory.Exists(Path.Combine(dest.RootPath, folder))
-                && BackupLayout.ReadInfo(Path.Combine(dest.RootPath, folder))?.JobId != job.Id; i++) folder = $"{name} ({i})";
-            job.DestinationFolderName = folder;
-            if (_jobs.Get(job.Id) is { } saved) { saved.DestinationFolderName = folder; _jobs.Save(saved); }
-        }
-        var jobFolder = Path.Combine(dest.RootPath, job.DestinationFolderName);
-        Directory.CreateDirectory(jobFolder);
-        var info = BackupLayout.ReadInfo(jobFolder) ?? new BackupInfo();
-        info.JobId = job.Id;
-        info.JobName = job.Name;
-        info.Mode = job.Mode;
-        info.Encrypted = job.Archive.Encrypt && (BackupModes.IsChain(job.Mode) || job.Mode == BackupMode.DiskImage);
-        BackupLayout.WriteInfo(jobFolder, info);
-
-        var stamp = BackupLayout.NewStamp(jobFolder);
+        var jobFolder = "";
+        var info = dest is null ? null : Prepare(job, dest, out jobFolder);
+        var stamp = dest is null ? DateTime.UtcNow.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) : BackupLayout.NewStamp(jobFolder);
         var log = new RunLog(Path.Combine(_paths.LogsDir, $"{Fmt.SafeFileName(job.Name)} {stamp} {job.Id.ToString("N")[..8]}.log"));
         run.LogFile = log.File;
         try
         {
-            log.Info($"Backup \"{job.Name}\" ({BackupModes.Name(job.Mode)}) in {jobFolder}");
+            log.Info($"Backup \"{job.Name}\" ({BackupModes.Name(job.Mode)}) " + (dest is null ? "su " + job.CloneTarget : "in " + jobFolder));
             using var shadow = job.UseShadowCopy ? ShadowCopy.Create() : null;
             var ctx = new RunContext
             {
                 Job = job, JobFolder = jobFolder, Stamp = stamp, Log = log, Ct = ct,
                 Progress = new ProgressTo(p => Progress?.Invoke(job.Id, p)),
-                Password = info.Encrypted && job.Archive.ProtectedPassword is { } pw ? Secrets.Unprotect(pw) : null,
+                Password = info is { Encrypted: true } && job.Archive.ProtectedPassword is { } pw ? Secrets.Unprotect(pw) : null,
                 ReadRoot = shadow is null ? null : shadow.Map,
             };
             var summary = RunMode(ctx);
@@ -180,6 +166,28 @@ public sealed class BackupEngine
         finally { log.Close(); }
     }
 
+    private BackupInfo Prepare(BackupJob job, ResolvedDestination dest, out string jobFolder)
+    {
+        if (job.DestinationFolderName.Length == 0)
+        {
+            var name = Fmt.SafeFileName(job.Name);
+            var folder = name;
+            for (var i = 2; Directory.Exists(Path.Combine(dest.RootPath, folder))
+                && BackupLayout.ReadInfo(Path.Combine(dest.RootPath, folder))?.JobId != job.Id; i++) folder = $"{name} ({i})";
+            job.DestinationFolderName = folder;
+            if (_jobs.Get(job.Id) is { } saved) { saved.DestinationFolderName = folder; _jobs.Save(saved); }
+        }
+        jobFolder = Path.Combine(dest.RootPath, job.DestinationFolderName);
+        Directory.CreateDirectory(jobFolder);
+        var info = BackupLayout.ReadInfo(jobFolder) ?? new BackupInfo();
+        info.JobId = job.Id;
+        info.JobName = job.Name;
+        info.Mode = job.Mode;
+        info.Encrypted = job.Archive.Encrypt && (BackupModes.IsChain(job.Mode) || job.Mode == BackupMode.DiskImage);
+        BackupLayout.WriteInfo(jobFolder, info);
+        return info;
+    }
+
     /// <summary>La modalità del lavoro; qui si aggiungono le altre.</summary>
     private static string RunMode(RunContext ctx) => ctx.Job.Mode switch
     {
@@ -188,6 +196,8 @@ public sealed class BackupEngine
         BackupMode.Snapshot => SnapshotMode.Run(ctx),
         BackupMode.Sync => SyncMode.Run(ctx),
         BackupMode.Full or BackupMode.Incremental or BackupMode.Differential => ChainMode.Run(ctx),
+        BackupMode.DiskImage => ImageMode.Run(ctx),
+        BackupMode.Clone => CloneMode.Run(ctx),
         _ => throw new InvalidOperationException("Modalità non supportata: " + BackupModes.Name(ctx.Job.Mode)),
     };
 

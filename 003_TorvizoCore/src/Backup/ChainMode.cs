@@ -25,44 +25,12 @@ public static class ChainMode
         var info = BackupLayout.ReadInfo(folder)
             ?? new BackupInfo { JobId = job.Id, JobName = job.Name, Mode = job.Mode, Sources = new(scan.Tops, StringComparer.OrdinalIgnoreCase) };
         var points = LoadPoints(ctx);
-        byte[]? key = null;
-        var newKey = false;
-        if (a.Encrypt)
-        {
-            if (string.IsNullOrEmpty(ctx.Password)) throw new InvalidOperationException("Serve la password");
-            if (info.KeySalt is null || info.KeyCheck is null)
-            {
-                info.KeySalt = PasswordKey.NewSalt();
-                key = PasswordKey.Derive(ctx.Password, info.KeySalt);
-                info.KeyCheck = PasswordKey.Check(key);
-                info.Encrypted = newKey = true;
-                BackupLayout.WriteInfo(folder, info);
-            }
-            else
-            {
-                try { key = PasswordKey.Unlock(ctx.Password, info.KeySalt, info.KeyCheck); }
-                catch (InvalidOperationException)
-                {
-                    throw new InvalidOperationException("Password errata: non è quella dei backup cifrati già presenti in questa destinazione.");
-                }
-            }
-        }
+        var key = JobKey(ctx, info, out var newKey);
 
-        // Un set completo quando manca una base utilizzabile o lo chiedono FullEveryDays / FullEveryRuns.
-        var lastFull = points.FindLastIndex(p => p.SetType == ChainSetType.Full);
-        var basePoint = job.Mode switch
-        {
-            BackupMode.Incremental => points.LastOrDefault(),
-            BackupMode.Differential when lastFull >= 0 => points[lastFull],
-            _ => null,
-        };
-        if (basePoint is not null && (lastFull < 0 || newKey || basePoint.Format != a.Format || basePoint.Encrypted != a.Encrypt
-            || a.FullEveryDays > 0 && DateTime.UtcNow - BackupLayout.StampTime(points[lastFull].Stamp) >= TimeSpan.FromDays(a.FullEveryDays)
-            || a.FullEveryRuns > 0 && points.Count - lastFull >= a.FullEveryRuns
-            || !ChainStore.HasData(folder, basePoint)))
-            basePoint = null;
-        var type = basePoint is null ? ChainSetType.Full : job.Mode == BackupMode.Incremental ? ChainSetType.Incremental : ChainSetType.Differential;
-        var typeName = type switch { ChainSetType.Full => "completo", ChainSetType.Incremental => "incrementale", _ => "differenziale" };
+        var wanted = job.Mode switch { BackupMode.Incremental => ChainSetType.Incremental, BackupMode.Differential => ChainSetType.Differential, _ => ChainSetType.Full };
+        var basePoint = BasePoint(points, wanted, a, newKey, p => p.Format == a.Format && ChainStore.HasData(folder, p));
+        var type = basePoint is null ? ChainSetType.Full : wanted;
+        var typeName = TypeName(type);
         ctx.Log.Info($"Set {typeName} {ctx.Stamp}" + (basePoint is null ? "" : $", basato su {basePoint.Stamp}"));
 
         var prev = basePoint?.Files.ToDictionary(f => f.Path, StringComparer.Ordinal) ?? [];
@@ -120,13 +88,7 @@ public static class ChainMode
         };
         BackupLayout.WriteManifest(folder, point);
         points.Add(point);
-        var removed = Prune(folder, setsDir, points, job.Retention.KeepCount);
-        var encrypted = points.Any(p => p.Encrypted);
-        if (info.Encrypted != encrypted)
-        {
-            info.Encrypted = encrypted;
-            BackupLayout.WriteInfo(folder, info);
-        }
+        var removed = Prune(folder, info, points, job.Retention.KeepCount, st => SetStore.Delete(setsDir, st));
 
         var current = files.Select(f => f.Path).ToHashSet(StringComparer.Ordinal);
         var msg = type == ChainSetType.Full
@@ -135,8 +97,45 @@ public static class ChainMode
         return removed > 0 ? $"{msg}; {removed} punti vecchi rimossi" : msg;
     }
 
+    /// <summary>Null se non si cifra; newKey: creata ora.</summary>
+    internal static byte[]? JobKey(RunContext ctx, BackupInfo info, out bool newKey)
+    {
+        newKey = false;
+        if (!ctx.Job.Archive.Encrypt) return null;
+        if (string.IsNullOrEmpty(ctx.Password)) throw new InvalidOperationException("Serve la password");
+        if (info.KeySalt is not null && info.KeyCheck is not null)
+            try { return PasswordKey.Unlock(ctx.Password, info.KeySalt, info.KeyCheck); }
+            catch (InvalidOperationException)
+            {
+                throw new InvalidOperationException("Password errata: non è quella dei backup cifrati già presenti in questa destinazione.");
+            }
+        info.KeySalt = PasswordKey.NewSalt();
+        var key = PasswordKey.Derive(ctx.Password, info.KeySalt);
+        info.KeyCheck = PasswordKey.Check(key);
+        info.Encrypted = newKey = true;
+        BackupLayout.WriteInfo(ctx.JobFolder, info);
+        return key;
+    }
+
+    /// <summary>La base del set nuovo; null (completo) se manca o lo chiedono FullEveryDays / FullEveryRuns.</summary>
+    internal static Manifest? BasePoint(List<Manifest> points, ChainSetType wanted, ArchiveOptions a, bool newKey, Func<Manifest, bool> usable)
+    {
+        var lastFull = points.FindLastIndex(p => p.SetType == ChainSetType.Full);
+        var b = wanted switch
+        {
+            ChainSetType.Incremental => points.LastOrDefault(),
+            ChainSetType.Differential when lastFull >= 0 => points[lastFull],
+            _ => null,
+        };
+        return b is null || lastFull < 0 || newKey || b.Encrypted != a.Encrypt
+            || a.FullEveryDays > 0 && DateTime.UtcNow - BackupLayout.StampTime(points[lastFull].Stamp) >= TimeSpan.FromDays(a.FullEveryDays)
+            || a.FullEveryRuns > 0 && points.Count - lastFull >= a.FullEveryRuns || !usable(b) ? null : b;
+    }
+
+    internal static string TypeName(ChainSetType t) => t switch { ChainSetType.Full => "completo", ChainSetType.Incremental => "incrementale", _ => "differenziale" };
+
     /// <summary>I punti a catena precedenti a questa esecuzione, dal più vecchio.</summary>
-    private static List<Manifest> LoadPoints(RunContext ctx)
+    internal static List<Manifest> LoadPoints(RunContext ctx)
     {
         var list = new List<Manifest>();
         foreach (var s in BackupLayout.Stamps(ctx.JobFolder).Where(s => string.CompareOrdinal(s, ctx.Stamp) < 0))
@@ -166,19 +165,23 @@ public static class ChainMode
         }
     }
 
-    /// <summary>Toglie i punti delle catene oltre le ultime keepCount (0 = tutte) e i set che nessun punto rimasto usa.</summary>
-    private static int Prune(string folder, string setsDir, List<Manifest> points, int keepCount)
+    /// <summary>Toglie i punti delle catene oltre le ultime keepCount (0 = tutte) e i set che nessun punto rimasto usa; aggiorna info.Encrypted.</summary>
+    internal static int Prune(string folder, BackupInfo info, List<Manifest> points, int keepCount, Action<string> deleteSet)
     {
         var fulls = Enumerable.Range(0, points.Count).Where(i => points[i].SetType == ChainSetType.Full).ToList();
-        if (keepCount <= 0 || fulls.Count <= keepCount) return 0;
-        var first = fulls[^keepCount];
+        var first = keepCount <= 0 || fulls.Count <= keepCount ? 0 : fulls[^keepCount];
         var needed = points.Skip(first).SelectMany(p => p.Files.Select(f => f.Set ?? p.Stamp).Append(p.Stamp)).ToHashSet();
         foreach (var p in points.Take(first))
         {
             File.Delete(BackupLayout.ManifestPath(folder, p.Stamp));
-            if (!needed.Contains(p.Stamp)) SetStore.Delete(setsDir, p.Stamp);
+            if (!needed.Contains(p.Stamp)) deleteSet(p.Stamp);
         }
         points.RemoveRange(0, first);
+        if (info.Encrypted != points.Any(p => p.Encrypted))
+        {
+            info.Encrypted = !info.Encrypted;
+            BackupLayout.WriteInfo(folder, info);
+        }
         return first;
     }
 
@@ -210,6 +213,6 @@ public static class ChainStore
 
     private static string SetsDir(string jobFolder) => Path.Combine(jobFolder, BackupLayout.SetsDir);
 
-    private static byte[]? Key(string jobFolder, string? password) =>
+    internal static byte[]? Key(string jobFolder, string? password) =>
         BackupLayout.ReadInfo(jobFolder) is { KeySalt: { } salt, KeyCheck: { } check } ? PasswordKey.Unlock(password, salt, check) : null;
 }

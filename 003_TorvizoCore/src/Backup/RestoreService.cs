@@ -142,6 +142,7 @@ public sealed class RestoreService
         BackupMode.Snapshot => Directory.Exists(Path.Combine(_folder, BackupLayout.SnapshotDir, stamp)),
         BackupMode.Full or BackupMode.Incremental or BackupMode.Differential =>
             Common.JsonFile.Read<Manifest?>(BackupLayout.ManifestPath(_folder, stamp), () => null) is { } m && ChainStore.HasData(_folder, m),
+        BackupMode.DiskImage => Imaging.ImageStore.HasChain(_folder, stamp),
         _ => true,
     };
 
