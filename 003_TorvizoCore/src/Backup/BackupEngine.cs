@@ -1,3 +1,4 @@
+using System.Globalization;
 using Torvizo.Core.Common;
 using Torvizo.Core.Disks;
 using Torvizo.Core.Licensing;
@@ -89,7 +90,7 @@ public sealed class BackupEngine
             Progress?.Invoke(jobId, new BackupProgress("Preparazione", 0, 0, 0, 0));
             if (MissingModule(job) is { } need)
                 (run.Outcome, run.Message) = (RunOutcome.Failed, $"La funzione \"{ModuleInfo.Name(need)}\" non è inclusa nella licenza attiva.");
-            else if (await ResolveAsync(job, ct) is not { } dest)
+            else if ((job.Mode == BackupMode.Clone ? null : await ResolveAsync(job, ct)) is var dest && dest is null && job.Mode != BackupMode.Clone)
                 (run.Outcome, run.Message) = (RunOutcome.Skipped, "Destinazione non collegata: backup saltato.");
             else await Task.Run(() => Execute(job, dest, run, ct), CancellationToken.None);
         }
@@ -134,21 +135,12 @@ public sealed class BackupEngine
         finally { _interaction.HideWaiting(job); }
     }
 
-    private void Execute(BackupJob job, ResolvedDestination dest, RunRecord run, CancellationToken ct)
+    /// <summary>dest null: Clone, senza cartella del lavoro.</summary>
+    private void Execute(BackupJob job, ResolvedDestination? dest, RunRecord run, CancellationToken ct)
     {
-        if (job.DestinationFolderName.Length == 0)
-        {
-            var name = Fmt.SafeFileName(job.Name);
-            var folder = name;
-            for (var i = 2; Directory.Exists(Path.Combine(dest.RootPath, folder))
-                && BackupLayout.ReadInfo(Path.Combine(dest.RootPath, folder))?.JobId != job.Id; i++) folder = $"{name} ({i})";
-            job.DestinationFolderName = folder;
-            if (_jobs.Get(job.Id) is { } saved) { saved.DestinationFolderName = folder; _jobs.Save(saved); }
-        }
-        var jobFolder = Path.Combine(dest.RootPath, job.DestinationFolderName);
-        Directory.CreateDirectory(jobFolder);
+        var jobFolder = dest is null ? "" : Prepare(job, dest);
         // Remota: l'appoggio riceve prima ciò che manca dei metadati del server, i dati nuovi vanno sul server dopo la modalità.
-        using var remote = job.Destination.IsRemote ? RemoteStores.Create(job.Destination.Remote) : null;
+        using var remote = dest is not null && job.Destination.IsRemote ? RemoteStores.Create(job.Destination.Remote) : null;
         if (remote is not null)
         {
             if (_jobs.Get(job.Id) is { } saved && saved.Destination.Remote.HostKeyFingerprint != job.Destination.Remote.HostKeyFingerprint)
@@ -158,33 +150,36 @@ public sealed class BackupEngine
             }
             RemoteMirror.PrepareStaging(remote, new BackupLocation(jobFolder), job, ct);
         }
-        var before = RemoteMirror.Entries(jobFolder);
-        var info = BackupLayout.ReadInfo(jobFolder) ?? new BackupInfo();
-        info.JobId = job.Id;
-        info.JobName = job.Name;
-        info.Mode = job.Mode;
-        info.Encrypted = job.Archive.Encrypt && (BackupModes.IsChain(job.Mode) || job.Mode == BackupMode.DiskImage);
-        BackupLayout.WriteInfo(jobFolder, info);
-
-        var stamp = BackupLayout.NewStamp(jobFolder);
+        var before = remote is null ? null : RemoteMirror.Entries(jobFolder);
+        BackupInfo? info = null;
+        if (dest is not null)
+        {
+            info = BackupLayout.ReadInfo(jobFolder) ?? new BackupInfo();
+            info.JobId = job.Id;
+            info.JobName = job.Name;
+            info.Mode = job.Mode;
+            info.Encrypted = job.Archive.Encrypt && (BackupModes.IsChain(job.Mode) || job.Mode == BackupMode.DiskImage);
+            BackupLayout.WriteInfo(jobFolder, info);
+        }
+        var stamp = dest is null ? DateTime.UtcNow.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) : BackupLayout.NewStamp(jobFolder);
         var log = new RunLog(Path.Combine(_paths.LogsDir, $"{Fmt.SafeFileName(job.Name)} {stamp} {job.Id.ToString("N")[..8]}.log"));
         run.LogFile = log.File;
         try
         {
-            log.Info($"Backup \"{job.Name}\" ({BackupModes.Name(job.Mode)}) in {jobFolder}");
+            log.Info($"Backup \"{job.Name}\" ({BackupModes.Name(job.Mode)}) " + (dest is null ? "su " + job.CloneTarget : "in " + jobFolder));
             using var shadow = job.UseShadowCopy ? ShadowCopy.Create() : null;
             var ctx = new RunContext
             {
                 Job = job, JobFolder = jobFolder, Stamp = stamp, Log = log, Ct = ct,
                 Progress = new ProgressTo(p => Progress?.Invoke(job.Id, p)),
-                Password = info.Encrypted && job.Archive.ProtectedPassword is { } pw ? Secrets.Unprotect(pw) : null,
+                Password = info is { Encrypted: true } && job.Archive.ProtectedPassword is { } pw ? Secrets.Unprotect(pw) : null,
                 ReadRoot = shadow is null ? null : shadow.Map,
             };
             var summary = RunMode(ctx);
             if (remote is not null)
             {
                 Progress?.Invoke(job.Id, new BackupProgress("Invio al server", 0, 0, 0, 0));
-                RemoteMirror.Push(remote, jobFolder, job.DestinationFolderName, before, ct);
+                RemoteMirror.Push(remote, jobFolder, job.DestinationFolderName, before!, ct);
                 log.Info($"Inviato a {job.Destination.Remote}");
             }
             (run.Outcome, run.Message) = log.Warnings > 0
@@ -199,6 +194,22 @@ public sealed class BackupEngine
         finally { log.Close(); }
     }
 
+    private string Prepare(BackupJob job, ResolvedDestination dest)
+    {
+        if (job.DestinationFolderName.Length == 0)
+        {
+            var name = Fmt.SafeFileName(job.Name);
+            var folder = name;
+            for (var i = 2; Directory.Exists(Path.Combine(dest.RootPath, folder))
+                && BackupLayout.ReadInfo(Path.Combine(dest.RootPath, folder))?.JobId != job.Id; i++) folder = $"{name} ({i})";
+            job.DestinationFolderName = folder;
+            if (_jobs.Get(job.Id) is { } saved) { saved.DestinationFolderName = folder; _jobs.Save(saved); }
+        }
+        var jobFolder = Path.Combine(dest.RootPath, job.DestinationFolderName);
+        Directory.CreateDirectory(jobFolder);
+        return jobFolder;
+    }
+
     /// <summary>La modalità del lavoro; qui si aggiungono le altre.</summary>
     private static string RunMode(RunContext ctx) => ctx.Job.Mode switch
     {
@@ -207,6 +218,8 @@ public sealed class BackupEngine
         BackupMode.Snapshot => SnapshotMode.Run(ctx),
         BackupMode.Sync => SyncMode.Run(ctx),
         BackupMode.Full or BackupMode.Incremental or BackupMode.Differential => ChainMode.Run(ctx),
+        BackupMode.DiskImage => ImageMode.Run(ctx),
+        BackupMode.Clone => CloneMode.Run(ctx),
         _ => throw new InvalidOperationException("Modalità non supportata: " + BackupModes.Name(ctx.Job.Mode)),
     };
 
