@@ -7,7 +7,6 @@ public sealed class PairedDevice
     public string Name { get; set; } = "";
     public string Model { get; set; } = "";
     public string TokenHash { get; set; } = "";
-    /// <summary>Cartella dei suoi backup sotto "Telefoni".</summary>
     public string FolderName { get; set; } = "";
     public DateTime PairedUtc { get; set; } = DateTime.UtcNow;
     public DateTime? LastSeenUtc { get; set; }
@@ -18,6 +17,5 @@ public sealed class PairedDevice
 public sealed class PhoneSettings
 {
     public bool Enabled { get; set; }
-    /// <summary>Dove vanno i backup dei telefoni (nella sottocartella "Telefoni").</summary>
     public Core.Backup.DestinationSpec Destination { get; set; } = new();
 }

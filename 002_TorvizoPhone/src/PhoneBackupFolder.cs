@@ -4,12 +4,7 @@ using Torvizo.Core.Common;
 
 namespace Torvizo.Phone;
 
-/// <summary>
-/// One backup session of a phone into its folder under "Telefoni", in the layout RestoreService reads:
-/// Current keeps Corrente/&lt;rel&gt; and moves each replaced file to Storico/&lt;stamp&gt;/&lt;rel&gt;, keeping files
-/// no longer on the phone; Mirror keeps Specchio/&lt;rel&gt; and deletes them. Finish writes punti/&lt;stamp&gt;.json.
-/// Phone paths ('/' or '\') are used as given; each segment is made a valid Windows name.
-/// </summary>
+/// <summary>One backup session of a phone into its folder under "Telefoni", in the layout RestoreService reads.</summary>
 internal sealed class PhoneBackupFolder
 {
     private readonly object _sync = new();
@@ -38,14 +33,14 @@ internal sealed class PhoneBackupFolder
     public string Folder { get; }
     public string Stamp { get; }
 
-    /// <summary>"DCIM/Camera/a.jpg" → "DCIM\Camera\a.jpg"; null when the path names nothing.</summary>
+    /// <summary>"DCIM/Camera/a.jpg" → "DCIM\Camera\a.jpg".</summary>
     public static string? Rel(string phonePath)
     {
         var parts = phonePath.Split('/', '\\', StringSplitOptions.RemoveEmptyEntries);
         return parts.Length == 0 ? null : string.Join('\\', parts.Select(Fmt.SafeFileName));
     }
 
-    /// <summary>Records the file as present on the phone; true when it must be copied (new or changed by size/mtime).</summary>
+    /// <summary>True when the file must be copied.</summary>
     public bool Check(string phonePath, long size, DateTime mtimeUtc)
     {
         lock (_sync)
@@ -58,7 +53,6 @@ internal sealed class PhoneBackupFolder
         }
     }
 
-    /// <summary>Receives a file of the expected size, keeping the old version as the mode says; returns its SHA-256.</summary>
     public async Task<string> SaveAsync(string phonePath, Stream source, long size, DateTime mtimeUtc, CancellationToken ct)
     {
         var rel = Rel(phonePath) ?? throw new IOException("Percorso non valido: " + phonePath);
@@ -104,10 +98,7 @@ internal sealed class PhoneBackupFolder
         finally { File.Delete(tmp); }
     }
 
-    /// <summary>
-    /// Writes the restore point listing every file kept. Files not listed by Check count as missing
-    /// when inScope says so (null: all); listed files neither unchanged nor copied count as failed.
-    /// </summary>
+    /// <summary>Writes the restore point; unlisted files in inScope (null: all) count as missing.</summary>
     public UsbBackupResult Finish(Func<string, bool>? inScope = null)
     {
         lock (_sync)

@@ -17,25 +17,14 @@ namespace Torvizo.Phone;
 /// <summary>Una richiesta di associazione da mostrare all'utente: il codice e il QR da dare al telefono.</summary>
 public sealed record PairingRequest(string PairingId, string Code, string DeviceName, string DeviceModel, QrPairing Qr);
 
-/// <summary>
-/// Il server a cui i telefoni associati inviano i backup: HTTPS con un certificato autofirmato
-/// (Fingerprint = SHA-256) e scoperta via UDP. Endpoint: POST /api/pair/begin, /api/pair/complete,
-/// /api/pair/qr; con "Authorization: Bearer &lt;token&gt;": POST /api/backup/start,
-/// /api/backup/{session}/file?path=… (il contenuto del file), /api/backup/{session}/finish.
-/// </summary>
+/// <summary>Il server dei backup dei telefoni associati: HTTPS con certificato autofirmato, scoperta via UDP.</summary>
 public sealed class PhoneServer : IAsyncDisposable
 {
     public const string PhonesDir = "Telefoni";
-    /// <summary>Il datagramma UDP a cui il server risponde con un DiscoveryReply in JSON.</summary>
     public const string DiscoveryProbe = "torvizo-discover";
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
-    private sealed class Pending(string code, DateTime expiresUtc, string name, string model)
-    {
-        public string Code = code, Name = name, Model = model;
-        public DateTime ExpiresUtc = expiresUtc;
-        public int WrongCodes;
-    }
+    private sealed record Pending(string Code, DateTime ExpiresUtc, string Name, string Model);
 
     private sealed record Session(Guid DeviceId, PhoneBackupFolder Folder, ConcurrentDictionary<string, PhoneFileInfo> Needed);
 
@@ -63,12 +52,11 @@ public sealed class PhoneServer : IAsyncDisposable
     /// <summary>La porta TCP in ascolto (quella assegnata quando il costruttore riceve 0).</summary>
     public int Port { get; private set; }
     public string Fingerprint { get; }
-    /// <summary>Indirizzo di ascolto di HTTPS e UDP: tutte le interfacce salvo diversa impostazione.</summary>
     public IPAddress BindAddress { get; set; } = IPAddress.Any;
     public TimeSpan PairingLifetime { get; set; } = TimeSpan.FromMinutes(5);
     private static string PcName => Environment.MachineName;
 
-    /// <summary>Un telefono ha chiesto di associarsi (da un thread di lavoro).</summary>
+    /// <summary>Da un thread di lavoro.</summary>
     public event Action<PairingRequest>? PairingRequested;
     public event Action<PairedDevice>? DevicePaired;
 
@@ -141,11 +129,7 @@ public sealed class PhoneServer : IAsyncDisposable
             return Results.Text("Associazione scaduta o annullata: riprova dal telefono.", statusCode: 410);
         }
         if (!CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(p.Code), Encoding.ASCII.GetBytes(code ?? "")))
-        {
-            // Dopo 5 codici errati l'associazione non vale più: il codice è corto.
-            if (Interlocked.Increment(ref p.WrongCodes) >= 5) _pending.TryRemove(pairingId!, out _);
             return Results.Text("Codice errato.", statusCode: 403);
-        }
         if (!_pending.TryRemove(pairingId!, out _)) return Results.Text("Associazione già usata.", statusCode: 410);
         var (device, token) = _store.AddDevice(p.Name.Length > 0 ? p.Name : name, p.Model.Length > 0 ? p.Model : model);
         DevicePaired?.Invoke(device);
@@ -161,7 +145,6 @@ public sealed class PhoneServer : IAsyncDisposable
         if (Authenticate(c) is not { } device) return Results.Unauthorized();
         if (_destinationRoot() is not { } root)
             return Results.Text("La destinazione dei backup dei telefoni non è collegata al PC.", statusCode: 503);
-        // Una nuova sessione dello stesso telefono sostituisce quella lasciata a metà.
         foreach (var old in _sessions.Where(s => s.Value.DeviceId == device.Id)) _sessions.TryRemove(old.Key, out _);
         var folder = new PhoneBackupFolder(Path.Combine(root, PhonesDir, device.FolderName), device.Name, device.Id, BackupMode.Current);
         var needed = new ConcurrentDictionary<string, PhoneFileInfo>();
@@ -218,7 +201,6 @@ public sealed class PhoneServer : IAsyncDisposable
             .SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(a => a.Address)
             .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork)?.ToString() ?? Dns.GetHostName();
 
-    /// <summary>Il certificato del server, creato al primo avvio e poi riletto dal file PFX.</summary>
     private static X509Certificate2 LoadCertificate(string pfx)
     {
         if (!File.Exists(pfx))

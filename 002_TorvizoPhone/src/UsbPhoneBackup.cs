@@ -3,10 +3,8 @@ using Torvizo.Core.Common;
 
 namespace Torvizo.Phone;
 
-/// <summary>Le categorie di file di un telefono collegato via USB, ognuna con le sue cartelle.</summary>
 public enum PhoneCategory { Photos, Videos, Music, Documents, Downloads }
 
-/// <summary>Un telefono collegato via USB.</summary>
 public sealed record UsbPhone(string Name, string Id);
 
 /// <summary>Backup di un telefono collegato via USB in "Telefoni\&lt;nome&gt;" della destinazione dei telefoni.</summary>
@@ -23,10 +21,7 @@ public static class UsbPhoneBackup
 
     public static IReadOnlyList<UsbPhone> Connected() => UsbPhones.Connected().Select(p => new UsbPhone(p.Name, p.Id)).ToList();
 
-    /// <summary>
-    /// Copia le cartelle delle categorie scelte con la modalità scelta (Current o Mirror); i file di
-    /// categorie non scelte restano come sono. progress va da 0 a 100.
-    /// </summary>
+    /// <summary>I file delle categorie non scelte restano come sono; progress va da 0 a 100.</summary>
     public static async Task<UsbBackupResult> RunAsync(UsbPhone phone, IEnumerable<PhoneCategory> categories, BackupMode mode,
         string destinationRoot, IProgress<double>? progress = null, CancellationToken ct = default)
     {

@@ -4,13 +4,12 @@ namespace Torvizo.Phone;
 
 internal static class UsbPhones
 {
-    /// <summary>The connected phones: (name, id used by the other calls); none when the variable is unset.</summary>
     public static IEnumerable<(string Name, string Id)> Connected() =>
         Environment.GetEnvironmentVariable("TORVIZO_USB_PHONES") is { Length: > 0 } dir && Directory.Exists(dir)
             ? Directory.GetDirectories(dir).Order(StringComparer.Ordinal).Select(d => (Path.GetFileName(d), d))
             : [];
 
-    /// <summary>Every file under one top folder of the phone's storage: path '/'-separated from the storage root.</summary>
+    /// <summary>Paths '/'-separated from the storage root.</summary>
     public static IEnumerable<(string Path, long Size, DateTime MtimeUtc)> Files(string id, string top)
     {
         var root = Path.Combine(id, top);

@@ -1,21 +1,17 @@
-// Stand-in for bcdboot, sfc /offbootdir and bcdedit (the "Torvizo Rescue" boot-menu entry, one-time boot,
-// restart): they work on the machine folder's volumes. A Windows installation is a volume with
-// Windows/System32; its boot files come from Windows/Boot/EFI (UEFI) or Windows/Boot/PCAT (BIOS); its
-// component store Windows/WinSxS holds an intact copy of each system file at the same path below Windows/.
-// The BCD store is RescueHost's JSON file on the system partition.
-using System.Security.Cryptography;
+// Stand-in for bcdboot, sfc /offbootdir and bcdedit, on the machine folder's volumes. A Windows installation
+// is a volume with Windows/System32; boot files come from Windows/Boot/EFI or /PCAT; Windows/WinSxS holds an
+// intact copy of each system file at its path below Windows/. The BCD store is RescueHost's JSON file.
 using Torvizo.Core.Common;
 using Torvizo.Core.Disks;
 
 namespace Torvizo.Core.Rescue;
 
-/// <summary>Riparazione dell'avvio di un'installazione di Windows, dall'ambiente di ripristino.</summary>
 public static class BootRepair
 {
     public static List<WindowsInstallation> FindWindows() => [.. Installations().Select(v => new WindowsInstallation(v.Drive,
         $"Windows su {v.Drive} ({(v.Part.Label.Length > 0 ? v.Part.Label + ", " : "")}{Fmt.Bytes(v.Part.Size)}, disco {v.Disk.Number})"))];
 
-    /// <summary>Come bcdboot: boot manager e BCD nella partizione di sistema del disco di Windows; uefi null = il firmware di questo PC.</summary>
+    /// <summary>uefi null: il firmware di questo PC.</summary>
     public static Task<string> RebuildBootFiles(string drive, bool? uefi, Action<string> output, CancellationToken ct) => Task.Run(() =>
     {
         var v = Installation(drive);
@@ -47,7 +43,6 @@ public static class BootRepair
         return $"File di avvio ricreati ({(efi ? "UEFI" : "BIOS")}). Riavvia il PC senza il supporto di emergenza.";
     }, ct);
 
-    /// <summary>Come sfc offline: ogni file di sistema diverso dalla sua copia in WinSxS, o mancante, viene sostituito.</summary>
     public static Task<string> RepairSystemFiles(string drive, Action<string> output, CancellationToken ct) => Task.Run(() =>
     {
         var win = Path.Combine(Installation(drive).Root, "Windows");
@@ -62,7 +57,7 @@ public static class BootRepair
             var rel = Path.GetRelativePath(store, f);
             var target = Path.Combine(win, rel);
             count++;
-            if (File.Exists(target) && Hash(target).SequenceEqual(Hash(f))) continue;
+            if (File.Exists(target) && Backup.FileOps.Hash(target) == Backup.FileOps.Hash(f)) continue;
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             File.Copy(f, target, true);
             repaired++;
@@ -73,12 +68,6 @@ public static class BootRepair
             : $"Controllati {count} file di sistema: {repaired} danneggiati o mancanti sono stati sostituiti.";
     }, ct);
 
-    private static byte[] Hash(string file)
-    {
-        using var s = File.OpenRead(file);
-        return SHA256.HashData(s);
-    }
-
     private static IEnumerable<(string Drive, string Root, MachineDisk Disk, MachinePartition Part)> Installations() =>
         RescueHost.Volumes().Where(v => Directory.Exists(Path.Combine(v.Root, "Windows", "System32")));
 
@@ -87,20 +76,18 @@ public static class BootRepair
             ? v : throw new InvalidOperationException($"Nessuna installazione di Windows in {drive}.");
 }
 
-/// <summary>La voce "Torvizo Rescue" nel menu di avvio di Windows: i file del supporto in &lt;disco di sistema&gt;\TorvizoRescue.</summary>
+/// <summary>I file del supporto in &lt;disco di sistema&gt;\TorvizoRescue.</summary>
 public sealed class BootMenuEntry(AppPaths paths)
 {
     private const string Folder = "TorvizoRescue";
-    /// <summary>L'identificatore della voce creata, per ritrovarla e toglierla.</summary>
     private string IdFile => Path.Combine(paths.Root, "bootmenu-id.txt");
     private string? InstalledId => File.Exists(IdFile) ? File.ReadAllText(IdFile) : null;
     private static string Dir => Path.Combine(RescueHost.Root(SystemDrive), Folder);
 
-    /// <summary>Il disco di Windows, come "C:".</summary>
+    /// <summary>"C:"</summary>
     public static string SystemDrive =>
         Machine.Load().Disks.FirstOrDefault(d => d.System)?.Partitions.FirstOrDefault(p => p.Boot)?.Letter is { } l ? $"{l}:" : "C:";
 
-    /// <summary>Perché la voce non si può aggiungere, o null.</summary>
     public static string? CannotInstallReason() =>
         RescueEnvironment.IsWinPE ? "Non disponibile nell'ambiente di ripristino."
         : BcdPath() is null ? "Configurazione di avvio (BCD) non trovata nella partizione di sistema."
@@ -129,7 +116,7 @@ public sealed class BootMenuEntry(AppPaths paths)
         File.Delete(IdFile);
     }
 
-    /// <summary>Il prossimo avvio (uno solo) parte da Torvizo Rescue; restartNow riavvia subito.</summary>
+    /// <summary>Solo il prossimo avvio.</summary>
     public void RebootIntoRescue(bool restartNow)
     {
         if (!IsInstalled) throw new InvalidOperationException("La voce \"Torvizo Rescue\" non è nel menu di avvio.");

@@ -1,6 +1,5 @@
-// Stand-in for the Windows storage management API (Get-Disk, Initialize-Disk, New-Partition,
-// Format-Volume, ...): every operation reads and changes the machine folder (see Machine.cs) and
-// writes the partition table into disk<N>.img, so PartitionTable.Read finds what is reported here.
+// Stand-in for the Windows storage management API (Get-Disk, New-Partition, Format-Volume, ...): it works
+// on the machine folder (see Machine.cs) and writes the partition table into disk<N>.img.
 using DiscUtils;
 using DiscUtils.Ntfs;
 using DiscUtils.Partitions;
@@ -116,7 +115,6 @@ public sealed partial class DiskManager
         WriteTable(d);
     });
 
-    /// <summary>Da quanto occupano i file del volume fino alla partizione successiva.</summary>
     public (long Min, long Max) GetSupportedSize(int disk, int partition)
     {
         var d = Machine.Load().Disk(disk);
@@ -138,7 +136,7 @@ public sealed partial class DiskManager
         });
     }
 
-    /// <summary>letter null toglie la lettera (i file restano, vedi Machine.FolderOf).</summary>
+    /// <summary>letter null toglie la lettera (i file restano).</summary>
     public void SetDriveLetter(int disk, int partition, char? letter) => Change(disk, false, (m, d) =>
     {
         if (d.Offline) throw new InvalidOperationException($"Il disco {disk} è offline.");
@@ -178,7 +176,6 @@ public sealed partial class DiskManager
             throw new InvalidOperationException($"Il disco {d.Number} è protetto dalla scrittura.");
     }
 
-    /// <summary>L'immagine del disco, creata sparsa se manca.</summary>
     internal static FileStream OpenImage(MachineDisk d, bool write)
     {
         var path = Machine.DiskImagePath(d.Number);
@@ -188,7 +185,7 @@ public sealed partial class DiskManager
         return new FileStream(path, FileMode.Open, write ? FileAccess.ReadWrite : FileAccess.Read, FileShare.ReadWrite);
     }
 
-    /// <summary>Dopo una scrittura grezza: rilegge la tabella (partition null) o il file system di una partizione.</summary>
+    /// <summary>Dopo una scrittura grezza; partition null: la tabella.</summary>
     internal static void Refresh(int disk, int? partition)
     {
         var m = Machine.Load();
@@ -255,7 +252,7 @@ public sealed partial class DiskManager
     private static (long Start, long End) Usable(MachineDisk d) =>
         (MiB, d.Style == PartitionStyle.Gpt ? (d.Size - 34 * 512) / MiB * MiB : Math.Min(d.Size, 0xFFFFFFFFL * 512) / MiB * MiB);
 
-    /// <summary>Toglie tutte le partizioni e scrive una tabella vuota; from: lo stile richiesto prima (Raw per inizializzare).</summary>
+    /// <summary>from: lo stile richiesto prima (Raw per inizializzare).</summary>
     private static void SetStyle(int number, PartitionStyle style, PartitionStyle? from) => Change(number, true, (_, d) =>
     {
         if (from is { } f && d.Style != f) throw new InvalidOperationException($"Il disco {number} è già inizializzato.");
@@ -293,7 +290,7 @@ public sealed partial class DiskManager
         if (p.Letter is not null) Directory.CreateDirectory(Machine.FolderOf(p));
     }
 
-    /// <summary>Riscrive la tabella (MBR, o GPT con MBR protettivo) dalle partizioni del disco; prima azzera inizio e fine del disco.</summary>
+    /// <summary>Prima azzera inizio e fine del disco.</summary>
     private static void WriteTable(MachineDisk d)
     {
         using var img = OpenImage(d, true);

@@ -1,13 +1,11 @@
-// Stand-in for the Windows host's storage: the machine folder named by TORVIZO_MACHINE (default
-// <data folder>/machine). machine.json describes the disks, disk<N>.img holds each disk's bytes
-// (a sparse file) and volumes/<letter>/ holds the files of each volume with a drive letter.
+// Stand-in for the Windows host's storage: the folder TORVIZO_MACHINE (default <data folder>/machine).
+// machine.json describes the disks, disk<N>.img holds each disk's bytes, volumes/<letter>/ each volume's files.
 using System.Security.Cryptography;
 using System.Text;
 using Torvizo.Core.Common;
 
 namespace Torvizo.Core.Disks;
 
-/// <summary>La macchina simulata: machine.json.</summary>
 public sealed partial class Machine
 {
     public static string Dir => Environment.GetEnvironmentVariable("TORVIZO_MACHINE") is { Length: > 0 } d
@@ -20,7 +18,7 @@ public sealed partial class Machine
     public static string FolderOf(MachinePartition p) => p.Letter is { } l ? VolumeDir(l)
         : Path.Combine(Dir, "volumes", p.VolumeGuidPath.Split('{', '}') is [_, var g, ..] ? g : "senza-lettera");
 
-    /// <summary>machine.json (se manca, nessun disco); chi non ha un percorso di volume ne riceve uno stabile.</summary>
+    /// <summary>Chi non ha un percorso di volume ne riceve uno stabile.</summary>
     public static Machine Load()
     {
         var m = JsonFile.Read(FilePath, () => new Machine());
@@ -32,7 +30,6 @@ public sealed partial class Machine
     public void Save() => JsonFile.Write(FilePath, this);
 
     public List<MachineDisk> Disks { get; set; } = [];
-    /// <summary>Criterio di Windows che nega la scrittura sui rimovibili.</summary>
     public bool RemovableWriteDenied { get; set; }
 
     public MachineDisk Disk(int number) => Disks.FirstOrDefault(d => d.Number == number)
@@ -54,7 +51,7 @@ public sealed class MachineDisk
     public bool ReadOnly { get; set; }
     public bool Removable { get; set; }
     public bool System { get; set; }
-    /// <summary>Protezione fisica (levetta, controller bloccato).</summary>
+    /// <summary>Levetta o controller bloccato.</summary>
     public bool WriteProtectSwitch { get; set; }
     public MachineHealth Health { get; set; } = new();
     public List<MachinePartition> Partitions { get; set; } = [];
@@ -87,6 +84,6 @@ public sealed partial class MachinePartition
     public bool Boot { get; set; }
     public bool Active { get; set; }
     public bool ReadOnly { get; set; }
-    /// <summary>Stato BitLocker: vuoto (nessuno), Locked o Unlocked.</summary>
+    /// <summary>Vuoto, Locked o Unlocked.</summary>
     public string BitLocker { get; set; } = "";
 }

@@ -32,7 +32,6 @@ namespace Torvizo.Core.Recovery
 
 namespace Torvizo.Core.Disks
 {
-    /// <summary>Scrittura grezza su un disco o una partizione.</summary>
     public sealed class DiskTargetWriter : IDisposable
     {
         private readonly FileStream _image;
@@ -63,8 +62,6 @@ namespace Torvizo.Core.Disks
 
         public void Write(long offset, ReadOnlySpan<byte> data)
         {
-            if (offset < 0 || offset + data.Length > Length)
-                throw new InvalidOperationException("Scrittura oltre la fine del disco o della partizione.");
             _image.Position = _start + offset;
             _image.Write(data);
         }

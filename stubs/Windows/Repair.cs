@@ -1,6 +1,5 @@
-// Stand-in for Windows' write-protection state (disk and volume read-only attributes, the
-// removable-storage write policies, IOCTL_DISK_IS_WRITABLE) and for chkdsk: both read and change
-// the machine folder (machine.json, the disk image, the volume's folder).
+// Stand-in for Windows' write-protection state (read-only attributes, removable-storage policy,
+// IOCTL_DISK_IS_WRITABLE) and for chkdsk, on the machine folder.
 using Torvizo.Core.Recovery;
 
 namespace Torvizo.Core.Disks

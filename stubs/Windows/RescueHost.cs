@@ -1,8 +1,6 @@
-// Stand-in for what the rescue features ask of Windows: the mounted volumes, the Windows PE flag and
-// firmware type (see MachineRescue.cs), the WinRE / Windows PE source, the PC's drivers and the boot
-// configuration store (BCD). In the machine folder: winre/ (this PC's recovery environment), winpe/
-// (Windows PE as downloaded from Microsoft), drivers/ (the PC's drivers, one folder each), and the BCD
-// store as a JSON file on the system partition (EFI/Microsoft/Boot/BCD with UEFI, Boot/BCD with BIOS).
+// Stand-in for what the rescue features ask of Windows: mounted volumes, WinRE / Windows PE source, the
+// PC's drivers, the BCD store. In the machine folder: winre/, winpe/ (as downloaded), drivers/ (one folder
+// each); the BCD is a JSON file on the system partition (EFI/Microsoft/Boot/BCD, or Boot/BCD with BIOS).
 using Torvizo.Core.Common;
 using Torvizo.Core.Disks;
 
@@ -22,7 +20,7 @@ internal static class RescueHost
     public static bool IsWinPE => Machine.Load().WinPE;
     public static string Firmware => Machine.Load().Firmware;
 
-    /// <summary>I volumi montati e leggibili (non bloccati da BitLocker), come "E:" e la loro cartella.</summary>
+    /// <summary>Non bloccati da BitLocker.</summary>
     public static IEnumerable<(string Drive, string Root, MachineDisk Disk, MachinePartition Part)> Volumes() =>
         from d in Machine.Load().Disks where !d.Offline
         from p in d.Partitions where p.Letter is not null && p.BitLocker != "Locked"
@@ -40,13 +38,11 @@ internal static class RescueHost
             : "Download di Windows PE da Microsoft non riuscito: controlla la connessione a Internet.");
     }
 
-    /// <summary>Esporta i driver installati sul PC, una cartella per driver.</summary>
     public static void ExportDrivers(string target, CancellationToken ct)
     {
         if (Path.Combine(Machine.Dir, "drivers") is var dir && Directory.Exists(dir)) RescueMediaService.CopyTree(dir, target, null, ct);
     }
 
-    /// <summary>La partizione di sistema del disco da cui gira Windows.</summary>
     public static MachinePartition? SystemPartition(Machine m) =>
         m.Disks.FirstOrDefault(d => d.System)?.Partitions.FirstOrDefault(p => p.System);
 

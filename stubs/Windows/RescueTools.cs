@@ -1,8 +1,6 @@
-// Stand-in for drvload, the BitLocker unlock API (manage-bde -unlock) and offline editing of an
-// installation's SAM hive. Drivers: each .inf with a [Version] section loads, and is recorded in
-// machine.json's DriversLoaded. BitLocker: a Locked partition of machine.json unlocks when the secret's
-// SHA-256 matches BitLockerPasswordHash or, for 48 digits, BitLockerRecoveryKeyHash. Accounts: the SAM
-// stands as <volume>/Windows/System32/config/SAM.json, a list of { Name, Enabled, PasswordHash }.
+// Stand-in for drvload (an .inf with [Version] loads), BitLocker unlock (the secret's SHA-256 against
+// machine.json's hashes) and offline SAM editing (<volume>/Windows/System32/config/SAM.json, a list of
+// { Name, Enabled, PasswordHash }).
 using System.Security.Cryptography;
 using System.Text;
 using Torvizo.Core.Common;
@@ -10,7 +8,6 @@ using Torvizo.Core.Disks;
 
 namespace Torvizo.Core.Rescue;
 
-/// <summary>Carica nell'ambiente di ripristino i driver (.inf) di una cartella e delle sue sottocartelle.</summary>
 public static class DriverTools
 {
     public static List<DriverLoadResult> LoadDrivers(string dir, Action<string>? output, CancellationToken ct)
@@ -49,7 +46,6 @@ public static class DriverTools
     }
 }
 
-/// <summary>I volumi cifrati con BitLocker e il loro sblocco con password o chiave di ripristino.</summary>
 public static class BitLockerTools
 {
     public static List<BitLockerVolume> List() =>
@@ -57,7 +53,7 @@ public static class BitLockerTools
             from p in d.Partitions where p.BitLocker.Length > 0
             select new BitLockerVolume(p.VolumeGuidPath, p.Letter is { } l ? $"{l}:" : "", p.Label, p.Size, p.BitLocker == "Locked")];
 
-    /// <summary>secret: la password, o la chiave di ripristino di 48 cifre (trattini e spazi ammessi).</summary>
+    /// <summary>secret: la password, o la chiave di ripristino di 48 cifre.</summary>
     public static void Unlock(string deviceId, string secret)
     {
         var m = Machine.Load();
@@ -74,16 +70,14 @@ public static class BitLockerTools
     }
 }
 
-/// <summary>Gli account locali di un'installazione di Windows non avviata, e la rimozione della password di uno.</summary>
 public static class AccountReset
 {
     private sealed record SamAccount(string Name, bool Enabled, string? PasswordHash);
 
-    /// <summary>windowsDrive: il volume dell'installazione, come "C:".</summary>
     public static List<LocalAccount> List(string windowsDrive) =>
         [.. Read(windowsDrive, out _).Select(a => new LocalAccount(a.Name, a.Enabled, a.PasswordHash is not null))];
 
-    /// <summary>L'account resta con la password vuota: al prossimo accesso non la chiede.</summary>
+    /// <summary>Al prossimo accesso non la chiede.</summary>
     public static void ClearPassword(string windowsDrive, string account)
     {
         var list = Read(windowsDrive, out var path);

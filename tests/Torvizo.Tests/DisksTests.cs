@@ -6,7 +6,6 @@ using Torvizo.Core.Recovery;
 
 namespace Torvizo.Tests;
 
-/// <summary>Un dispositivo sopra un flusso (immagine in memoria o su file).</summary>
 internal class StreamDevice(Stream stream) : BlockDevice
 {
     public override long Length => stream.Length;
@@ -17,7 +16,7 @@ internal class StreamDevice(Stream stream) : BlockDevice
     }
 }
 
-/// <summary>I test che usano la cartella della macchina (TORVIZO_MACHINE) stanno in questa collezione.</summary>
+/// <summary>Tests that set TORVIZO_MACHINE share this collection.</summary>
 [Collection("Machine")]
 public class DisksTests
 {

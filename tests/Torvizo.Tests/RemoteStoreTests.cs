@@ -6,12 +6,11 @@ namespace Torvizo.Tests;
 /// <summary>Against the local servers that .ci/servers.sh starts (ports and users are the script's).</summary>
 public class RemoteStoreTests
 {
-    private static RemoteSpec Spec(RemoteProtocol protocol) => protocol switch
+    private static RemoteSpec Spec(RemoteProtocol p) => new()
     {
-        RemoteProtocol.Sftp => new() { Protocol = protocol, Host = "127.0.0.1", Port = 24022, User = "torvizo", ProtectedPassword = Secrets.Protect("torvizo-test") },
-        RemoteProtocol.Ftp or RemoteProtocol.Ftps => new() { Protocol = protocol, Host = "127.0.0.1", Port = 24021, User = "torvizo", ProtectedPassword = Secrets.Protect("torvizo-test") },
-        RemoteProtocol.WebDav => new() { Protocol = protocol, Host = "http://127.0.0.1:24080", User = "torvizo", ProtectedPassword = Secrets.Protect("torvizo-test") },
-        _ => new() { Protocol = protocol, Host = "http://127.0.0.1:24090", Bucket = "torvizo", Region = "us-east-1", User = "torvizo", ProtectedPassword = Secrets.Protect("torvizo-test") },
+        Protocol = p, User = "torvizo", ProtectedPassword = Secrets.Protect("torvizo-test"), Bucket = "torvizo", Region = "us-east-1",
+        Host = p switch { RemoteProtocol.WebDav => "http://127.0.0.1:24080", RemoteProtocol.S3 => "http://127.0.0.1:24090", _ => "127.0.0.1" },
+        Port = p switch { RemoteProtocol.Sftp => 24022, RemoteProtocol.Ftp or RemoteProtocol.Ftps => 24021, _ => 0 },
     };
 
     [Theory]

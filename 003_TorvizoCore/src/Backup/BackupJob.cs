@@ -10,7 +10,6 @@ public enum StorageFormat { Zip, Folder }
 public enum ChainSetType { Incremental, Differential, Full }
 public enum DestinationKind { Folder, External, Remote }
 
-/// <summary>Un lavoro di backup come lo salva l'editor.</summary>
 public sealed class BackupJob
 {
     public Guid Id { get; set; } = Guid.NewGuid();
@@ -18,9 +17,9 @@ public sealed class BackupJob
     public bool Enabled { get; set; } = true;
     public BackupMode Mode { get; set; } = BackupMode.Current;
     public DateTime CreatedUtc { get; set; } = DateTime.UtcNow;
-    /// <summary>Cartella del lavoro sotto la destinazione; vuota finché il motore non la assegna alla prima esecuzione.</summary>
+    /// <summary>Vuota finché il motore non la assegna alla prima esecuzione.</summary>
     public string DestinationFolderName { get; set; } = "";
-    /// <summary>Il set dei nomi di cartella principale che le sorgenti occupano nel backup.</summary>
+    /// <summary>I nomi di cartella principale delle sorgenti nel backup.</summary>
     public HashSet<string> SourceKeys { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     public List<string> Sources { get; set; } = [];
     public DiskTarget DiskSource { get; set; } = new();
@@ -77,7 +76,6 @@ public sealed class ScheduleSpec
 public sealed class DestinationSpec
 {
     public DestinationKind Kind { get; set; } = DestinationKind.Folder;
-    /// <summary>Cartella (Folder) o percorso sul volume esterno (External).</summary>
     public string Path { get; set; } = "";
     public string? VolumeSerial { get; set; }
     public string? VolumeLabel { get; set; }
@@ -94,7 +92,6 @@ public sealed class DestinationSpec
     };
 }
 
-/// <summary>Un disco intero o una partizione, riconosciuti anche se cambia il loro numero.</summary>
 public sealed class DiskTarget
 {
     public bool WholeDisk { get; set; } = true;
@@ -125,7 +122,6 @@ public static class BackupModes
         _ => "Contenuto",
     };
 
-    /// <summary>Modalità a catena: set completi, incrementali o differenziali in cartelle o ZIP.</summary>
     public static bool IsChain(BackupMode m) => m is BackupMode.Incremental or BackupMode.Differential or BackupMode.Full;
 
     public static bool IsFileLevel(BackupMode m) => m is not (BackupMode.DiskImage or BackupMode.Clone);

@@ -3,39 +3,38 @@ using Torvizo.Core.Common;
 
 namespace Torvizo.Core.Backup;
 
-/// <summary>Descrizione di un backup, nella sua cartella: chi lo ha fatto e da dove vengono i dati.</summary>
 public sealed class BackupInfo
 {
     public Guid JobId { get; set; }
     public string JobName { get; set; } = "";
     public BackupMode Mode { get; set; }
     public bool Encrypted { get; set; }
-    /// <summary>Backup cifrati: sale (base64) della chiave ricavata dalla password e il suo controllo (PasswordKey); da conservare tra le esecuzioni.</summary>
+    /// <summary>Sale (base64) e controllo della chiave (PasswordKey).</summary>
     public string? KeySalt { get; set; }
     public string? KeyCheck { get; set; }
-    /// <summary>Cartella principale nel backup → percorso reale da cui proviene.</summary>
+    /// <summary>Cartella principale nel backup → percorso reale.</summary>
     public Dictionary<string, string> Sources { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 }
 
-/// <summary>Un file di un punto di ripristino. Path è relativo, separato da '\'.</summary>
+/// <summary>Path è relativo, separato da '\'.</summary>
 public sealed class ManifestFile
 {
     public string Path { get; set; } = "";
     public long Size { get; set; }
     public DateTime MtimeUtc { get; set; }
-    /// <summary>SHA-256 del contenuto, esadecimale minuscolo.</summary>
+    /// <summary>SHA-256, esadecimale minuscolo.</summary>
     public string Hash { get; set; } = "";
-    /// <summary>Per le catene: il set (stamp) che contiene i dati del file.</summary>
+    /// <summary>Catene: lo stamp del set con i dati.</summary>
     public string? Set { get; set; }
 }
 
-/// <summary>Il contenuto di un punto di ripristino, in punti/&lt;stamp&gt;.json.</summary>
+/// <summary>punti/&lt;stamp&gt;.json</summary>
 public sealed class Manifest
 {
     public string Stamp { get; set; } = "";
     public BackupMode Mode { get; set; }
     public DateTime CreatedUtc { get; set; }
-    /// <summary>Per catene e immagini: il tipo di set scritto da questa esecuzione e quello da cui dipende.</summary>
+    /// <summary>Catene e immagini: il set scritto e quello da cui dipende.</summary>
     public ChainSetType? SetType { get; set; }
     public string? BaseStamp { get; set; }
     public StorageFormat? Format { get; set; }
@@ -50,14 +49,11 @@ public sealed class RestorePoint
     public string Stamp { get; set; } = "";
     public string Display { get; set; } = "";
     public BackupMode Mode { get; set; }
-    /// <summary>False quando i dati del punto non sono più completi.</summary>
+    /// <summary>False: dati non più completi.</summary>
     public bool Available { get; set; } = true;
 }
 
-/// <summary>
-/// Struttura della cartella di un lavoro: torvizo-backup.json, punti/&lt;stamp&gt;.json e una cartella
-/// di dati per modalità. Gli stamp sono l'ora UTC "yyyyMMdd-HHmmss".
-/// </summary>
+/// <summary>La cartella di un lavoro; gli stamp sono l'ora UTC "yyyyMMdd-HHmmss".</summary>
 public static class BackupLayout
 {
     public const string InfoFile = "torvizo-backup.json";
@@ -66,7 +62,7 @@ public static class BackupLayout
         SyncDir = "Sincronizzata", TrashDir = "Cestino", SetsDir = "Set", ImagesDir = "Immagini";
     private const string StampFormat = "yyyyMMdd-HHmmss";
 
-    /// <summary>Uno stamp nuovo, sempre successivo a quelli già presenti.</summary>
+    /// <summary>Sempre successivo a quelli già presenti.</summary>
     public static string NewStamp(string jobFolder)
     {
         var t = DateTime.UtcNow;
@@ -83,7 +79,7 @@ public static class BackupLayout
     public static BackupInfo? ReadInfo(string jobFolder) => JsonFile.Read<BackupInfo?>(Path.Combine(jobFolder, InfoFile), () => null);
     public static void WriteInfo(string jobFolder, BackupInfo info) => JsonFile.Write(Path.Combine(jobFolder, InfoFile), info);
 
-    /// <summary>Gli stamp dei punti presenti, dal più vecchio.</summary>
+    /// <summary>Dal più vecchio.</summary>
     public static List<string> Stamps(string jobFolder)
     {
         var dir = Path.Combine(jobFolder, PointsDir);
@@ -100,6 +96,5 @@ public static class BackupLayout
         JsonFile.Read<Manifest?>(ManifestPath(jobFolder, stamp), () => null)
         ?? throw new InvalidOperationException($"Il punto di ripristino {stamp} non è leggibile.");
 
-    /// <summary>Un percorso relativo del backup ('\') con il separatore di questo sistema.</summary>
     public static string ToDisk(string rel) => rel.Replace('\\', Path.DirectorySeparatorChar);
 }

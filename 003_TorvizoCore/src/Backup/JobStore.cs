@@ -9,7 +9,7 @@ public sealed class RunRecord
     public DateTime FinishedUtc { get; set; }
     public RunOutcome Outcome { get; set; }
     public string Message { get; set; } = "";
-    /// <summary>Registro dettagliato dell'esecuzione; nessuno per quelle saltate.</summary>
+    /// <summary>Nessuno per le esecuzioni saltate.</summary>
     public string? LogFile { get; set; }
 }
 
@@ -23,19 +23,15 @@ public sealed class JobState
 
 public sealed record BackupProgress(string Phase, int FilesDone, int FilesTotal, long BytesDone, long BytesTotal);
 
-/// <summary>Ciò che il motore chiede all'utente durante un'esecuzione.</summary>
 public interface IBackupInteraction
 {
-    /// <summary>La destinazione non è collegata: true se l'utente dice di averla inserita.</summary>
+    /// <summary>True se l'utente dice di averla inserita.</summary>
     Task<bool> AskInsertDestinationAsync(BackupJob job, CancellationToken ct);
     void ShowWaiting(BackupJob job, string message, CancellationTokenSource cancel);
     void HideWaiting(BackupJob job);
 }
 
-/// <summary>
-/// I lavori (AppPaths.JobsFile), il loro stato e lo storico delle esecuzioni (accanto, in
-/// jobs-state.json). Si può usare da qualunque thread; Get restituisce sempre una copia.
-/// </summary>
+/// <summary>Stato e storico in jobs-state.json; da qualunque thread; Get restituisce una copia.</summary>
 public sealed class JobStore
 {
     private const int MaxHistory = 500;
@@ -67,7 +63,6 @@ public sealed class JobStore
         lock (_sync) { var j = _jobs.FirstOrDefault(x => x.Id == id); return j is null ? null : Copy(j); }
     }
 
-    /// <summary>Aggiunge o sostituisce il lavoro con lo stesso Id, dopo Validate.</summary>
     public void Save(BackupJob job)
     {
         Validate(job);
@@ -80,7 +75,7 @@ public sealed class JobStore
         Changed?.Invoke();
     }
 
-    /// <summary>Toglie il lavoro; lo storico delle sue esecuzioni resta.</summary>
+    /// <summary>Lo storico resta.</summary>
     public void Delete(Guid id)
     {
         lock (_sync)
@@ -98,10 +93,9 @@ public sealed class JobStore
         lock (_sync) return _state.States.TryGetValue(id, out var s) ? Copy(s) : new JobState();
     }
 
-    /// <summary>Le esecuzioni, dalla più vecchia, anche dei lavori eliminati.</summary>
+    /// <summary>Dalla più vecchia, anche dei lavori eliminati.</summary>
     public IReadOnlyList<RunRecord> History { get { lock (_sync) return _state.History.Select(Copy).ToList(); } }
 
-    /// <summary>Registra un'esecuzione conclusa e aggiorna lo stato del suo lavoro.</summary>
     public void AddRun(RunRecord run)
     {
         lock (_sync)
@@ -118,7 +112,6 @@ public sealed class JobStore
         Changed?.Invoke();
     }
 
-    /// <summary>Rifiuta, con un messaggio per l'utente, ciò che non si può salvare.</summary>
     public static void Validate(BackupJob job)
     {
         if (string.IsNullOrWhiteSpace(job.Name)) throw new ArgumentException("Dai un nome al backup.");

@@ -3,7 +3,7 @@ using Torvizo.Core.Disks;
 
 namespace Torvizo.Core.Backup;
 
-/// <summary>Avvia i lavori, uno alla volta: a richiesta e secondo la pianificazione (mai quelli disattivati).</summary>
+/// <summary>Avvia i lavori attivi, uno alla volta.</summary>
 public sealed class Scheduler : IDisposable
 {
     private readonly JobStore _jobs;
@@ -121,7 +121,6 @@ public sealed class Scheduler : IDisposable
         }
     }
 
-    /// <summary>Lavori continui: osservatori sulle sorgenti segnano l'ora dell'ultima modifica.</summary>
     private void RefreshWatchers()
     {
         var jobs = _jobs.Jobs.Where(j => j.Enabled && j.Schedule.Kind == ScheduleKind.Continuous).ToList();

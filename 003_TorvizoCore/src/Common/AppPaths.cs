@@ -1,6 +1,5 @@
 namespace Torvizo.Core.Common;
 
-/// <summary>Cartelle e file dei dati di Torvizo; le cartelle vengono create subito.</summary>
 public sealed class AppPaths
 {
     public AppPaths(string root, string? logsDir = null)
@@ -12,7 +11,6 @@ public sealed class AppPaths
         Log.SetFile(AppLogFile);
     }
 
-    /// <summary>Cartella dati predefinita quando non si indica --data.</summary>
     public static string DefaultRoot => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Torvizo");
 
     public string Root { get; }

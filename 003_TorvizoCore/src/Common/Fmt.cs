@@ -2,13 +2,12 @@ using System.Globalization;
 
 namespace Torvizo.Core.Common;
 
-/// <summary>Testi per l'utente: dimensioni, durate e nomi di file validi su Windows.</summary>
 public static class Fmt
 {
     private static readonly CultureInfo It = CultureInfo.GetCultureInfo("it-IT");
     private static readonly string[] Units = ["B", "KB", "MB", "GB", "TB", "PB"];
 
-    /// <summary>1536 → "1,5 KB"; sotto i 1024 byte il numero esatto.</summary>
+    /// <summary>1536 → "1,5 KB".</summary>
     public static string Bytes(long bytes)
     {
         double v = bytes;
@@ -26,7 +25,6 @@ public static class Fmt
         return $"{t.Seconds} s";
     }
 
-    /// <summary>Un nome utilizzabile come cartella su Windows: caratteri vietati sostituiti da '_'.</summary>
     public static string SafeFileName(string name)
     {
         var chars = (name ?? "").Select(c => c < 32 || "<>:\"/\\|?*".Contains(c) ? '_' : c).ToArray();

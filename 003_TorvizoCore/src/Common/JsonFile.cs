@@ -3,7 +3,6 @@ using System.Text.Json.Serialization;
 
 namespace Torvizo.Core.Common;
 
-/// <summary>File JSON di configurazione e di stato, sempre riscritti per intero.</summary>
 public static class JsonFile
 {
     public static JsonSerializerOptions Options { get; } = new()
@@ -12,7 +11,6 @@ public static class JsonFile
         Converters = { new JsonStringEnumConverter(), new Json.IgnoreCaseSetConverter() },
     };
 
-    /// <summary>Il contenuto del file, o fallback() se manca o non si legge.</summary>
     public static T Read<T>(string path, Func<T> fallback)
     {
         try
@@ -27,7 +25,7 @@ public static class JsonFile
         }
     }
 
-    /// <summary>Scrive in un file temporaneo accanto e poi lo sostituisce, così un'interruzione non lascia un file a metà.</summary>
+    /// <summary>Via a temporary file, so an interruption leaves no half file.</summary>
     public static void Write<T>(string path, T value)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);

@@ -3,10 +3,7 @@ using System.Text;
 
 namespace Torvizo.Core.Common;
 
-/// <summary>
-/// Protezione reversibile delle password salvate nei lavori (AES-GCM con una chiave casuale
-/// conservata nel profilo dell'utente): nel file dei lavori non compare mai la password in chiaro.
-/// </summary>
+/// <summary>Reversible protection of stored passwords: AES-GCM with a random key in the user's profile.</summary>
 public static class Secrets
 {
     private const string Prefix = "tvz1:";
@@ -22,7 +19,6 @@ public static class Secrets
         return Prefix + Convert.ToBase64String([.. nonce, .. tag, .. cipher]);
     }
 
-    /// <summary>Restituisce la password; InvalidOperationException se il dato non è stato protetto su questo PC.</summary>
     public static string Unprotect(string protectedText)
     {
         try

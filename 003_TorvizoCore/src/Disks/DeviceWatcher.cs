@@ -2,7 +2,7 @@ using Torvizo.Core.Common;
 
 namespace Torvizo.Core.Disks;
 
-/// <summary>Segnala quando l'insieme dei volumi collegati cambia (controllando VolumeList ogni pochi secondi).</summary>
+/// <summary>Segnala quando l'insieme dei volumi collegati cambia.</summary>
 public sealed class DeviceWatcher : IDisposable
 {
     private Timer? _timer;
@@ -11,7 +11,6 @@ public sealed class DeviceWatcher : IDisposable
     /// <summary>Dal thread del controllo.</summary>
     public event Action? Changed;
 
-    /// <summary>Avvia il controllo (una volta sola).</summary>
     public void Start()
     {
         if (_timer is not null) return;

@@ -2,7 +2,6 @@ namespace Torvizo.Core.Disks;
 
 public enum HealthState { Unknown, Healthy, Warning, Unhealthy }
 
-/// <summary>Stato di salute di un disco (SMART e contatori di affidabilità).</summary>
 public sealed class DiskHealthReport
 {
     public HealthState Health { get; init; }

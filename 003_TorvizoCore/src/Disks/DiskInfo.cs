@@ -2,7 +2,6 @@ namespace Torvizo.Core.Disks;
 
 public enum PartitionStyle { Raw, Mbr, Gpt }
 
-/// <summary>Un disco fisico come lo vede Windows.</summary>
 public sealed class DiskInfo
 {
     public int Number { get; init; }
@@ -20,26 +19,24 @@ public sealed class DiskInfo
     public List<PartitionEntry> Partitions { get; init; } = [];
 }
 
-/// <summary>Una partizione di un disco; Volume è null quando non contiene un volume.</summary>
 public sealed class PartitionEntry
 {
     public int PartitionNumber { get; init; }
     public char? DriveLetter { get; init; }
     public PartitionVolume? Volume { get; init; }
     public string TypeDescription { get; init; } = "";
-    /// <summary>Partizione di sistema (EFI o riservata).</summary>
+    /// <summary>EFI o riservata.</summary>
     public bool IsSystem { get; init; }
-    /// <summary>Partizione che contiene Windows.</summary>
+    /// <summary>Contiene Windows.</summary>
     public bool IsBoot { get; init; }
     public bool IsActive { get; init; }
     public long Offset { get; init; }
     public long Size { get; init; }
-    /// <summary>\\?\Volume{guid}\, stabile anche se cambia la lettera.</summary>
+    /// <summary>\\?\Volume{guid}\</summary>
     public string VolumeGuidPath { get; init; } = "";
 }
 
 /// <summary>FileSystem vuoto: non formattato.</summary>
 public sealed record PartitionVolume(string Label, string FileSystem, long Free, string Serial);
 
-/// <summary>Il dispositivo rifiuta la scrittura (attributo, criterio o protezione fisica).</summary>
 public sealed class DeviceWriteProtectedException(string message) : Exception(message);

@@ -2,7 +2,6 @@ using Torvizo.Core.Backup;
 
 namespace Torvizo.Core.Disks;
 
-/// <summary>Il disco o la partizione scelti in un lavoro, riconosciuti anche se cambia il numero del disco.</summary>
 public static class DiskTargets
 {
     public static DiskTarget FromDisk(DiskInfo disk) =>
@@ -13,7 +12,7 @@ public static class DiskTargets
         WholeDisk = false, DiskSize = disk.Size, DiskSerial = disk.Serial, DiskName = disk.FriendlyName, VolumeGuidPath = part.VolumeGuidPath,
     };
 
-    /// <summary>Il disco (e la partizione, null per il disco intero) collegati ora; un disco va riconosciuto senza ambiguità.</summary>
+    /// <summary>part null: il disco intero.</summary>
     public static (DiskInfo disk, PartitionEntry? part) Resolve(DiskManager disks, DiskTarget target)
     {
         var all = disks.ListDisks();

@@ -3,7 +3,7 @@ using static System.Buffers.Binary.BinaryPrimitives;
 
 namespace Torvizo.Core.Disks;
 
-/// <summary>FAT32 anche oltre i 32 GB che Windows rifiuta (fino a 2 TB): avvio e copia, FSInfo, due FAT, cartella principale.</summary>
+/// <summary>FAT32 anche oltre i 32 GB che Windows rifiuta (fino a 2 TB).</summary>
 public static class Fat32Formatter
 {
     private const int Sector = 512, Reserved = 32;

@@ -15,7 +15,6 @@ public sealed record ChkdskResult(string Summary, bool ErrorsFound);
 internal sealed record WriteProtectionState(bool IsOffline, bool IsRemovable, bool DiskReadOnly, IReadOnlyList<string> ReadOnlyVolumes,
     bool RemovableWritePolicy, bool MediaWritable);
 
-/// <summary>Protezione dalla scrittura, azzeramento, preparazione per l'uso.</summary>
 public sealed class RepairService(DiskManager disks)
 {
     public WriteProtectionDiagnosis Diagnose(int disk)
@@ -61,7 +60,6 @@ public sealed class RepairService(DiskManager disks)
             }
     }
 
-    /// <summary>Azzera, partiziona, formatta; restituisce la lettera.</summary>
     public char? PrepareForUse(int disk, string fileSystem, string label)
     {
         Wipe(disk, WipeMode.Quick, null, CancellationToken.None);

@@ -3,10 +3,7 @@ using System.Text.Json;
 
 namespace Torvizo.Core.Licensing;
 
-/// <summary>
-/// Client JSON del server delle licenze, all'indirizzo in TORVIZO_LICENSE_URL (non impostato: non
-/// configurato). Ogni rifiuto o guasto diventa InvalidOperationException con il messaggio del server.
-/// </summary>
+/// <summary>Client del server delle licenze (TORVIZO_LICENSE_URL); ogni rifiuto diventa InvalidOperationException.</summary>
 public sealed class LicenseServer
 {
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
@@ -15,10 +12,9 @@ public sealed class LicenseServer
     private static string? BaseUrl =>
         Environment.GetEnvironmentVariable("TORVIZO_LICENSE_URL") is { Length: > 0 } u ? u.TrimEnd('/') + "/" : null;
 
-    /// <summary>Versione del consenso (rinuncia al recesso) accettato dal cliente, inviata con l'attivazione.</summary>
+    /// <summary>Versione del consenso (rinuncia al recesso) accettato dal cliente.</summary>
     public string Waiver { get; set; } = "";
 
-    /// <summary>L'acquisto è possibile solo con il server configurato.</summary>
     public static bool SalesOpen => BaseUrl is not null;
 
     public sealed class LatestInfo
@@ -29,7 +25,6 @@ public sealed class LicenseServer
         public string? Key { get; set; }
     }
 
-    /// <summary>Stato della licenza sul server (revoca, rinnovo); null se il server non ha nulla.</summary>
     public Task<LatestInfo?> LatestAsync(string key) =>
         PostAsync<LatestInfo>("latest", new { key, machineId = LicenseCodec.CurrentMachineId() }, default);
 

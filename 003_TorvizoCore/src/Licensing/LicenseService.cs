@@ -13,13 +13,9 @@ public sealed class LicenseStatus
     public DateTime? ExpiresUtc { get; init; }
 }
 
-/// <summary>
-/// La licenza di questo PC: la chiave sta in &lt;Root&gt;/license.lic e vale solo se autentica,
-/// emessa per questo PC e non scaduta; altrimenti restano solo le funzioni gratuite.
-/// </summary>
+/// <summary>La chiave sta in &lt;Root&gt;/license.lic.</summary>
 public sealed class LicenseService
 {
-    /// <summary>Sempre disponibili: backup e ripristino dei file.</summary>
     public static IReadOnlySet<Module> FreeModules { get; } = new HashSet<Module> { Module.Backup };
 
     private readonly string _file;
@@ -41,7 +37,7 @@ public sealed class LicenseService
 
     public event Action? LicenseChanged;
 
-    /// <summary>La chiave salvata se è autentica e di questo PC (anche scaduta: il server può rinnovarla).</summary>
+    /// <summary>Anche scaduta: il server può rinnovarla.</summary>
     public string? CurrentKey => _key;
 
     public LicenseStatus Status
@@ -79,7 +75,6 @@ public sealed class LicenseService
 
     public bool IsEnabled(Module module) => Status.Modules.Contains(module);
 
-    /// <summary>Attivazione senza rete: controlla la chiave e la salva.</summary>
     public void Activate(string key)
     {
         key = key.Trim();
@@ -91,7 +86,6 @@ public sealed class LicenseService
         LicenseChanged?.Invoke();
     }
 
-    /// <summary>Controlla la chiave, la fa attivare dal server per questo PC, poi la salva.</summary>
     public async Task ActivateAsync(string key, LicenseServer server)
     {
         key = key.Trim();
@@ -100,7 +94,6 @@ public sealed class LicenseService
         Activate(key);
     }
 
-    /// <summary>Toglie la licenza da questo PC: si torna all'edizione gratuita.</summary>
     public void Deactivate()
     {
         File.Delete(_file);

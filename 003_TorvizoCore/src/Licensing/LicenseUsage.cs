@@ -2,7 +2,7 @@ using Torvizo.Core.Common;
 
 namespace Torvizo.Core.Licensing;
 
-/// <summary>Tempo d'uso della prova da inviare al server: resta in &lt;Root&gt;/usage.json finché il server non lo accetta.</summary>
+/// <summary>Tempo d'uso della prova: resta in &lt;Root&gt;/usage.json finché il server non lo accetta.</summary>
 public sealed class LicenseUsage
 {
     private sealed record UsageFile(long PendingSeconds);
@@ -24,7 +24,6 @@ public sealed class LicenseUsage
         lock (_sync) Save(_pending += (long)time.TotalSeconds);
     }
 
-    /// <summary>Invia l'utilizzo in sospeso; se il server non lo accetta resta in sospeso (InvalidOperationException).</summary>
     public async Task FlushAsync(string? key, LicenseServer server, string appVersion, CancellationToken ct)
     {
         var sent = PendingSeconds;
@@ -35,7 +34,6 @@ public sealed class LicenseUsage
 
     private void Save(long pending)
     {
-        // Un file non scrivibile non ferma il contatore: il valore resta in memoria.
         try { JsonFile.Write(_file, new UsageFile(pending)); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Log.Warn("Registro di utilizzo non salvato: " + e.Message); }
     }

@@ -1,16 +1,15 @@
 namespace Torvizo.Core.Recovery;
 
-/// <summary>Un dispositivo letto a settori: un disco, una partizione, un'immagine.</summary>
 public abstract class BlockDevice : IDisposable
 {
     public abstract long Length { get; }
     public virtual int SectorSize => 512;
     public virtual string Description => GetType().Name;
 
-    /// <summary>Legge da un offset allineato al settore una quantità multipla del settore; restituisce i byte letti.</summary>
+    /// <summary>Offset e lunghezza allineati al settore.</summary>
     protected abstract int ReadAligned(long offset, Span<byte> buffer);
 
-    /// <summary>Legge da qualunque offset: allinea ai settori e chiama ReadAligned. Restituisce i byte letti (meno alla fine del dispositivo).</summary>
+    /// <summary>Da qualunque offset; meno byte alla fine del dispositivo.</summary>
     public int Read(long offset, Span<byte> buffer)
     {
         if (offset < 0) throw new ArgumentOutOfRangeException(nameof(offset));
@@ -30,7 +29,7 @@ public abstract class BlockDevice : IDisposable
     public virtual void Dispose() { }
 }
 
-/// <summary>Una finestra su un altro dispositivo (una partizione): gli offset partono da start. Non chiude il genitore.</summary>
+/// <summary>Non chiude il genitore.</summary>
 public sealed class SubDevice : BlockDevice
 {
     private readonly BlockDevice _parent;

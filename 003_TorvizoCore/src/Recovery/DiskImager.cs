@@ -13,7 +13,7 @@ public sealed class ImagingResult
     public long BytesRead { get; set; }
 }
 
-/// <summary>Copia a blocchi; i settori illeggibili diventano zeri.</summary>
+/// <summary>I settori illeggibili diventano zeri.</summary>
 public static class DiskImager
 {
     private const int Block = 1 << 20;

@@ -18,7 +18,6 @@ public sealed class PartitionInfo(int index, long offset, long length, string ty
     public override string ToString() => name;
 }
 
-/// <summary>Lettura delle tabelle MBR e GPT e riconoscimento del file system dal settore di avvio.</summary>
 public static class PartitionTable
 {
     internal static readonly (string Name, byte Mbr, Guid Gpt, string Text)[] Types =
@@ -64,7 +63,7 @@ public static class PartitionTable
             ? FileSystemType.Fat32 : FileSystemType.Fat;
     }
 
-    /// <summary>Numero di serie (XXXX-XXXX) ed etichetta dal settore di avvio.</summary>
+    /// <summary>Serial "XXXX-XXXX".</summary>
     internal static (string Serial, string Label) VolumeId(byte[] boot, FileSystemType type)
     {
         var (serialAt, labelAt) = type switch

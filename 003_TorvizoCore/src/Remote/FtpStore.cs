@@ -3,10 +3,7 @@ using FluentFTP;
 
 namespace Torvizo.Core.Remote;
 
-/// <summary>
-/// Destinazione FTP o FTPS (FluentFTP, TLS esplicito). Per FTPS il certificato del server è fissato sul
-/// lavoro con la sua impronta SHA-256: il primo visto è tenuto, uno diverso è rifiutato.
-/// </summary>
+/// <summary>FTP o FTPS (TLS esplicito); il certificato FTPS è fissato come la chiave SFTP.</summary>
 internal sealed class FtpStore : IRemoteStore
 {
     private readonly AsyncFtpClient _c;

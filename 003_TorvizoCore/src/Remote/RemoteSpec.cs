@@ -2,7 +2,6 @@ namespace Torvizo.Core.Remote;
 
 public enum RemoteProtocol { Sftp, Ftps, Ftp, WebDav, S3 }
 
-/// <summary>Destinazione remota; la password è salvata solo protetta (Secrets).</summary>
 public sealed class RemoteSpec
 {
     public RemoteProtocol Protocol { get; set; } = RemoteProtocol.Sftp;
@@ -13,7 +12,7 @@ public sealed class RemoteSpec
     public string Bucket { get; set; } = "";
     public string Region { get; set; } = "";
     public string? ProtectedPassword { get; set; }
-    /// <summary>Impronta della chiave del server SFTP vista la prima volta; una diversa viene rifiutata.</summary>
+    /// <summary>La prima vista; una diversa viene rifiutata.</summary>
     public string? HostKeyFingerprint { get; set; }
 
     public override string ToString() => Protocol switch

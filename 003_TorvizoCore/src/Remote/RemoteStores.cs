@@ -2,28 +2,23 @@ using Torvizo.Core.Common;
 
 namespace Torvizo.Core.Remote;
 
-/// <summary>Un file o una cartella sul server remoto.</summary>
 public sealed record RemoteEntry(string Name, bool IsFolder, long Size);
 
-/// <summary>
-/// Una destinazione remota collegata. I percorsi usano '/' e sono relativi alla cartella base
-/// (RemoteSpec.RemotePath).
-/// </summary>
+/// <summary>Percorsi con '/', relativi a RemoteSpec.RemotePath.</summary>
 public interface IRemoteStore : IDisposable
 {
-    /// <summary>Elementi direttamente sotto <paramref name="path"/>; una cartella che non esiste è vuota.</summary>
+    /// <summary>Una cartella che non esiste è vuota.</summary>
     List<RemoteEntry> List(string path, CancellationToken ct);
-    /// <summary>Carica un file, creando le cartelle che mancano.</summary>
+    /// <summary>Crea le cartelle che mancano.</summary>
     void Upload(string localFile, string remotePath, CancellationToken ct);
     void Download(string remotePath, string localFile, CancellationToken ct);
-    /// <summary>Elimina un file o una cartella con tutto il contenuto; ciò che non esiste è ignorato.</summary>
+    /// <summary>Con tutto il contenuto; ciò che non esiste è ignorato.</summary>
     void Delete(string remotePath, CancellationToken ct);
     void MakeFolder(string remotePath, CancellationToken ct);
 }
 
 public static class RemoteStores
 {
-    /// <summary>Si collega alla destinazione; gli errori di collegamento escono come eccezioni.</summary>
     public static IRemoteStore Create(RemoteSpec spec)
     {
         if (spec.Protocol != RemoteProtocol.S3 && string.IsNullOrWhiteSpace(spec.Host))
@@ -39,27 +34,24 @@ public static class RemoteStores
         };
     }
 
-    /// <summary>Unisce pezzi di percorso con '/', senza barre vuote ai lati.</summary>
     internal static string Join(params string[] parts) =>
         string.Join('/', parts.SelectMany(p => p.Split('/', StringSplitOptions.RemoveEmptyEntries)));
 
     internal static string Parent(string path) => path.LastIndexOf('/') is var i and > 0 ? path[..i] : "";
 
-    /// <summary>Ogni cartella del percorso, dalla prima: "a", "a/b", "a/b/c".</summary>
+    /// <summary>"a", "a/b", "a/b/c".</summary>
     internal static IEnumerable<string> Ancestry(string path)
     {
         var parts = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
         for (var i = 1; i <= parts.Length; i++) yield return string.Join('/', parts[..i]);
     }
 
-    /// <summary>Vero se l'impronta vista si può accettare: nessuna salvata, o la stessa.</summary>
     internal static bool Trusted(RemoteSpec spec, string seen) => spec.HostKeyFingerprint is null || spec.HostKeyFingerprint == seen;
 
     internal static Exception Refused(RemoteSpec spec, string seen) => new InvalidOperationException(
         $"L'identità del server {spec.Host} è cambiata (attesa {spec.HostKeyFingerprint}, ricevuta {seen}): " +
         "collegamento rifiutato. Se il server è stato davvero sostituito, reinserire la destinazione nel lavoro.");
 
-    /// <summary>Scrive il file locale passando da un file temporaneo, così un errore non lascia un file a metà.</summary>
     internal static void SaveTo(string localFile, Action<Stream> write)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(localFile))!);

@@ -5,10 +5,7 @@ using Amazon.S3.Transfer;
 
 namespace Torvizo.Core.Remote;
 
-/// <summary>
-/// Destinazione S3 (AWSSDK.S3): Host è l'endpoint (vuoto = Amazon), le cartelle sono prefissi delle chiavi
-/// e una cartella vuota è un oggetto "prefisso/" senza contenuto.
-/// </summary>
+/// <summary>Host è l'endpoint (vuoto = Amazon); una cartella vuota è un oggetto "prefisso/".</summary>
 internal sealed class S3Store : IRemoteStore
 {
     private readonly AmazonS3Client _c;

@@ -2,7 +2,6 @@ using Renci.SshNet;
 
 namespace Torvizo.Core.Remote;
 
-/// <summary>Destinazione SFTP (SSH.NET), con l'impronta SHA-256 della chiave del server fissata sul lavoro.</summary>
 internal sealed class SftpStore : IRemoteStore
 {
     private readonly SftpClient _c;

@@ -5,7 +5,6 @@ using System.Xml.Linq;
 
 namespace Torvizo.Core.Remote;
 
-/// <summary>Destinazione WebDAV su HttpClient (PROPFIND, MKCOL, PUT, GET, DELETE), autenticazione Basic.</summary>
 internal sealed class WebDavStore : IRemoteStore
 {
     private static readonly XNamespace Dav = "DAV:";

@@ -2,10 +2,9 @@ namespace Torvizo.Core.Rescue;
 
 public sealed record FileRescueResult(int Copied, int Failed, long Bytes, List<string> Errors);
 
-/// <summary>Copia di emergenza di cartelle su un altro volume: un file illeggibile non ferma gli altri.</summary>
 public static class FileRescue
 {
-    /// <summary>Ogni cartella finisce in target/&lt;nome della cartella&gt;; i file già presenti con la stessa dimensione e data si saltano.</summary>
+    /// <summary>Un file illeggibile non ferma gli altri; quelli già presenti uguali si saltano.</summary>
     public static FileRescueResult Copy(IReadOnlyList<string> folders, string target, IProgress<(long Done, long Total)>? progress, CancellationToken ct)
     {
         var files = new List<(string From, string To, long Size)>();

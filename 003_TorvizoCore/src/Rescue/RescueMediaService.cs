@@ -5,10 +5,7 @@ using Torvizo.Core.Disks;
 
 namespace Torvizo.Core.Rescue;
 
-/// <summary>
-/// Il supporto di emergenza: Windows PE alla radice, l'app in Torvizo/app, i driver in Torvizo/drivers,
-/// i lavori in Torvizo/data/jobs.json, i registri in Torvizo/Logs e Torvizo/manifest.json.
-/// </summary>
+/// <summary>Il supporto: Windows PE alla radice, Torvizo/app, drivers, data/jobs.json, Logs e manifest.json.</summary>
 public sealed class RescueMediaService(DiskManager disks, AppPaths paths)
 {
     /// <summary>Una chiavetta venduta come 8 GB ne contiene circa 7,5 miliardi di byte.</summary>
@@ -17,10 +14,8 @@ public sealed class RescueMediaService(DiskManager disks, AppPaths paths)
     private const string Launcher = "@echo off\r\nfor %%d in (C D E F G H I J K L M N O P Q R S T U V W Y Z) do " +
         "if exist %%d:\\Torvizo\\manifest.json (start \"\" %%d:\\Torvizo\\app\\Torvizo.exe --rescue & exit /b)\r\n";
 
-    /// <summary>La versione di questa app (principale.secondaria.revisione).</summary>
     public static string AppVersion => typeof(RescueMediaService).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
 
-    /// <summary>I volumi collegati con Torvizo/manifest.json.</summary>
     public static IEnumerable<RescueMediaInfo> FindConnectedMedia()
     {
         foreach (var v in RescueHost.Volumes())
@@ -31,15 +26,12 @@ public sealed class RescueMediaService(DiskManager disks, AppPaths paths)
         }
     }
 
-    /// <summary>Un supporto di un'altra versione principale (o illeggibile) non si aggiorna: si ricrea.</summary>
     private static bool NeedsRebuild(string version) =>
         !Version.TryParse(version, out var v) || v.Major != Version.Parse(AppVersion).Major;
 
-    /// <summary>I dischi rimovibili di almeno 8 GB su cui si può creare la chiavetta.</summary>
     public List<DiskInfo> CandidateDisks() =>
         [.. disks.ListDisks().Where(d => d.IsRemovableBus && !d.IsProtected && !d.IsOffline && d.Size >= MinDiskBytes)];
 
-    /// <summary>Prepara in &lt;dati&gt;/rescue-build i file del supporto: Windows PE, questa app e, se chiesti, i driver del PC.</summary>
     public Task<RescueBuild> PrepareAsync(RescueOptions o, Action<string> status, Action<double> progress, CancellationToken ct) => Task.Run(() =>
     {
         progress(-1);
@@ -58,7 +50,6 @@ public sealed class RescueMediaService(DiskManager disks, AppPaths paths)
         return new RescueBuild(dir, o.Source, o.IncludeDrivers);
     }, ct);
 
-    /// <summary>Cancella il disco, crea una partizione FAT32 attiva e vi scrive il supporto.</summary>
     public void WriteUsb(int disk, RescueOptions o, RescueBuild build, string jobsFile, Action<string> status, Action<double> progress, CancellationToken ct)
     {
         if (!CandidateDisks().Any(d => d.Number == disk))
@@ -76,7 +67,7 @@ public sealed class RescueMediaService(DiskManager disks, AppPaths paths)
         WriteMedia(RescueHost.Root($"{letter}:"), o, build, jobsFile, status, progress, ct);
     }
 
-    /// <summary>Un'immagine ISO 9660 (con nomi Joliet) del supporto, avviabile se Windows PE porta boot/etfsboot.com.</summary>
+    /// <summary>Avviabile se Windows PE porta boot/etfsboot.com.</summary>
     public Task WriteIsoAsync(string path, RescueOptions o, RescueBuild build, string jobsFile, Action<string> status, Action<double> progress, CancellationToken ct) => Task.Run(() =>
     {
         status("Creazione dell'immagine ISO…");
@@ -100,7 +91,7 @@ public sealed class RescueMediaService(DiskManager disks, AppPaths paths)
         }
     }, ct);
 
-    /// <summary>Sostituisce l'app sul supporto con questa versione e vi copia i lavori; il resto resta com'è.</summary>
+    /// <summary>Sostituisce l'app e i lavori; il resto resta com'è.</summary>
     public void UpdateMedia(RescueMediaInfo media, RescueOptions o, string jobsFile, Action<double> progress, CancellationToken ct)
     {
         var m = RescueEnvironment.ReadManifest(media.TorvizoDir)
@@ -113,7 +104,7 @@ public sealed class RescueMediaService(DiskManager disks, AppPaths paths)
         WriteData(media.TorvizoDir, jobsFile, m with { AppVersion = AppVersion, LicenseKey = o.LicenseKey, TrialEndsUtc = o.TrialEndsUtc });
     }
 
-    /// <summary>Scrive il supporto nella cartella root (la radice di un volume, o la cartella della voce di avvio).</summary>
+    /// <summary>root: la radice di un volume, o la cartella della voce di avvio.</summary>
     internal void WriteMedia(string root, RescueOptions o, RescueBuild build, string jobsFile, Action<string> status, Action<double> progress, CancellationToken ct)
     {
         status("Copia dei file sul supporto…");
@@ -133,7 +124,6 @@ public sealed class RescueMediaService(DiskManager disks, AppPaths paths)
         JsonFile.Write(Path.Combine(torvizoDir, "manifest.json"), manifest);
     }
 
-    /// <summary>Copia una cartella sovrascrivendo; progress riceve la frazione di byte copiati.</summary>
     internal static void CopyTree(string from, string to, Action<double>? progress, CancellationToken ct)
     {
         var files = new DirectoryInfo(from).GetFiles("*", SearchOption.AllDirectories);

@@ -21,7 +21,6 @@ internal static class Gcm
     }
 }
 
-/// <summary>Uno stream da percorrere una volta sola, in lettura o in scrittura.</summary>
 public abstract class SequentialStream : Stream
 {
     public override bool CanSeek => false;
@@ -36,7 +35,7 @@ public abstract class SequentialStream : Stream
     public override void Write(ReadOnlySpan<byte> buffer) => throw new NotSupportedException();
 }
 
-/// <summary>Cifra ciò che vi si scrive in <c>output</c>; Dispose scrive l'ultimo blocco e chiude output.</summary>
+/// <summary>Dispose scrive l'ultimo blocco e chiude output.</summary>
 public sealed class EncryptStream : SequentialStream
 {
     private readonly Stream _out;
@@ -90,10 +89,7 @@ public sealed class EncryptStream : SequentialStream
     }
 }
 
-/// <summary>
-/// Decifra <c>input</c> mentre lo si legge. Dati alterati, troncati o non cifrati con questa chiave danno
-/// InvalidDataException (la password si controlla prima, con PasswordKey.Unlock).
-/// </summary>
+/// <summary>Dati alterati o troncati danno InvalidDataException.</summary>
 public sealed class DecryptStream : SequentialStream
 {
     private readonly Stream _in;

@@ -2,10 +2,7 @@ using System.Security.Cryptography;
 
 namespace Torvizo.Core.Security;
 
-/// <summary>
-/// La chiave AES-256 di un backup cifrato, ricavata dalla password con PBKDF2-SHA256 e un sale per
-/// lavoro, e il controllo (conservato col sale) che riconosce una password errata senza rivelare la chiave.
-/// </summary>
+/// <summary>Chiave AES-256 da PBKDF2-SHA256 e un sale per lavoro; Check riconosce una password errata.</summary>
 public static class PasswordKey
 {
     private const int Iterations = 600_000;
@@ -14,7 +11,7 @@ public static class PasswordKey
 
     public static string NewSalt() => Convert.ToBase64String(RandomNumberGenerator.GetBytes(16));
 
-    /// <summary>La chiave per password e sale (base64); l'ultima calcolata resta in memoria, perché il calcolo è lento di proposito.</summary>
+    /// <summary>L'ultima resta in memoria: il calcolo è lento di proposito.</summary>
     public static byte[] Derive(string password, string salt)
     {
         if (_last is { } c && c.Salt == salt && c.Password == password) return c.Key;
@@ -25,7 +22,6 @@ public static class PasswordKey
 
     public static string Check(byte[] key) => Convert.ToBase64String(HMACSHA256.HashData(key, "torvizo-password-check"u8));
 
-    /// <summary>La chiave, se la password corrisponde al controllo; altrimenti InvalidOperationException.</summary>
     public static byte[] Unlock(string? password, string salt, string check)
     {
         if (string.IsNullOrEmpty(password)) throw new InvalidOperationException("Serve la password");

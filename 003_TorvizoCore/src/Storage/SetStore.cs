@@ -26,7 +26,7 @@ public static class SetStore
         if (Directory.Exists(dir)) Directory.Delete(dir, true);
     }
 
-    /// <summary>Il contenuto in chiaro del file rel (percorso del backup, '\') nel set; key null se il set non è cifrato.</summary>
+    /// <summary>key null: set non cifrato.</summary>
     public static Stream OpenRead(string setsDir, string stamp, StorageFormat format, byte[]? key, string rel)
     {
         if (format == StorageFormat.Folder)
@@ -51,7 +51,6 @@ public static class SetStore
 
     internal static string EntryName(string rel) => rel.Replace('\\', '/');
 
-    /// <summary>Legge da inner e, chiuso, chiude anche l'archivio da cui viene.</summary>
     private sealed class OwnerStream(Stream inner, IDisposable owner) : SequentialStream
     {
         public override bool CanRead => true;
@@ -66,7 +65,6 @@ public static class SetStore
     }
 }
 
-/// <summary>Scrive un set nuovo, un file alla volta (vedi SetStore per il formato).</summary>
 public sealed class SetWriter : IDisposable
 {
     private readonly string _root;
@@ -83,7 +81,6 @@ public sealed class SetWriter : IDisposable
         if (format == StorageFormat.Zip) _zip = ZipFile.Open(_root, ZipArchiveMode.Create);
     }
 
-    /// <summary>Salva source come file rel; restituisce SHA-256 (esadecimale minuscolo) e lunghezza del contenuto.</summary>
     public (string Hash, long Size) Add(string rel, Stream source, DateTime mtimeUtc)
     {
         Stream dst;

@@ -1,9 +1,6 @@
 namespace Torvizo.Core.Backup;
 
-/// <summary>
-/// Copia aggiornata: Corrente/ uguale alle sorgenti; un file cambiato o tolto va prima in
-/// Storico/&lt;stamp&gt;/. L'ultimo stamp di storico eliminato resta in PurgedFile.
-/// </summary>
+/// <summary>Un file cambiato o tolto va prima in Storico/&lt;stamp&gt;/; l'ultimo stamp eliminato resta in PurgedFile.</summary>
 public static class CurrentMode
 {
     public const string PurgedFile = "storico-rimosso.txt";
@@ -13,19 +10,13 @@ public static class CurrentMode
         var history = Path.Combine(ctx.JobFolder, BackupLayout.HistoryDir, ctx.Stamp);
         var msg = LiveCopy.Run(ctx, BackupMode.Current, BackupLayout.CurrentDir,
             (file, rel) => FileOps.Move(file, Path.Combine(history, BackupLayout.ToDisk(rel))));
-        PurgeHistory(ctx.JobFolder, ctx.Job.Retention.KeepHistoryDays, BackupLayout.StampTime(ctx.Stamp));
+        var last = FileOps.PurgeStamps(Path.Combine(ctx.JobFolder, BackupLayout.HistoryDir),
+            BackupLayout.StampTime(ctx.Stamp).AddDays(-Math.Max(0, ctx.Job.Retention.KeepHistoryDays)));
+        if (last is not null && string.CompareOrdinal(last, PurgedStamp(ctx.JobFolder)) > 0) File.WriteAllText(Path.Combine(ctx.JobFolder, PurgedFile), last);
         return msg;
     }
 
-    /// <summary>Elimina le cartelle dello storico più vecchie di keepDays giorni prima di fromUtc.</summary>
-    public static void PurgeHistory(string jobFolder, int keepDays, DateTime fromUtc)
-    {
-        var last = FileOps.PurgeStamps(Path.Combine(jobFolder, BackupLayout.HistoryDir), fromUtc.AddDays(-Math.Max(0, keepDays)));
-        var file = Path.Combine(jobFolder, PurgedFile);
-        if (last is not null && string.CompareOrdinal(last, PurgedStamp(jobFolder)) > 0) File.WriteAllText(file, last);
-    }
-
-    /// <summary>Lo stamp più recente dello storico eliminato ("" se nessuno).</summary>
+    /// <summary>"" se nessuno.</summary>
     public static string PurgedStamp(string jobFolder)
     {
         var file = Path.Combine(jobFolder, PurgedFile);
@@ -33,7 +24,7 @@ public static class CurrentMode
     }
 }
 
-/// <summary>Specchio: Specchio/ uguale alle sorgenti, senza storico; resta solo l'ultimo punto.</summary>
+/// <summary>Senza storico; resta solo l'ultimo punto.</summary>
 public static class MirrorMode
 {
     public static string Run(RunContext ctx)
@@ -45,7 +36,7 @@ public static class MirrorMode
     }
 }
 
-/// <summary>Una cartella mantenuta uguale alle sorgenti; displace toglie la versione da sostituire o eliminare.</summary>
+/// <summary>displace toglie la versione da sostituire o eliminare.</summary>
 internal static class LiveCopy
 {
     public static string Run(RunContext ctx, BackupMode mode, string dataDir, Action<string, string> displace)

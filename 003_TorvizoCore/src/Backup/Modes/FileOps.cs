@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 
 namespace Torvizo.Core.Backup;
 
-/// <summary>Operazioni sui file delle modalità: copia con hash, spostamenti, collegamenti fisici.</summary>
 internal static class FileOps
 {
     public const string PartSuffix = ".tvzpart";
@@ -15,10 +14,7 @@ internal static class FileOps
         return Convert.ToHexStringLower(SHA256.HashData(s));
     }
 
-    /// <summary>
-    /// Scrive data in dest passando da un file temporaneo; restituisce lo SHA-256 dei byte scritti.
-    /// Con expectHash un contenuto diverso non arriva mai in dest (IOException).
-    /// </summary>
+    /// <summary>Via un file temporaneo; con expectHash un contenuto diverso non arriva mai in dest.</summary>
     public static string Write(Stream data, string dest, DateTime mtimeUtc, CancellationToken ct, string? expectHash = null)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
@@ -47,7 +43,6 @@ internal static class FileOps
         catch { File.Delete(tmp); throw; }
     }
 
-    /// <summary>Copia src in dest con la sua data di modifica; con verify rilegge la copia.</summary>
     public static string Copy(string src, string dest, bool verify, CancellationToken ct)
     {
         string hash;
@@ -63,10 +58,9 @@ internal static class FileOps
         File.Move(src, dest, true);
     }
 
-    /// <summary>Le date di modifica si confrontano con 2 secondi di tolleranza (FAT).</summary>
+    /// <summary>2 secondi di tolleranza (FAT).</summary>
     public static bool SameTime(DateTime a, DateTime b) => Math.Abs((a - b).TotalSeconds) < 2;
 
-    /// <summary>I file sotto root, per percorso relativo ('\').</summary>
     public static Dictionary<string, string> List(string root)
     {
         var d = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -76,7 +70,7 @@ internal static class FileOps
         return d;
     }
 
-    /// <summary>Crea le cartelle indicate sotto root e toglie quelle vuote che non ci sono più.</summary>
+    /// <summary>Toglie anche quelle vuote che non ci sono più.</summary>
     public static void SyncDirs(string root, IEnumerable<string> keep)
     {
         var set = new HashSet<string>(keep, StringComparer.OrdinalIgnoreCase);
@@ -86,7 +80,7 @@ internal static class FileOps
                 Directory.Delete(d);
     }
 
-    /// <summary>Toglie le cartelle-stamp sotto dir più vecchie di cutoff; restituisce l'ultima tolta.</summary>
+    /// <summary>Restituisce l'ultima tolta.</summary>
     public static string? PurgeStamps(string dir, DateTime cutoffUtc)
     {
         string? last = null;
@@ -101,7 +95,7 @@ internal static class FileOps
         return last;
     }
 
-    /// <summary>Collegamento fisico di existing in dest; dove il file system non lo permette, una copia.</summary>
+    /// <summary>Una copia dove il file system non permette il collegamento.</summary>
     public static void LinkOrCopy(string existing, string dest)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(dest)!);

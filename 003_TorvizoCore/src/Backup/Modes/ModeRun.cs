@@ -4,10 +4,7 @@ using Torvizo.Core.Common;
 
 namespace Torvizo.Core.Backup;
 
-/// <summary>
-/// La parte comune delle modalità a file: sorgenti, punto precedente, avanzamento, errori dei
-/// singoli file come avvisi, e alla fine il manifesto del punto.
-/// </summary>
+/// <summary>La parte comune delle modalità a file.</summary>
 internal sealed class ModeRun
 {
     private readonly Stopwatch _sinceReport = Stopwatch.StartNew();
@@ -34,7 +31,6 @@ internal sealed class ModeRun
     public RunContext Ctx { get; }
     public SourceScan Scan { get; }
     public string? PrevStamp { get; }
-    /// <summary>I file del punto precedente, per percorso.</summary>
     public Dictionary<string, ManifestFile> Prev { get; }
     public Manifest Manifest { get; }
 
@@ -49,7 +45,7 @@ internal sealed class ModeRun
         _bytes += size;
     }
 
-    /// <summary>Un errore di I/O diventa un avviso (e il file resta fuori dal punto).</summary>
+    /// <summary>Un errore di I/O diventa un avviso.</summary>
     public void Try(string rel, Action work)
     {
         try { work(); }
@@ -75,7 +71,6 @@ internal sealed class ModeRun
         return hash;
     }
 
-    /// <summary>True se backupCopy è uguale al file (dimensione e data, o hash); hash è quello del contenuto.</summary>
     public bool Unchanged(SourceFile f, string backupCopy, out string hash)
     {
         hash = "";
@@ -91,7 +86,7 @@ internal sealed class ModeRun
         return true;
     }
 
-    /// <summary>Dal punto precedente se dimensione e data coincidono, altrimenti letto.</summary>
+    /// <summary>Dal punto precedente se dimensione e data coincidono.</summary>
     public string HashOf(string rel, string file)
     {
         var fi = new FileInfo(file);
@@ -105,7 +100,6 @@ internal sealed class ModeRun
         Manifest.Files.Add(new ManifestFile { Path = rel, Size = fi.Length, MtimeUtc = fi.LastWriteTimeUtc, Hash = hash });
     }
 
-    /// <summary>Scrive il manifesto e le sorgenti in torvizo-backup.json; restituisce il riepilogo.</summary>
     public string Finish(string extra = "")
     {
         BackupLayout.WriteManifest(Ctx.JobFolder, Manifest);

@@ -1,9 +1,6 @@
 namespace Torvizo.Core.Backup;
 
-/// <summary>
-/// Snapshot: una cartella completa Snapshot/&lt;stamp&gt;/ per esecuzione; i file invariati sono
-/// collegamenti fisici a quelli dello snapshot precedente. Restano gli ultimi Retention.KeepCount.
-/// </summary>
+/// <summary>Snapshot/&lt;stamp&gt;/ completa; i file invariati sono collegamenti fisici al precedente.</summary>
 public static class SnapshotMode
 {
     public static string Run(RunContext ctx)
@@ -29,7 +26,7 @@ public static class SnapshotMode
         FileOps.SyncDirs(data, r.Scan.Directories);
         var msg = r.Finish($", {linked} invariati");
 
-        // Restano gli ultimi KeepCount punti; cartelle senza punto (esecuzioni interrotte) si tolgono.
+        // Cartelle senza punto (esecuzioni interrotte) si tolgono.
         var stamps = BackupLayout.Stamps(ctx.JobFolder);
         var keep = stamps.TakeLast(Math.Max(1, ctx.Job.Retention.KeepCount)).ToHashSet();
         foreach (var s in stamps.Where(s => !keep.Contains(s))) File.Delete(BackupLayout.ManifestPath(ctx.JobFolder, s));

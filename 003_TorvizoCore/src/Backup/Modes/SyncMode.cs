@@ -4,9 +4,8 @@ using Torvizo.Core.Common;
 namespace Torvizo.Core.Backup;
 
 /// <summary>
-/// Sincronizzazione tra l'unica cartella sorgente e Sincronizzata/&lt;cartella&gt;: vince il lato
-/// più recente, un file tolto da un lato si toglie dall'altro (sync-stato.json ricorda l'ultima
-/// volta), le versioni sostituite o tolte vanno in Cestino/&lt;stamp&gt;/. Resta solo l'ultimo punto.
+/// Vince il lato più recente; un file tolto da un lato si toglie dall'altro (sync-stato.json ricorda
+/// l'ultima volta); le versioni sostituite o tolte vanno in Cestino/&lt;stamp&gt;/.
 /// </summary>
 public static class SyncMode
 {
@@ -77,7 +76,6 @@ public static class SyncMode
         foreach (var (rel, full) in deletes)
             r.Step(rel, 0, () => { FileOps.Move(full, Path.Combine(trash, BackupLayout.ToDisk(rel))); ctx.Log.Info("Tolto " + rel); });
 
-        // Cartelle: le nuove si creano dall'altra parte, quelle tolte da un lato si tolgono (se vuote) dall'altro.
         var lastDirs = last.Directories.ToHashSet(StringComparer.OrdinalIgnoreCase);
         var dirsA = r.Scan.Directories.ToHashSet(StringComparer.OrdinalIgnoreCase);
         var dirsB = scanB.Directories.ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -107,7 +105,7 @@ public static class SyncMode
         return msg;
     }
 
-    /// <summary>Il lato della destinazione, letto con le stesse esclusioni della sorgente.</summary>
+    /// <summary>Con le stesse esclusioni della sorgente.</summary>
     private static SourceScan ScanSide(BackupJob job, string side, CancellationToken ct) => SourceReader.Scan(new BackupJob
     {
         Sources = [side], ExcludePatterns = job.ExcludePatterns, ExcludeSystemAndTemp = job.ExcludeSystemAndTemp,

@@ -3,30 +3,25 @@ using Torvizo.Core.Common;
 
 namespace Torvizo.Core.Backup.Sources;
 
-/// <summary>Un file da salvare: Rel è il percorso nel backup ('\'), FullPath dove leggerlo.</summary>
+/// <summary>Rel: il percorso nel backup ('\').</summary>
 public sealed record SourceFile(string Rel, string FullPath, long Size, DateTime MtimeUtc);
 
-/// <summary>Ciò che le sorgenti di un lavoro contengono ora.</summary>
 public sealed class SourceScan
 {
-    /// <summary>Cartella principale nel backup → percorso reale della sorgente.</summary>
+    /// <summary>Cartella principale nel backup → sorgente.</summary>
     public Dictionary<string, string> Tops { get; } = new(StringComparer.OrdinalIgnoreCase);
     public List<SourceFile> Files { get; } = [];
     public List<string> Directories { get; } = [];
-    /// <summary>Sorgenti o cartelle non leggibili (diventano avvisi dell'esecuzione).</summary>
+    /// <summary>Diventano avvisi.</summary>
     public List<string> Errors { get; } = [];
 }
 
-/// <summary>Legge le sorgenti di un lavoro applicando esclusioni e limiti.</summary>
 public static class SourceReader
 {
     private static readonly string[] SystemNames =
         ["$RECYCLE.BIN", "System Volume Information", "pagefile.sys", "hiberfil.sys", "swapfile.sys", "Thumbs.db", "desktop.ini", "Temp", "~$*", "*.tmp"];
 
-    /// <summary>
-    /// Ogni sorgente diventa una cartella (o un file) principale col suo nome; nomi uguali prendono
-    /// " (2)", " (3)" nell'ordine delle sorgenti. I percorsi letti passano da readRoot (la copia shadow).
-    /// </summary>
+    /// <summary>Nomi principali uguali prendono " (2)", " (3)"; readRoot: la copia shadow.</summary>
     public static SourceScan Scan(BackupJob job, CancellationToken ct, Func<string, string>? readRoot = null)
     {
         var scan = new SourceScan();
@@ -69,7 +64,7 @@ public static class SourceReader
             var childRel = rel + "\\" + e.Name;
             if (e is DirectoryInfo d)
             {
-                // I collegamenti (giunzioni) non si seguono, per non uscire dalla sorgente o girare in tondo.
+                // Giunzioni non seguite: si uscirebbe dalla sorgente o si girerebbe in tondo.
                 if (d.LinkTarget is not null || Excluded(job, d.Name, d.Attributes, 0)) continue;
                 scan.Directories.Add(childRel);
                 Walk(job, d, childRel, scan, ct);
@@ -86,6 +81,5 @@ public static class SourceReader
         return job.ExcludeSystemAndTemp && (attrs.HasFlag(FileAttributes.System) || SystemNames.Any(p => Matches(p, name)));
     }
 
-    /// <summary>Caratteri jolly * e ? sul nome, senza distinguere maiuscole e minuscole.</summary>
     public static bool Matches(string pattern, string name) => FileSystemName.MatchesSimpleExpression(pattern, name, ignoreCase: true);
 }

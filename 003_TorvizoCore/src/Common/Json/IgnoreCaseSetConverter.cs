@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace Torvizo.Core.Common.Json;
 
-/// <summary>Rilegge un HashSet di stringhe mantenendo il confronto senza maiuscole/minuscole (come BackupJob.SourceKeys).</summary>
+/// <summary>Keeps the case-insensitive comparer of BackupJob.SourceKeys.</summary>
 public sealed class IgnoreCaseSetConverter : JsonConverter<HashSet<string>>
 {
     public override HashSet<string> Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options) =>
