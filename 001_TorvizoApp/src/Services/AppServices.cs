@@ -9,15 +9,11 @@ using Torvizo.Phone;
 
 namespace Torvizo.App.Services;
 
-/// <summary>
-/// I servizi di Torvizo, creati una volta all'avvio e condivisi da tutte le pagine. Gli eventi
-/// destinati all'interfaccia arrivano sempre sul suo thread.
-/// </summary>
+/// <summary>I servizi di Torvizo, condivisi da tutte le pagine; gli eventi arrivano sul thread dell'interfaccia.</summary>
 public sealed class AppServices : IAsyncDisposable
 {
     private readonly Dispatcher _dispatcher;
-    private readonly UiInteraction _ui;
-    private readonly DeviceWatcher _watcher;
+    private readonly DeviceWatcher _watcher = new();
     private readonly string _settingsFile;
 
     public static AppServices Current { get; private set; } = null!;
@@ -29,8 +25,6 @@ public sealed class AppServices : IAsyncDisposable
     {
         _dispatcher = dispatcher;
         Paths = paths;
-        IsElevated = Elevation.IsElevated;
-        IsRescue = RescueEnvironment.IsWinPE || Environment.GetEnvironmentVariable("TORVIZO_FORCE_RESCUE") == "1";
         _settingsFile = Path.Combine(paths.Root, "settings.json");
         Settings = JsonFile.Read(_settingsFile, () => new AppSettings());
 
@@ -38,23 +32,16 @@ public sealed class AppServices : IAsyncDisposable
         License.LicenseChanged += () => OnUi(() => LicenseChanged?.Invoke());
         LicenseUsage = new LicenseUsage(paths);
 
-        _ui = new UiInteraction(dispatcher);
+        Interaction = new UiInteraction(dispatcher);
         Jobs = new JobStore(paths);
-        Engine = new BackupEngine(Jobs, paths, _ui, IsEnabled);
+        Engine = new BackupEngine(Jobs, paths, Interaction, IsEnabled);
         Engine.Progress += (id, p) => OnUi(() => JobProgress?.Invoke(id, p));
-        Engine.Completed += (id, run) => OnUi(() =>
-        {
-            JobCompleted?.Invoke(id, run);
-            if (run.Outcome is RunOutcome.Failed or RunOutcome.Warnings)
-                Notify(Jobs.Get(id)?.Name ?? "Backup", run.Message, true);
-        });
+        Engine.Completed += (id, run) => OnUi(() => JobCompleted?.Invoke(id, run));
 
-        _watcher = new DeviceWatcher();
         _watcher.Changed += () => OnUi(Devices.Raise);
         Scheduler = new Scheduler(Jobs, Engine, _watcher);
         _watcher.Start();
 
-        Disks = new DiskManager();
         Repair = new RepairService(Disks);
         RescueMedia = new RescueMediaService(Disks, paths);
         BootMenu = new BootMenuEntry(paths);
@@ -63,16 +50,15 @@ public sealed class AppServices : IAsyncDisposable
     }
 
     public AppPaths Paths { get; }
-    public bool IsElevated { get; }
-    /// <summary>Avviato dal supporto di emergenza (Windows PE) o con --rescue.</summary>
-    public bool IsRescue { get; }
+    public bool IsElevated { get; } = Elevation.IsElevated;
+    public bool IsRescue { get; } = RescueEnvironment.IsWinPE;
+    public UiInteraction Interaction { get; }
 
     public AppSettings Settings { get; }
     public void SaveSettings() => JsonFile.Write(_settingsFile, Settings);
 
     public TrayIcon? Tray { get; set; }
 
-    /// <summary>Fumetto nell'area di notifica, se le notifiche sono attive.</summary>
     public void Notify(string title, string text, bool warning) =>
         OnUi(() => { if (Settings.Notifications) Tray?.ShowBalloon(title, text, warning); });
 
@@ -83,7 +69,7 @@ public sealed class AppServices : IAsyncDisposable
     public event Action<Guid, RunRecord>? JobCompleted;
 
     public DeviceEvents Devices { get; } = new();
-    public DiskManager Disks { get; }
+    public DiskManager Disks { get; } = new();
     public RepairService Repair { get; }
     public RescueMediaService RescueMedia { get; }
     public BootMenuEntry BootMenu { get; }
@@ -97,7 +83,7 @@ public sealed class AppServices : IAsyncDisposable
     public PhoneServer? Phone { get; private set; }
     public event Action? PhoneServerChanged;
 
-    /// <summary>Dove vanno i backup dei telefoni (nella sottocartella "Telefoni"); null se non collegata.</summary>
+    /// <summary>Dove vanno i backup dei telefoni; null se non collegata.</summary>
     public ResolvedDestination? ResolvePhoneDestination() => Engine.Resolver.TryResolve(PhoneStore.Settings.Destination);
 
     public async Task StartPhoneServerAsync()
@@ -106,7 +92,7 @@ public sealed class AppServices : IAsyncDisposable
         if (Phone is null)
         {
             var server = new PhoneServer(PhoneStore, () => ResolvePhoneDestination()?.RootPath);
-            server.PairingRequested += req => OnUi(() => _ui.ShowPairing(req, server));
+            server.PairingRequested += req => OnUi(() => Interaction.ShowPairing(req, server));
             Phone = server;
         }
         await Phone.StartAsync();
@@ -136,7 +122,7 @@ public sealed class AppServices : IAsyncDisposable
     }
 }
 
-/// <summary>Collegamento e rimozione di dischi e volumi, segnalati sul thread dell'interfaccia.</summary>
+/// <summary>Collegamento e rimozione di dischi e volumi.</summary>
 public sealed class DeviceEvents
 {
     public event Action? Changed;

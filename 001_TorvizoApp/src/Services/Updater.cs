@@ -10,10 +10,7 @@ namespace Torvizo.App.Services;
 /// <summary>Una versione più recente annunciata dal manifesto.</summary>
 public sealed record UpdateInfo(string VersionText, string Date, string Notes, Uri InstallerUrl, string InstallerSha256);
 
-/// <summary>
-/// Canale degli aggiornamenti: il manifesto JSON (UpdateManifest) all'indirizzo in TORVIZO_UPDATE_URL;
-/// non impostato significa non configurato. L'installer può essere indicato relativo al manifesto.
-/// </summary>
+/// <summary>Canale degli aggiornamenti: il manifesto JSON all'indirizzo in TORVIZO_UPDATE_URL (non impostato = non configurato).</summary>
 public static class Updater
 {
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(60) };
@@ -25,10 +22,9 @@ public static class Updater
 
     private static Version Current => Normalize((Assembly.GetEntryAssembly() ?? typeof(Updater).Assembly).GetName().Version ?? new Version(1, 0));
 
-    /// <summary>La versione installata, es. "1.0.0".</summary>
     public static string CurrentText => Current.ToString(3);
 
-    /// <summary>La versione pubblicata se è più recente di quella installata, altrimenti null (anche senza canale).</summary>
+    /// <summary>La versione pubblicata se più recente di quella installata, altrimenti null.</summary>
     public static async Task<UpdateInfo?> CheckAsync(CancellationToken ct = default)
     {
         if (ManifestUrl is not { } url) return null;
@@ -40,7 +36,7 @@ public static class Updater
         return new UpdateInfo(m.Version, m.Date, m.Notes, new Uri(new Uri(url), m.Installer), m.InstallerSha256.Trim());
     }
 
-    /// <summary>Scarica l'installer in un file temporaneo (avanzamento 0–100) e ne controlla l'impronta SHA-256.</summary>
+    /// <summary>Scarica l'installer in un file temporaneo e ne controlla l'impronta SHA-256.</summary>
     public static async Task<string?> DownloadAsync(UpdateInfo info, IProgress<double> progress, CancellationToken ct)
     {
         var name = Path.GetFileName(info.InstallerUrl.LocalPath);

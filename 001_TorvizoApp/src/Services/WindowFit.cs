@@ -2,7 +2,7 @@ using System.Windows;
 
 namespace Torvizo.App.Services;
 
-/// <summary>Ogni finestra che si apre viene ristretta e spostata dentro l'area utile dello schermo.</summary>
+/// <summary>Ogni finestra aperta viene ristretta e spostata dentro l'area utile dello schermo.</summary>
 public static class WindowFit
 {
     public static void Register() =>

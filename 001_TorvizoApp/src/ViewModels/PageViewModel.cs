@@ -7,10 +7,7 @@ using Torvizo.Core.Disks;
 
 namespace Torvizo.App.ViewModels;
 
-/// <summary>
-/// Base di ogni pagina: titolo, riga di stato e le operazioni lunghe, eseguite fuori dal thread
-/// dell'interfaccia con avanzamento e annullamento.
-/// </summary>
+/// <summary>Base di ogni pagina: titolo, stato e operazioni lunghe fuori dal thread dell'interfaccia.</summary>
 public abstract partial class PageViewModel : ObservableObject
 {
     private const string ReadingDisks = "Lettura dei dischi…";
@@ -32,7 +29,6 @@ public abstract partial class PageViewModel : ObservableObject
     [NotifyCanExecuteChangedFor(nameof(CancelCommand))]
     private bool _isBusy;
     [ObservableProperty] private bool _progressIndeterminate;
-    /// <summary>Avanzamento 0–100 dell'operazione in corso.</summary>
     [ObservableProperty] private double _progress;
     [ObservableProperty] private string _progressText = "";
 
@@ -42,10 +38,7 @@ public abstract partial class PageViewModel : ObservableObject
         set => SetProperty(ref _status, value ?? "");
     }
 
-    /// <summary>
-    /// Runs work on a worker thread and never throws. Success clears the status unless keepStatus is
-    /// set or the work changed it; a failure leaves "Errore: …" and a cancellation "Operazione annullata".
-    /// </summary>
+    /// <summary>Runs work on a worker thread and never throws; success clears the status unless kept or changed by the work.</summary>
     protected async Task RunBusyAsync(string status, Func<CancellationToken, Task> work, bool indeterminate = false,
         bool keepStatus = false, bool keepScreenAwake = true)
     {
@@ -86,10 +79,9 @@ public abstract partial class PageViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(IsBusy))]
     private void Cancel() => _cts?.Cancel();
 
-    /// <summary>Aggiorna la barra di avanzamento; si può chiamare da qualunque thread.</summary>
+    /// <summary>Callable from any thread; dropped once the operation has ended.</summary>
     public void ReportProgress(double pct, string? text = null) => OnUi(() =>
     {
-        // A report that arrives after the operation ended is dropped.
         if (!IsBusy) return;
         ProgressIndeterminate = false;
         Progress = Math.Clamp(pct, 0, 100);
@@ -116,10 +108,7 @@ public abstract partial class PageViewModel : ObservableObject
         : t.TotalHours < 1 ? $"circa {Math.Ceiling(t.TotalMinutes):0} min"
         : $"circa {(int)t.TotalHours} h {t.Minutes} min";
 
-    /// <summary>
-    /// Registers where the disk list goes. Once listed (or while the page is shown) the list is
-    /// read again whenever a device is connected or removed, except during an operation.
-    /// </summary>
+    /// <summary>Where the disk list goes; re-read on device changes once listed or while shown, unless busy.</summary>
     protected void ShowsDisks(Action<List<DiskInfo>> show)
     {
         _showDisks = show;
@@ -135,7 +124,7 @@ public abstract partial class PageViewModel : ObservableObject
 
     private async Task ListDisksAsync(bool quiet)
     {
-        // A slower earlier listing that finishes after a newer one is discarded.
+        // A slower earlier listing finishing after a newer one is discarded.
         var load = ++_diskLoads;
         if (!quiet) Status = ReadingDisks;
         try
@@ -155,7 +144,7 @@ public abstract partial class PageViewModel : ObservableObject
     [DllImport("kernel32.dll")]
     private static extern uint SetThreadExecutionState(uint flags);
 
-    /// <summary>Keeps the PC and the screen awake while at least one operation runs (UI thread).</summary>
+    /// <summary>Keeps the PC and screen awake while any operation runs (UI thread).</summary>
     private static void KeepAwake(bool on)
     {
         if (!OperatingSystem.IsWindows()) return;

@@ -9,7 +9,7 @@ using Torvizo.Core.Recovery;
 
 namespace Torvizo.App.ViewModels;
 
-/// <summary>Recupero dati: scansione di un volume o di un disco intero, file esistenti ed eliminati, salvataggio altrove.</summary>
+/// <summary>Recupero dati: scansione di un volume o disco, file esistenti ed eliminati, salvataggio altrove.</summary>
 public sealed partial class RecoveryViewModel : PageViewModel
 {
     public override string Title => "Recupero dati";
@@ -26,7 +26,7 @@ public sealed partial class RecoveryViewModel : PageViewModel
 
     private readonly List<RecoverableRow> _all = [];
     private readonly Dictionary<RecoverableFile, BlockDevice> _deviceOf = [];
-    private readonly List<BlockDevice> _open = [];
+    private BlockDevice? _open;
 
     public RecoveryViewModel() => ShowsDisks(ShowSources);
 
@@ -73,13 +73,6 @@ public sealed partial class RecoveryViewModel : PageViewModel
             Rows.Add(r);
     }
 
-    private void CloseDevices()
-    {
-        foreach (var d in _open) d.Dispose();
-        _open.Clear();
-        _deviceOf.Clear();
-    }
-
     [RelayCommand]
     private Task Refresh() => LoadDisksAsync();
 
@@ -87,16 +80,16 @@ public sealed partial class RecoveryViewModel : PageViewModel
     private async Task Scan()
     {
         if (!RequireAdmin() || SelectedSource is not { } source) return;
-        CloseDevices();
+        _open?.Dispose();
+        _open = null;
+        _deviceOf.Clear();
         _all.Clear();
         Rows.Clear();
         var includeDeleted = IncludeDeleted;
         var found = new List<(BlockDevice dev, RecoverableFile file)>();
         await RunBusyAsync("Scansione in corso…", ct =>
         {
-            var dev = source.Open();
-            _open.Add(dev);
-            // Un disco intero si legge partizione per partizione.
+            var dev = _open = source.Open();
             var parts = source.IsWholeDisk
                 ? PartitionTable.Read(dev).Where(p => p.FileSystem != FileSystemType.Unknown)
                     .Select(p => (BlockDevice)new SubDevice(dev, p.Offset, p.Length, p.ToString())).ToList()
@@ -150,24 +143,5 @@ public sealed partial class RecoveryViewModel : PageViewModel
         }, indeterminate: true);
         Status = $"Recuperati {saved:N0} file in {target}" + (failed > 0 ? $", {failed} non recuperabili." : ".");
         Dialogs.Info("Recupero completato", Status);
-    }
-
-    /// <summary>Copia settore per settore della sorgente in un file, prima di insistere su un disco che si sta guastando.</summary>
-    [RelayCommand]
-    private async Task CreateImage()
-    {
-        if (!RequireAdmin() || SelectedSource is not { } source) return;
-        var path = Pickers.Save("Salva l'immagine", "Immagine disco (*.img)|*.img", "Recupero.img");
-        if (path is null) return;
-        ImagingResult? result = null;
-        await RunBusyAsync("Creazione immagine…", ct =>
-        {
-            using var dev = source.Open();
-            result = DiskImager.CreateImage(dev, path, new Progress<ImagingProgress>(p => ReportProgress(100.0 * p.Done / Math.Max(1, p.Total),
-                $"Copia {Fmt.Bytes(p.Done)} di {Fmt.Bytes(p.Total)} — settori illeggibili: {p.BadSectors}")), ct);
-            return Task.CompletedTask;
-        }, keepScreenAwake: false);
-        if (result is { Cancelled: false })
-            Dialogs.Info("Immagine creata", $"{path}\n{Fmt.Bytes(result.BytesRead)} copiati, {result.BadSectorOffsets.Count} settori illeggibili.");
     }
 }

@@ -40,7 +40,7 @@ public sealed partial class PhoneViewModel : PageViewModel
         _serverEnabled = s.Enabled;
         _destinationPath = s.Destination.Path;
         App.PhoneStore.Changed += () => OnUi(LoadDevices);
-        App.PhoneServerChanged += () => OnUi(UpdateServer);
+        App.PhoneServerChanged += UpdateServer;
         LoadDevices();
         UpdateServer();
     }
@@ -64,7 +64,7 @@ public sealed partial class PhoneViewModel : PageViewModel
         ? $"Server attivo sulla porta {p.Port}. Impronta del certificato: {p.Fingerprint}"
         : ServerEnabled ? "Server non avviato." : "Backup dei telefoni disattivato.";
 
-    /// <summary>Acceso o spento dall'interruttore: la scelta resta salvata per i prossimi avvii.</summary>
+    /// <summary>La scelta resta salvata per i prossimi avvii.</summary>
     partial void OnServerEnabledChanged(bool value) => _ = ApplyServerAsync(value);
 
     private async Task ApplyServerAsync(bool on)
@@ -134,7 +134,6 @@ public sealed partial class PhoneViewModel : PageViewModel
         Status = $"Backup di {phone.Name} completato: {result.Summary}.";
     }
 
-    /// <summary>Apre la pagina Ripristino, dove i backup dei telefoni compaiono tra le sorgenti.</summary>
     [RelayCommand]
     private void OpenBackups()
     {

@@ -31,14 +31,13 @@ public sealed partial class RescueShellViewModel : ObservableObject
         newValue.OnShown();
     }
 
-    /// <summary>Vero mentre una qualunque pagina sta lavorando.</summary>
     public bool IsAnyBusy => Pages.Any(p => p.IsBusy);
 
     public string BusyNotice => Pages.FirstOrDefault(p => p.IsBusy) is { } p
         ? $"\"{p.Title}\" è ancora in corso ({p.Status}). Attendi la fine o annullala prima di chiudere."
         : "";
 
-    /// <summary>Lo spegnimento è già partito: la finestra si chiude senza altre domande.</summary>
+    /// <summary>Spegnimento partito: la finestra si chiude senza domande.</summary>
     public bool IsShuttingDown { get; private set; }
 
     [RelayCommand]
