@@ -12,7 +12,6 @@ namespace Torvizo.App.Services;
 /// <summary>I servizi di Torvizo, condivisi da tutte le pagine; gli eventi arrivano sul thread dell'interfaccia.</summary>
 public sealed class AppServices : IAsyncDisposable
 {
-    private readonly Dispatcher _dispatcher;
     private readonly DeviceWatcher _watcher = new();
     private readonly string _settingsFile;
 
@@ -23,7 +22,6 @@ public sealed class AppServices : IAsyncDisposable
 
     private AppServices(Dispatcher dispatcher, AppPaths paths)
     {
-        _dispatcher = dispatcher;
         Paths = paths;
         _settingsFile = Path.Combine(paths.Root, "settings.json");
         Settings = JsonFile.Read(_settingsFile, () => new AppSettings());
@@ -83,7 +81,6 @@ public sealed class AppServices : IAsyncDisposable
     public PhoneServer? Phone { get; private set; }
     public event Action? PhoneServerChanged;
 
-    /// <summary>Dove vanno i backup dei telefoni; null se non collegata.</summary>
     public ResolvedDestination? ResolvePhoneDestination() => Engine.Resolver.TryResolve(PhoneStore.Settings.Destination);
 
     public async Task StartPhoneServerAsync()
@@ -115,14 +112,15 @@ public sealed class AppServices : IAsyncDisposable
         if (Phone is not null) await Phone.DisposeAsync();
     }
 
-    private void OnUi(Action action)
+    internal static void OnUi(Action action)
     {
-        if (_dispatcher.CheckAccess()) action();
-        else _dispatcher.BeginInvoke(action);
+        var dispatcher = System.Windows.Application.Current?.Dispatcher;
+        if (dispatcher is null || dispatcher.CheckAccess()) action();
+        else dispatcher.BeginInvoke(action);
     }
 }
 
-/// <summary>Collegamento e rimozione di dischi e volumi.</summary>
+/// <summary>Collegamento e rimozione di dischi e volumi, segnalati sul thread dell'interfaccia.</summary>
 public sealed class DeviceEvents
 {
     public event Action? Changed;

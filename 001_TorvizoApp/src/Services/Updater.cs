@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 
 namespace Torvizo.App.Services;
 
-/// <summary>Una versione più recente annunciata dal manifesto.</summary>
 public sealed record UpdateInfo(string VersionText, string Date, string Notes, Uri InstallerUrl, string InstallerSha256);
 
 /// <summary>Canale degli aggiornamenti: il manifesto JSON all'indirizzo in TORVIZO_UPDATE_URL (non impostato = non configurato).</summary>
@@ -32,8 +31,7 @@ public static class Updater
             ?? throw new InvalidOperationException("Il manifesto degli aggiornamenti è vuoto.");
         if (!Version.TryParse(m.Version, out var latest))
             throw new InvalidOperationException($"Versione non valida nel manifesto: \"{m.Version}\".");
-        if (Normalize(latest) <= Current) return null;
-        return new UpdateInfo(m.Version, m.Date, m.Notes, new Uri(new Uri(url), m.Installer), m.InstallerSha256.Trim());
+        return Normalize(latest) <= Current ? null : new UpdateInfo(m.Version, m.Date, m.Notes, new Uri(new Uri(url), m.Installer), m.InstallerSha256.Trim());
     }
 
     /// <summary>Scarica l'installer in un file temporaneo e ne controlla l'impronta SHA-256.</summary>

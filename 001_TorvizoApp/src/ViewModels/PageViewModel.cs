@@ -88,12 +88,7 @@ public abstract partial class PageViewModel : ObservableObject
         if (text is not null) ProgressText = text;
     });
 
-    protected static void OnUi(Action action)
-    {
-        var dispatcher = System.Windows.Application.Current?.Dispatcher;
-        if (dispatcher is null || dispatcher.CheckAccess()) action();
-        else dispatcher.BeginInvoke(action);
-    }
+    protected static void OnUi(Action action) => AppServices.OnUi(action);
 
     protected bool RequireAdmin()
     {
@@ -118,11 +113,9 @@ public abstract partial class PageViewModel : ObservableObject
         };
     }
 
-    protected Task LoadDisksAsync() => ListDisksAsync(quiet: false);
+    protected Task LoadDisksQuietlyAsync() => LoadDisksAsync(true);
 
-    protected Task LoadDisksQuietlyAsync() => ListDisksAsync(quiet: true);
-
-    private async Task ListDisksAsync(bool quiet)
+    protected async Task LoadDisksAsync(bool quiet = false)
     {
         // A slower earlier listing finishing after a newer one is discarded.
         var load = ++_diskLoads;

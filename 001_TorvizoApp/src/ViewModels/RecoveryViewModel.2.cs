@@ -111,7 +111,7 @@ public sealed partial class RecoveryViewModel : PageViewModel
             _all.Add(new RecoverableRow(f));
         }
         ApplyFilter();
-        if (!Status.StartsWith("Errore") && !Status.StartsWith("Operazione annullata"))
+        if (Status == "")
             Status = $"{_all.Count:N0} file trovati, {_all.Count(r => r.File.IsDeleted):N0} eliminati.";
     }
 

@@ -64,7 +64,6 @@ public sealed partial class PhoneViewModel : PageViewModel
         ? $"Server attivo sulla porta {p.Port}. Impronta del certificato: {p.Fingerprint}"
         : ServerEnabled ? "Server non avviato." : "Backup dei telefoni disattivato.";
 
-    /// <summary>La scelta resta salvata per i prossimi avvii.</summary>
     partial void OnServerEnabledChanged(bool value) => _ = ApplyServerAsync(value);
 
     private async Task ApplyServerAsync(bool on)
@@ -80,8 +79,7 @@ public sealed partial class PhoneViewModel : PageViewModel
     [RelayCommand]
     private void BrowseDestination()
     {
-        var folder = Pickers.Folder("Cartella per i backup dei telefoni");
-        if (folder is null) return;
+        if (Pickers.Folder("Cartella per i backup dei telefoni") is not { } folder) return;
         var s = App.PhoneStore.Settings;
         s.Destination = new DestinationSpec { Kind = DestinationKind.Folder, Path = folder };
         App.PhoneStore.SaveSettings(s);
@@ -91,12 +89,8 @@ public sealed partial class PhoneViewModel : PageViewModel
     [RelayCommand]
     private void Pair()
     {
-        if (App.Phone is not { IsRunning: true } server)
-        {
-            Dialogs.Info("Server non attivo", "Attiva prima il backup dei telefoni.");
-            return;
-        }
-        App.Interaction.ShowPairing(server.CreateQrPairing(), server);
+        if (App.Phone is { IsRunning: true } server) App.Interaction.ShowPairing(server.CreateQrPairing(), server);
+        else Dialogs.Info("Server non attivo", "Attiva prima il backup dei telefoni.");
     }
 
     [RelayCommand]

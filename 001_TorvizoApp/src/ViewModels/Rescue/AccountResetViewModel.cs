@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Torvizo.App.Services;
+using Torvizo.Core.Common;
 using Torvizo.Core.Disks;
 using Torvizo.Core.Rescue;
 
@@ -11,6 +12,7 @@ namespace Torvizo.App.ViewModels.Rescue;
 public sealed record RescueDiskRow(DiskInfo Disk)
 {
     public int Number => Disk.Number;
+    public override string ToString() => $"Disco {Number}: {Disk.FriendlyName} — {Fmt.Bytes(Disk.Size)}";
 }
 
 /// <summary>Reimpostazione della password di un account locale di un'installazione di Windows.</summary>
