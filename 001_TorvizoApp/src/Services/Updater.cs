@@ -7,13 +7,9 @@ using System.Security.Cryptography;
 
 namespace Torvizo.App.Services;
 
-/// <summary>Una versione più recente annunciata dal manifesto.</summary>
 public sealed record UpdateInfo(string VersionText, string Date, string Notes, Uri InstallerUrl, string InstallerSha256);
 
-/// <summary>
-/// Canale degli aggiornamenti: il manifesto JSON (UpdateManifest) all'indirizzo in TORVIZO_UPDATE_URL;
-/// non impostato significa non configurato. L'installer può essere indicato relativo al manifesto.
-/// </summary>
+/// <summary>Canale degli aggiornamenti: il manifesto JSON all'indirizzo in TORVIZO_UPDATE_URL (non impostato = non configurato).</summary>
 public static class Updater
 {
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(60) };
@@ -25,10 +21,9 @@ public static class Updater
 
     private static Version Current => Normalize((Assembly.GetEntryAssembly() ?? typeof(Updater).Assembly).GetName().Version ?? new Version(1, 0));
 
-    /// <summary>La versione installata, es. "1.0.0".</summary>
     public static string CurrentText => Current.ToString(3);
 
-    /// <summary>La versione pubblicata se è più recente di quella installata, altrimenti null (anche senza canale).</summary>
+    /// <summary>La versione pubblicata se più recente di quella installata, altrimenti null.</summary>
     public static async Task<UpdateInfo?> CheckAsync(CancellationToken ct = default)
     {
         if (ManifestUrl is not { } url) return null;
@@ -36,11 +31,10 @@ public static class Updater
             ?? throw new InvalidOperationException("Il manifesto degli aggiornamenti è vuoto.");
         if (!Version.TryParse(m.Version, out var latest))
             throw new InvalidOperationException($"Versione non valida nel manifesto: \"{m.Version}\".");
-        if (Normalize(latest) <= Current) return null;
-        return new UpdateInfo(m.Version, m.Date, m.Notes, new Uri(new Uri(url), m.Installer), m.InstallerSha256.Trim());
+        return Normalize(latest) <= Current ? null : new UpdateInfo(m.Version, m.Date, m.Notes, new Uri(new Uri(url), m.Installer), m.InstallerSha256.Trim());
     }
 
-    /// <summary>Scarica l'installer in un file temporaneo (avanzamento 0–100) e ne controlla l'impronta SHA-256.</summary>
+    /// <summary>Scarica l'installer in un file temporaneo e ne controlla l'impronta SHA-256.</summary>
     public static async Task<string?> DownloadAsync(UpdateInfo info, IProgress<double> progress, CancellationToken ct)
     {
         var name = Path.GetFileName(info.InstallerUrl.LocalPath);
