@@ -144,4 +144,23 @@ public sealed partial class RecoveryViewModel : PageViewModel
         Status = $"Recuperati {saved:N0} file in {target}" + (failed > 0 ? $", {failed} non recuperabili." : ".");
         Dialogs.Info("Recupero completato", Status);
     }
+
+    /// <summary>Copia settore per settore della sorgente in un file, prima di insistere su un disco che si sta guastando.</summary>
+    [RelayCommand]
+    private async Task CreateImage()
+    {
+        if (!RequireAdmin() || SelectedSource is not { } source) return;
+        var path = Pickers.Save("Salva l'immagine", "Immagine disco (*.img)|*.img", "Recupero.img");
+        if (path is null) return;
+        ImagingResult? result = null;
+        await RunBusyAsync("Creazione immagine…", ct =>
+        {
+            using var dev = source.Open();
+            result = DiskImager.CreateImage(dev, path, new Progress<ImagingProgress>(p => ReportProgress(100.0 * p.Done / Math.Max(1, p.Total),
+                $"Copia {Fmt.Bytes(p.Done)} di {Fmt.Bytes(p.Total)} — settori illeggibili: {p.BadSectors}")), ct);
+            return Task.CompletedTask;
+        }, keepScreenAwake: false);
+        if (result is { Cancelled: false })
+            Dialogs.Info("Immagine creata", $"{path}\n{Fmt.Bytes(result.BytesRead)} copiati, {result.BadSectorOffsets.Count} settori illeggibili.");
+    }
 }
