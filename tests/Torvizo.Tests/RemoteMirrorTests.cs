@@ -39,7 +39,7 @@ public class RemoteMirrorTests
         Directory.CreateDirectory(loc.JobFolder);
         RemoteMirror.PrepareStaging(store, loc, job, ct);
         var service = new RestoreService(loc);
-        Assert.Equal(kept, service.ListPoints().Select(p => p.Stamp));
+        Assert.Equal(kept, service.ListPoints().Where(p => p.Available).Select(p => p.Stamp));
         RemoteMirror.HydrateForPoint(store, loc, job, kept[1], ct);
         var r = service.Restore(kept[1], new RestoreOptions { TargetFolder = e.T.Sub("out") }, new Progress<BackupProgress>(), ct);
         Assert.Equal(4, r.Restored);

@@ -136,7 +136,8 @@ public sealed class RestoreService
     };
 
     /// <summary>False quando i dati del punto non sono più completi.</summary>
-    private bool IsAvailable(string stamp, BackupMode mode) => mode switch
+    /// <summary>Un punto già sul server remoto ha lì i dati completi, anche se l'appoggio locale non li ha ancora scaricati.</summary>
+    private bool IsAvailable(string stamp, BackupMode mode) => OnServer(stamp) || mode switch
     {
         BackupMode.Current => string.CompareOrdinal(stamp, CurrentMode.PurgedStamp(_folder)) >= 0,
         BackupMode.Snapshot => Directory.Exists(Path.Combine(_folder, BackupLayout.SnapshotDir, stamp)),
@@ -145,6 +146,12 @@ public sealed class RestoreService
         BackupMode.DiskImage => Imaging.ImageStore.HasChain(_folder, stamp),
         _ => true,
     };
+
+    private bool OnServer(string stamp)
+    {
+        var list = Path.Combine(_folder, Remote.RemoteMirror.ServerPointsFile);
+        return File.Exists(list) && File.ReadAllLines(list).Contains(stamp);
+    }
 
     /// <summary>Un punto di una catena: la password si controlla prima di leggere, i dati vengono dai set.</summary>
     private ChainPointReader ChainReader(Manifest m, string? password)

@@ -10,6 +10,8 @@ namespace Torvizo.Core.Remote;
 /// </summary>
 public static class RemoteMirror
 {
+    /// <summary>Nell'appoggio: gli stamp dei punti presenti sul server, che vi hanno i dati completi.</summary>
+    public const string ServerPointsFile = "punti-sul-server.txt";
     private static readonly string[] DataDirs = [BackupLayout.SetsDir, BackupLayout.ImagesDir];
 
     /// <summary>La cartella del lavoro nell'appoggio locale.</summary>
@@ -22,6 +24,8 @@ public static class RemoteMirror
         Fetch(store, job.DestinationFolderName, loc.JobFolder, n => n == BackupLayout.InfoFile, ct);
         Fetch(store, RemoteStores.Join(job.DestinationFolderName, BackupLayout.PointsDir),
             Path.Combine(loc.JobFolder, BackupLayout.PointsDir), n => n.EndsWith(".json"), ct);
+        File.WriteAllLines(Path.Combine(loc.JobFolder, ServerPointsFile), store.List(RemoteStores.Join(job.DestinationFolderName, BackupLayout.PointsDir), ct)
+            .Where(e => e.Name.EndsWith(".json")).Select(e => Path.GetFileNameWithoutExtension(e.Name)));
     }
 
     /// <summary>Scarica i set che mancano al punto: quelli dei suoi file; per le immagini la catena fino alla base.</summary>
