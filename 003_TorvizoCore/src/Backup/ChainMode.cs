@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using Torvizo.Core.Backup.Sources;
 using Torvizo.Core.Common;
 using Torvizo.Core.Security;
@@ -48,7 +47,7 @@ public static class ChainMode
                     prev.TryGetValue(sf.Rel, out var old);
                     try
                     {
-                        if (old is not null && old.Size == sf.Size && (job.CompareByHash ? HashFile(sf.FullPath) == old.Hash : old.MtimeUtc == sf.MtimeUtc))
+                        if (old is not null && old.Size == sf.Size && (job.CompareByHash ? FileOps.Hash(sf.FullPath) == old.Hash : old.MtimeUtc == sf.MtimeUtc))
                             files.Add(new ManifestFile { Path = sf.Rel, Size = sf.Size, MtimeUtc = sf.MtimeUtc, Hash = old.Hash, Set = old.Set ?? basePoint!.Stamp });
                         else
                         {
@@ -159,7 +158,7 @@ public static class ChainMode
             try
             {
                 using var s = SetStore.OpenRead(setsDir, ctx.Stamp, ctx.Job.Archive.Format, key, f.Path);
-                if (Convert.ToHexStringLower(SHA256.HashData(s)) != f.Hash) ctx.Log.Warn($"Verifica: {f.Path} non corrisponde all'originale");
+                if (FileOps.Hash(s) != f.Hash) ctx.Log.Warn($"Verifica: {f.Path} non corrisponde all'originale");
             }
             catch (Exception e) when (e is IOException or InvalidDataException) { ctx.Log.Warn($"Verifica: {f.Path}: {e.Message}"); }
         }
@@ -183,12 +182,6 @@ public static class ChainMode
             BackupLayout.WriteInfo(folder, info);
         }
         return first;
-    }
-
-    private static string HashFile(string path)
-    {
-        using var s = File.OpenRead(path);
-        return Convert.ToHexStringLower(SHA256.HashData(s));
     }
 }
 

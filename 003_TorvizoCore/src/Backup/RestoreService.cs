@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 
 namespace Torvizo.Core.Backup;
 
@@ -57,10 +56,17 @@ public sealed class RestoreService
     public BackupInfo Info { get; }
 
     /// <summary>I punti di ripristino, dal più vecchio.</summary>
-    public List<RestorePoint> ListPoints() => BackupLayout.Stamps(_folder).Select(s => new RestorePoint
+    public List<RestorePoint> ListPoints()
     {
-        Stamp = s, Display = BackupLayout.Display(s), Mode = Info.Mode, Available = IsAvailable(s, Info.Mode),
-    }).ToList();
+        // Letti una volta per tutti i punti: quelli già sul server remoto e lo storico rimosso (Current).
+        var list = Path.Combine(_folder, Remote.RemoteMirror.ServerPointsFile);
+        var onServer = File.Exists(list) ? File.ReadAllLines(list).ToHashSet() : [];
+        var purged = Info.Mode == BackupMode.Current ? CurrentMode.PurgedStamp(_folder) : "";
+        return BackupLayout.Stamps(_folder).Select(s => new RestorePoint
+        {
+            Stamp = s, Display = BackupLayout.Display(s), Mode = Info.Mode, Available = onServer.Contains(s) || IsAvailable(s, Info.Mode, purged),
+        }).ToList();
+    }
 
     public Manifest LoadManifest(string stamp) => BackupLayout.ReadManifest(_folder, stamp);
 
@@ -116,7 +122,7 @@ public sealed class RestoreService
             try
             {
                 using var s = reader.Open(f);
-                if (Convert.ToHexStringLower(SHA256.HashData(s)) != f.Hash) result.Problems.Add("Contenuto danneggiato: " + f.Path);
+                if (FileOps.Hash(s) != f.Hash) result.Problems.Add("Contenuto danneggiato: " + f.Path);
             }
             catch (Exception e) when (e is FileNotFoundException or DirectoryNotFoundException) { result.Problems.Add("File mancante: " + f.Path); }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException) { result.Problems.Add($"{f.Path}: {e.Message}"); }
@@ -136,22 +142,16 @@ public sealed class RestoreService
     };
 
     /// <summary>False quando i dati del punto non sono più completi.</summary>
-    /// <summary>Un punto già sul server remoto ha lì i dati completi, anche se l'appoggio locale non li ha ancora scaricati.</summary>
-    private bool IsAvailable(string stamp, BackupMode mode) => OnServer(stamp) || mode switch
+    /// <summary>I dati del punto sono tutti qui (un punto già sul server remoto li ha lì, anche se l'appoggio non li ha ancora).</summary>
+    private bool IsAvailable(string stamp, BackupMode mode, string purged) => mode switch
     {
-        BackupMode.Current => string.CompareOrdinal(stamp, CurrentMode.PurgedStamp(_folder)) >= 0,
+        BackupMode.Current => string.CompareOrdinal(stamp, purged) >= 0,
         BackupMode.Snapshot => Directory.Exists(Path.Combine(_folder, BackupLayout.SnapshotDir, stamp)),
         BackupMode.Full or BackupMode.Incremental or BackupMode.Differential =>
             Common.JsonFile.Read<Manifest?>(BackupLayout.ManifestPath(_folder, stamp), () => null) is { } m && ChainStore.HasData(_folder, m),
         BackupMode.DiskImage => Imaging.ImageStore.HasChain(_folder, stamp),
         _ => true,
     };
-
-    private bool OnServer(string stamp)
-    {
-        var list = Path.Combine(_folder, Remote.RemoteMirror.ServerPointsFile);
-        return File.Exists(list) && File.ReadAllLines(list).Contains(stamp);
-    }
 
     /// <summary>Un punto di una catena: la password si controlla prima di leggere, i dati vengono dai set.</summary>
     private ChainPointReader ChainReader(Manifest m, string? password)

@@ -11,8 +11,10 @@ internal static class FileOps
     public static string Hash(string path)
     {
         using var s = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-        return Convert.ToHexStringLower(SHA256.HashData(s));
+        return Hash(s);
     }
+
+    public static string Hash(Stream s) => Convert.ToHexStringLower(SHA256.HashData(s));
 
     /// <summary>Via un file temporaneo; con expectHash un contenuto diverso non arriva mai in dest.</summary>
     public static string Write(Stream data, string dest, DateTime mtimeUtc, CancellationToken ct, string? expectHash = null)
