@@ -20,7 +20,8 @@ if ! up 24022; then
     [ -f $D/hostkey ] || ssh-keygen -q -t ed25519 -N '' -f $D/hostkey
     printf '%s\n' "Port 24022" "ListenAddress 127.0.0.1" "HostKey $D/hostkey" "PidFile $D/sshd.pid" \
         "UsePAM no" "PasswordAuthentication yes" "AllowUsers $U" "Subsystem sftp internal-sftp" > $D/sshd_config
-    /usr/sbin/sshd -f $D/sshd_config
+    # -D: daemon() fails where /dev/null is not a device; run in the background instead.
+    setsid nohup /usr/sbin/sshd -D -f $D/sshd_config -E $D/sshd.log >/dev/null 2>&1 &
 fi
 if ! up 24021; then
     [ -f $D/ftp.pem ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=127.0.0.1 \
