@@ -20,13 +20,7 @@ internal sealed class FtpStore : IRemoteStore
             seen = "SHA256:" + Convert.ToHexString(SHA256.HashData(e.Certificate.GetRawCertData()));
             e.Accept = RemoteStores.Trusted(spec, seen);
         };
-        try { RemoteStores.Wait(_c.Connect()); }
-        catch (Exception) when (seen is not null && !RemoteStores.Trusted(spec, seen))
-        {
-            _c.Dispose();
-            throw RemoteStores.Refused(spec, seen);
-        }
-        spec.HostKeyFingerprint ??= seen;
+        RemoteStores.ConnectPinned(spec, _c, () => RemoteStores.Wait(_c.Connect()), () => seen);
     }
 
     private string P(string path) => RemoteStores.Join(_base, path);

@@ -46,6 +46,26 @@ public static class RemoteStores
         for (var i = 1; i <= parts.Length; i++) yield return string.Join('/', parts[..i]);
     }
 
+    /// <summary>Host come indirizzo (https:// se manca lo schema), con Port se indicata.</summary>
+    internal static UriBuilder HostUrl(RemoteSpec spec)
+    {
+        var url = new UriBuilder(spec.Host.Contains("://") ? spec.Host.Trim() : "https://" + spec.Host.Trim());
+        if (spec.Port > 0) url.Port = spec.Port;
+        return url;
+    }
+
+    /// <summary>Collega: l'impronta vista la prima volta resta sul lavoro, una diversa dopo è rifiutata.</summary>
+    internal static void ConnectPinned(RemoteSpec spec, IDisposable client, Action connect, Func<string?> seen)
+    {
+        try { connect(); }
+        catch (Exception) when (seen() is { } s && !Trusted(spec, s))
+        {
+            client.Dispose();
+            throw Refused(spec, s);
+        }
+        spec.HostKeyFingerprint ??= seen();
+    }
+
     internal static bool Trusted(RemoteSpec spec, string seen) => spec.HostKeyFingerprint is null || spec.HostKeyFingerprint == seen;
 
     internal static Exception Refused(RemoteSpec spec, string seen) => new InvalidOperationException(

@@ -20,10 +20,8 @@ internal sealed class S3Store : IRemoteStore
         var config = new AmazonS3Config { RegionEndpoint = Amazon.RegionEndpoint.GetBySystemName(region) };
         if (!string.IsNullOrWhiteSpace(spec.Host))
         {
-            // Compatible services (MinIO, Backblaze, Wasabi…): path-style addresses and no optional checksums.
-            var url = new UriBuilder(spec.Host.Contains("://") ? spec.Host.Trim() : "https://" + spec.Host.Trim());
-            if (spec.Port > 0) url.Port = spec.Port;
-            config.ServiceURL = url.Uri.ToString();
+            // Servizi compatibili (MinIO, Backblaze, Wasabi…): indirizzi a percorso e niente checksum facoltativi.
+            config.ServiceURL = RemoteStores.HostUrl(spec).Uri.ToString();
             config.AuthenticationRegion = region;
             config.ForcePathStyle = true;
             config.RequestChecksumCalculation = RequestChecksumCalculation.WHEN_REQUIRED;

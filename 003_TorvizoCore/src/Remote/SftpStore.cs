@@ -17,13 +17,7 @@ internal sealed class SftpStore : IRemoteStore
             seen = "SHA256:" + e.FingerPrintSHA256;
             e.CanTrust = RemoteStores.Trusted(spec, seen);
         };
-        try { _c.Connect(); }
-        catch (Exception) when (seen is not null && !RemoteStores.Trusted(spec, seen))
-        {
-            _c.Dispose();
-            throw RemoteStores.Refused(spec, seen);
-        }
-        spec.HostKeyFingerprint ??= seen;
+        RemoteStores.ConnectPinned(spec, _c, _c.Connect, () => seen);
     }
 
     private string P(string path) => RemoteStores.Join(_base, path) is { Length: > 0 } p ? p : ".";

@@ -14,8 +14,7 @@ internal sealed class WebDavStore : IRemoteStore
 
     public WebDavStore(RemoteSpec spec, string password)
     {
-        var url = new UriBuilder(spec.Host.Contains("://") ? spec.Host.Trim() : "https://" + spec.Host.Trim());
-        if (spec.Port > 0) url.Port = spec.Port;
+        var url = RemoteStores.HostUrl(spec);
         url.Path = url.Path.TrimEnd('/') + "/";
         _root = url.Uri;
         _base = spec.RemotePath;
