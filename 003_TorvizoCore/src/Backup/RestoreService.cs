@@ -29,19 +29,6 @@ public sealed class VerifyResult
     public List<string> Problems { get; } = [];
 }
 
-/// <summary>Da dove leggere i dati dei file di un punto.</summary>
-internal interface IPointReader : IDisposable
-{
-    Stream Open(ManifestFile file);
-}
-
-/// <summary>Un punto i cui file sono file normali in una cartella del backup.</summary>
-internal sealed class FolderReader(Func<ManifestFile, string> locate) : IPointReader
-{
-    public Stream Open(ManifestFile file) => new FileStream(locate(file), FileMode.Open, FileAccess.Read, FileShare.Read);
-    public void Dispose() { }
-}
-
 /// <summary>Ripristino e verifica dei punti di un backup a file.</summary>
 public sealed class RestoreService
 {
@@ -75,7 +62,7 @@ public sealed class RestoreService
         var m = LoadManifest(stamp);
         var result = new RestoreResult();
         void Fail(string path, Exception e) { result.Failed++; result.Errors.Add($"{path}: {e.Message}"); }
-        using var reader = OpenPoint(m, o.Password);
+        var open = OpenPoint(m, o.Password);
         foreach (var d in m.Directories.Where(d => Selected(o.Selection, d)))
             try { Directory.CreateDirectory(Target(m, d, o.TargetFolder)); }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Fail(d, e); }
@@ -96,7 +83,7 @@ public sealed class RestoreService
                         && new FileInfo(target).Length == f.Size && FileOps.Hash(target) == f.Hash) { result.Skipped++; continue; }
                     if (o.Conflict == ConflictPolicy.Keep) target = FreeName(target);
                 }
-                using (var data = reader.Open(f)) FileOps.Write(data, target, f.MtimeUtc, ct, f.Hash);
+                using (var data = open(f)) FileOps.Write(data, target, f.MtimeUtc, ct, f.Hash);
                 result.Restored++;
                 result.Bytes += f.Size;
             }
@@ -111,7 +98,7 @@ public sealed class RestoreService
     {
         var m = LoadManifest(stamp);
         var result = new VerifyResult();
-        using var reader = OpenPoint(m, password);
+        var open = OpenPoint(m, password);
         long total = m.Files.Sum(f => f.Size), done = 0;
         foreach (var f in m.Files)
         {
@@ -121,7 +108,7 @@ public sealed class RestoreService
             result.Checked++;
             try
             {
-                using var s = reader.Open(f);
+                using var s = open(f);
                 if (FileOps.Hash(s) != f.Hash) result.Problems.Add("Contenuto danneggiato: " + f.Path);
             }
             catch (Exception e) when (e is FileNotFoundException or DirectoryNotFoundException) { result.Problems.Add("File mancante: " + f.Path); }
@@ -130,10 +117,10 @@ public sealed class RestoreService
         return result;
     }
 
-    /// <summary>Dove ogni modalità tiene i dati dei file di un punto; qui si aggiungono le altre modalità.</summary>
-    private IPointReader OpenPoint(Manifest m, string? password) => m.Mode switch
+    /// <summary>Da dove ogni modalità legge i dati dei file di un punto; qui si aggiungono le altre modalità.</summary>
+    private Func<ManifestFile, Stream> OpenPoint(Manifest m, string? password) => m.Mode switch
     {
-        BackupMode.Current => CurrentReader(m.Stamp),
+        BackupMode.Current => FromFiles(CurrentLocator(m.Stamp)),
         BackupMode.Mirror => InFolder(BackupLayout.MirrorDir),
         BackupMode.Snapshot => InFolder(Path.Combine(BackupLayout.SnapshotDir, m.Stamp)),
         BackupMode.Sync => InFolder(BackupLayout.SyncDir),
@@ -141,7 +128,6 @@ public sealed class RestoreService
         _ => throw new InvalidOperationException("Questo tipo di backup non si ripristina da qui: " + BackupModes.Name(m.Mode)),
     };
 
-    /// <summary>False quando i dati del punto non sono più completi.</summary>
     /// <summary>I dati del punto sono tutti qui (un punto già sul server remoto li ha lì, anche se l'appoggio non li ha ancora).</summary>
     private bool IsAvailable(string stamp, BackupMode mode, string purged) => mode switch
     {
@@ -154,32 +140,30 @@ public sealed class RestoreService
     };
 
     /// <summary>Un punto di una catena: la password si controlla prima di leggere, i dati vengono dai set.</summary>
-    private ChainPointReader ChainReader(Manifest m, string? password)
+    private Func<ManifestFile, Stream> ChainReader(Manifest m, string? password)
     {
         ChainStore.CheckPassword(_folder, password);
-        return new ChainPointReader(f => ChainStore.OpenFile(_folder, m, f, password));
+        return f => ChainStore.OpenFile(_folder, m, f, password);
     }
 
-    private sealed class ChainPointReader(Func<ManifestFile, Stream> open) : IPointReader
-    {
-        public Stream Open(ManifestFile file) => open(file);
-        public void Dispose() { }
-    }
+    /// <summary>Un punto i cui file sono file normali nel backup.</summary>
+    private static Func<ManifestFile, Stream> FromFiles(Func<ManifestFile, string> locate) =>
+        f => new FileStream(locate(f), FileMode.Open, FileAccess.Read, FileShare.Read);
 
-    private FolderReader InFolder(string dir) => new(f => Path.Combine(_folder, dir, BackupLayout.ToDisk(f.Path)));
+    private Func<ManifestFile, Stream> InFolder(string dir) => FromFiles(f => Path.Combine(_folder, dir, BackupLayout.ToDisk(f.Path)));
 
     /// <summary>
     /// Punto Si di una copia aggiornata: il file f è nel primo Storico/Sj con Sj &gt; Si che lo
     /// contiene (la versione sostituita dall'esecuzione Sj), altrimenti in Corrente/.
     /// </summary>
-    private FolderReader CurrentReader(string stamp)
+    private Func<ManifestFile, string> CurrentLocator(string stamp)
     {
         var history = Path.Combine(_folder, BackupLayout.HistoryDir);
         var later = Directory.Exists(history)
             ? Directory.GetDirectories(history).Select(d => Path.GetFileName(d)).Where(s => string.CompareOrdinal(s, stamp) > 0).Order(StringComparer.Ordinal).ToList()
             : [];
-        return new FolderReader(f => later.Select(s => Path.Combine(history, s, BackupLayout.ToDisk(f.Path))).FirstOrDefault(File.Exists)
-            ?? Path.Combine(_folder, BackupLayout.CurrentDir, BackupLayout.ToDisk(f.Path)));
+        return f => later.Select(s => Path.Combine(history, s, BackupLayout.ToDisk(f.Path))).FirstOrDefault(File.Exists)
+            ?? Path.Combine(_folder, BackupLayout.CurrentDir, BackupLayout.ToDisk(f.Path));
     }
 
     private static bool Selected(List<string>? selection, string path) => selection is null
