@@ -47,8 +47,7 @@ internal sealed class PhoneBackupFolder
         {
             if (Rel(phonePath) is not { } rel || !_listed.Add(rel)) return false;
             var f = new FileInfo(Disk(rel));
-            // FAT and exFAT disks keep times in 2 s or 10 ms steps: a closer time counts as the same.
-            if (f.Exists && f.Length == size && Math.Abs((f.LastWriteTimeUtc - mtimeUtc).TotalSeconds) < 2) { _unchanged++; return false; }
+            if (f.Exists && f.Length == size && FileOps.SameTime(f.LastWriteTimeUtc, mtimeUtc)) { _unchanged++; return false; }
             return true;
         }
     }
@@ -120,7 +119,7 @@ internal sealed class PhoneBackupFolder
                     }
                     var hash = _hashes.GetValueOrDefault(rel)
                         ?? (prev is not null && prev.TryGetValue(rel, out var p) && p.Size == fi.Length && p.MtimeUtc == fi.LastWriteTimeUtc
-                            ? p.Hash : HashFile(path));
+                            ? p.Hash : FileOps.Hash(path));
                     files.Add(new ManifestFile { Path = rel, Size = fi.Length, MtimeUtc = fi.LastWriteTimeUtc, Hash = hash });
                 }
             BackupLayout.WriteManifest(Folder, new Manifest { Stamp = Stamp, Mode = _mode, CreatedUtc = DateTime.UtcNow, Files = files });
@@ -130,10 +129,4 @@ internal sealed class PhoneBackupFolder
     }
 
     private string Disk(string rel) => Path.Combine(_data, BackupLayout.ToDisk(rel));
-
-    private static string HashFile(string path)
-    {
-        using var s = File.OpenRead(path);
-        return Convert.ToHexStringLower(SHA256.HashData(s));
-    }
 }
