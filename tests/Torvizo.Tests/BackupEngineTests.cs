@@ -103,6 +103,35 @@ public class BackupEngineTests
     }
 
     [Fact]
+    public void ZeroRetentionKeepsEveryHistoryAndSnapshot()
+    {
+        using (var e = TwoRuns(BackupMode.Current, out var job, j => j.Retention.KeepHistoryDays = 0))
+        {
+            var second = BackupLayout.Stamps(e.Folder(job))[1];
+            e.Run(job);
+            Assert.True(Directory.Exists(Path.Combine(e.Folder(job), "Storico", second)));
+        }
+        using var s = TwoRuns(BackupMode.Snapshot, out var snap, j => j.Retention.KeepCount = 0);
+        Assert.Equal(2, BackupLayout.Stamps(s.Folder(snap)).Count);
+    }
+
+    [Fact]
+    public async Task ACancelledMirrorRunLeavesAPointThatVerifies()
+    {
+        using var e = new EngineEnv();
+        EngineEnv.Write(e.Src("a.txt"), "uno");
+        var job = e.Job(BackupMode.Mirror);
+        e.Run(job);
+        EngineEnv.Write(e.Src("a.txt"), "uno cambiato", 1);
+        using var cts = new CancellationTokenSource();
+        // Dopo 200 ms la prima copia segnala l'avanzamento: lì si annulla.
+        e.Engine.Progress += (_, p) => { if (p.Phase == "Copia") cts.Cancel(); else if (p.Phase.StartsWith("Analisi")) Thread.Sleep(250); };
+        Assert.Equal(RunOutcome.Cancelled, (await e.Engine.RunAsync(job.Id, cts.Token)).Outcome);
+        var service = new RestoreService(new BackupLocation(e.Folder(job)));
+        Assert.True(service.Verify(Assert.Single(service.ListPoints()).Stamp, null, new Progress<BackupProgress>(), default).IsOk);
+    }
+
+    [Fact]
     public void SyncPropagatesNewerFilesAndDeletionsAndRefusesMassDeletion()
     {
         using var e = new EngineEnv();
@@ -186,5 +215,19 @@ public class BackupEngineTests
         insert = true;
         Assert.Equal(RunOutcome.Success, e.Run(job).Outcome);
         Assert.Equal(2, ui.Asked);
+    }
+
+    [Fact]
+    public void AMissingDestinationStartsItsUnlockerFirst()
+    {
+        using var e = new EngineEnv(new Insert(() => false));
+        EngineEnv.Write(e.Src("a.txt"), "uno");
+        var job = e.Job(BackupMode.Current, e.T.Sub("disk", "backup"));
+        var unlocker = e.T.Sub("sblocca.sh");
+        File.WriteAllText(unlocker, $"#!/bin/sh\nmkdir {e.T.Sub("disk")}\n");
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(unlocker, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        (job.Destination.AutoLaunchUnlocker, job.Destination.UnlockerPath) = (true, unlocker);
+        e.Jobs.Save(job);
+        Assert.Equal(RunOutcome.Success, e.Run(job).Outcome);
     }
 }

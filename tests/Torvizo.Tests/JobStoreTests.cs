@@ -17,6 +17,7 @@ public class JobStoreTests
         var store = new JobStore(new AppPaths(tmp.Path));
         var job = Job();
         store.Save(job);
+        Assert.Null(store.GetState(job.Id).LastOutcome);
         store.AddRun(new RunRecord { JobId = job.Id, StartedUtc = DateTime.UtcNow, FinishedUtc = DateTime.UtcNow, Outcome = RunOutcome.Success, Message = "ok" });
 
         var copy = store.Get(job.Id)!;
@@ -45,6 +46,13 @@ public class JobStoreTests
         Assert.Throws<ArgumentException>(() => JobStore.Validate(noVolume));
         var noHost = Job(); noHost.Destination = new DestinationSpec { Kind = DestinationKind.Remote };
         Assert.Throws<ArgumentException>(() => JobStore.Validate(noHost));
+
+        var noPassword = Job(); noPassword.Mode = BackupMode.Full; noPassword.Archive.Encrypt = true;
+        Assert.Throws<ArgumentException>(() => JobStore.Validate(noPassword));
+        var sync = Job(); sync.Mode = BackupMode.Sync; sync.Sources.Add("/tmp");
+        Assert.Throws<ArgumentException>(() => JobStore.Validate(sync));
+        sync.Sources = [typeof(JobStore).Assembly.Location];
+        Assert.Throws<ArgumentException>(() => JobStore.Validate(sync));
 
         var image = Job(); image.Mode = BackupMode.DiskImage; image.Sources.Clear();
         JobStore.Validate(image);

@@ -1,3 +1,5 @@
+using System.ComponentModel;
+using System.Diagnostics;
 using System.Globalization;
 using Torvizo.Core.Common;
 using Torvizo.Core.Disks;
@@ -113,10 +115,16 @@ public sealed class BackupEngine
         return run;
     }
 
-    /// <summary>Se manca la chiede o la attende; null: si salta.</summary>
+    /// <summary>Se manca avvia una volta il programma che la sblocca, poi la chiede o la attende; null: si salta.</summary>
     private async Task<ResolvedDestination?> ResolveAsync(BackupJob job, CancellationToken ct)
     {
         var dest = Resolver.TryResolve(job.Destination, job.Id);
+        if (dest is null && job.Destination is { AutoLaunchUnlocker: true, UnlockerPath: { } unlocker })
+        {
+            try { using var p = Process.Start(unlocker); await p.WaitForExitAsync(ct); }
+            catch (Win32Exception e) { Log.Warn($"Avvio di {unlocker}: {e.Message}"); }
+            dest = Resolver.TryResolve(job.Destination, job.Id);
+        }
         if (dest is not null || _interaction is null) return dest;
         if (job.PromptIfDestinationMissing)
         {

@@ -17,7 +17,7 @@ public sealed class JobState
 {
     public DateTime? LastAttemptUtc { get; set; }
     public DateTime? LastSuccessUtc { get; set; }
-    public RunOutcome LastOutcome { get; set; }
+    public RunOutcome? LastOutcome { get; set; }
     public string LastMessage { get; set; } = "";
 }
 
@@ -117,6 +117,9 @@ public sealed class JobStore
         if (string.IsNullOrWhiteSpace(job.Name)) throw new ArgumentException("Dai un nome al backup.");
         if (BackupModes.IsFileLevel(job.Mode) && job.Sources.Count == 0)
             throw new ArgumentException("Aggiungi almeno una cartella o un file da salvare.");
+        if (job.Archive.Encrypt && job.Archive.ProtectedPassword is null) throw new ArgumentException("Indica la password di cifratura.");
+        if (job.Mode == BackupMode.Sync && (job.Sources.Count != 1 || File.Exists(job.Sources[0])))
+            throw new ArgumentException("La sincronizzazione richiede una sola cartella sorgente.");
         if (job.Mode == BackupMode.Clone) return;
         var d = job.Destination;
         switch (d.Kind)

@@ -28,7 +28,7 @@ public static class SnapshotMode
 
         // Cartelle senza punto (esecuzioni interrotte) si tolgono.
         var stamps = BackupLayout.Stamps(ctx.JobFolder);
-        var keep = stamps.TakeLast(Math.Max(1, ctx.Job.Retention.KeepCount)).ToHashSet();
+        var keep = stamps.TakeLast(ctx.Job.Retention.KeepCount > 0 ? ctx.Job.Retention.KeepCount : stamps.Count).ToHashSet();
         foreach (var s in stamps.Where(s => !keep.Contains(s))) File.Delete(BackupLayout.ManifestPath(ctx.JobFolder, s));
         foreach (var d in Directory.GetDirectories(root).Where(d => !keep.Contains(Path.GetFileName(d))))
             Directory.Delete(d, true);
