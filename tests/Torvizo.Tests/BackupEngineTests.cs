@@ -100,19 +100,11 @@ public class BackupEngineTests
         e.Run(job);
         Assert.Equal(s.Skip(1), BackupLayout.Stamps(f).Take(1));
         Assert.Equal(2, Directory.GetDirectories(Path.Combine(f, "Snapshot")).Length);
-    }
-
-    [Fact]
-    public void ZeroRetentionKeepsEveryHistoryAndSnapshot()
-    {
-        using (var e = TwoRuns(BackupMode.Current, out var job, j => j.Retention.KeepHistoryDays = 0))
-        {
-            var second = BackupLayout.Stamps(e.Folder(job))[1];
-            e.Run(job);
-            Assert.True(Directory.Exists(Path.Combine(e.Folder(job), "Storico", second)));
-        }
-        using var s = TwoRuns(BackupMode.Snapshot, out var snap, j => j.Retention.KeepCount = 0);
-        Assert.Equal(2, BackupLayout.Stamps(s.Folder(snap)).Count);
+        job = e.Jobs.Get(job.Id)!;
+        job.Retention.KeepCount = 0;
+        e.Jobs.Save(job);
+        e.Run(job);
+        Assert.Equal(3, BackupLayout.Stamps(f).Count);
     }
 
     [Fact]

@@ -28,7 +28,8 @@ public class ChainModeTests
 
     private static string Read(string folder, Manifest point, string rel)
     {
-        using var s = ChainStore.OpenFile(folder, point, point.Files.Single(f => f.Path == rel), null);
+        using var sets = new Torvizo.Core.Storage.OpenSets();
+        using var s = ChainStore.Reader(folder, point, null, sets)(point.Files.Single(f => f.Path == rel));
         return new StreamReader(s).ReadToEnd();
     }
 
@@ -62,6 +63,29 @@ public class ChainModeTests
         Assert.Equal((ChainSetType?)ChainSetType.Differential, p3.SetType);
         Assert.Equal(s1, p3.BaseStamp);
         Assert.Equal("d3", Read(dst, p3, "src\\d.txt"));
+    }
+
+    private sealed class Sync(Action<BackupProgress> report) : IProgress<BackupProgress>
+    {
+        public void Report(BackupProgress p) => report(p);
+    }
+
+    [Fact]
+    public void ZipChainRestoresToItsSourcesFromOneOpenArchive()
+    {
+        using var e = new EngineEnv();
+        string[] names = ["a.txt", "b.txt"];
+        foreach (var n in names) EngineEnv.Write(e.Src(n), n);
+        var job = e.Job(BackupMode.Full);
+        e.Run(job);
+        var service = new RestoreService(new BackupLocation(e.Folder(job)));
+        Assert.Equal(e.Src(), service.Info.Sources["src"]);
+        var stamp = service.ListPoints()[0].Stamp;
+        var zip = Path.Combine(e.Folder(job), "Set", stamp + ".zip");
+        foreach (var n in names) File.Delete(e.Src(n));
+        // Tolto (su Windows: bloccato) dopo il primo file, l'archivio già aperto dà ancora il secondo.
+        var r = service.Restore(stamp, new RestoreOptions(), new Sync(p => { if (p.FilesDone == 1) try { File.Delete(zip); } catch (IOException) { } }), default);
+        Assert.Equal(2, r.Restored);
     }
 
     [Fact]

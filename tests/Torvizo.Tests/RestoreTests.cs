@@ -33,12 +33,12 @@ public class RestoreTests
         Assert.Equal("due", File.ReadAllText(e.T.Sub("out", "src", "sub", "b.txt")));
 
         if (mode != BackupMode.Current) return;
-        // Senza storico i punti precedenti non sono più completi.
+        // 0 = storico per sempre: i punti precedenti restano completi.
         job = e.Jobs.Get(job.Id)!;
         job.Retention.KeepHistoryDays = 0;
         e.Jobs.Save(job);
         e.Run(job);
-        Assert.Equal([false, false, true, true], service.ListPoints().Select(p => p.Available));
+        Assert.All(service.ListPoints(), p => Assert.True(p.Available));
     }
 
     [Fact]

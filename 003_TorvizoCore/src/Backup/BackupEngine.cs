@@ -146,9 +146,9 @@ public sealed class BackupEngine
     /// <summary>dest null: Clone, senza cartella del lavoro.</summary>
     private void Execute(BackupJob job, ResolvedDestination? dest, RunRecord run, CancellationToken ct)
     {
-        var jobFolder = dest is null ? "" : Prepare(job, dest);
         // Remota: l'appoggio riceve prima ciò che manca dei metadati del server, i dati nuovi vanno sul server dopo la modalità.
         using var remote = dest is not null && job.Destination.IsRemote ? RemoteStores.Create(job.Destination.Remote) : null;
+        var jobFolder = dest is null ? "" : Prepare(job, dest, remote, ct);
         if (remote is not null)
         {
             if (_jobs.Get(job.Id) is { } saved && saved.Destination.Remote.HostKeyFingerprint != job.Destination.Remote.HostKeyFingerprint)
@@ -202,13 +202,15 @@ public sealed class BackupEngine
         finally { log.Close(); }
     }
 
-    private string Prepare(BackupJob job, ResolvedDestination dest)
+    /// <summary>Alla prima esecuzione sceglie una cartella che non sia di un altro lavoro, anche sul server.</summary>
+    private string Prepare(BackupJob job, ResolvedDestination dest, IRemoteStore? remote, CancellationToken ct)
     {
         if (job.DestinationFolderName.Length == 0)
         {
             var name = Fmt.SafeFileName(job.Name);
             var folder = name;
-            for (var i = 2; Directory.Exists(Path.Combine(dest.RootPath, folder))
+            var onServer = remote?.List("", ct).Select(e => e.Name).ToHashSet(StringComparer.OrdinalIgnoreCase) ?? [];
+            for (var i = 2; onServer.Contains(folder) || Directory.Exists(Path.Combine(dest.RootPath, folder))
                 && BackupLayout.ReadInfo(Path.Combine(dest.RootPath, folder))?.JobId != job.Id; i++) folder = $"{name} ({i})";
             job.DestinationFolderName = folder;
             if (_jobs.Get(job.Id) is { } saved) { saved.DestinationFolderName = folder; _jobs.Save(saved); }

@@ -21,8 +21,7 @@ public static class ChainMode
         var scan = SourceReader.Scan(job, ctx.Ct, ctx.ReadRoot);
         foreach (var e in scan.Errors) ctx.Log.Warn(e);
 
-        var info = BackupLayout.ReadInfo(folder)
-            ?? new BackupInfo { JobId = job.Id, JobName = job.Name, Mode = job.Mode, Sources = new(scan.Tops, StringComparer.OrdinalIgnoreCase) };
+        var info = BackupLayout.ReadInfo(folder) ?? new BackupInfo { JobId = job.Id, JobName = job.Name, Mode = job.Mode };
         var points = LoadPoints(ctx);
         var key = JobKey(ctx, info, out var newKey);
 
@@ -86,6 +85,8 @@ public static class ChainMode
             Sources = new(scan.Tops, StringComparer.OrdinalIgnoreCase),
         };
         BackupLayout.WriteManifest(folder, point);
+        info.Sources = point.Sources;
+        BackupLayout.WriteInfo(folder, info);
         points.Add(point);
         var removed = Prune(folder, info, points, job.Retention.KeepCount, st => SetStore.Delete(setsDir, st));
 
@@ -152,12 +153,13 @@ public static class ChainMode
     /// <summary>Rilegge dal set i file appena scritti e li confronta con l'impronta dell'originale.</summary>
     private static void Verify(RunContext ctx, string setsDir, byte[]? key, List<ManifestFile> written)
     {
+        using var sets = new OpenSets();
         foreach (var f in written)
         {
             ctx.Ct.ThrowIfCancellationRequested();
             try
             {
-                using var s = SetStore.OpenRead(setsDir, ctx.Stamp, ctx.Job.Archive.Format, key, f.Path);
+                using var s = SetStore.OpenRead(setsDir, ctx.Stamp, ctx.Job.Archive.Format, key, f.Path, sets);
                 if (FileOps.Hash(s) != f.Hash) ctx.Log.Warn($"Verifica: {f.Path} non corrisponde all'originale");
             }
             catch (Exception e) when (e is IOException or InvalidDataException) { ctx.Log.Warn($"Verifica: {f.Path}: {e.Message}"); }
@@ -188,16 +190,15 @@ public static class ChainMode
 /// <summary>Lettura dei dati di una catena per il ripristino e la verifica.</summary>
 public static class ChainStore
 {
-    /// <summary>Nulla se il backup non è cifrato; altrimenti InvalidOperationException "Serve la password" o "Password errata".</summary>
-    public static void CheckPassword(string jobFolder, string? password) => Key(jobFolder, password);
-
-    /// <summary>Il contenuto in chiaro di un file del punto, letto dal set che lo contiene.</summary>
-    public static Stream OpenFile(string jobFolder, Manifest point, ManifestFile file, string? password)
+    /// <summary>
+    /// Legge i file del punto dai set che li contengono, con la chiave derivata una volta; se il backup è cifrato
+    /// InvalidOperationException "Serve la password" o "Password errata" subito.
+    /// </summary>
+    public static Func<ManifestFile, Stream> Reader(string jobFolder, Manifest point, string? password, OpenSets sets)
     {
-        var key = point.Encrypted
-            ? Key(jobFolder, password) ?? throw new InvalidOperationException($"Mancano i dati della chiave del backup cifrato ({BackupLayout.InfoFile}).")
-            : null;
-        return SetStore.OpenRead(SetsDir(jobFolder), file.Set ?? point.Stamp, point.Format.GetValueOrDefault(), key, file.Path);
+        var key = Key(jobFolder, password);
+        if (point.Encrypted && key is null) throw new InvalidOperationException($"Mancano i dati della chiave del backup cifrato ({BackupLayout.InfoFile}).");
+        return f => SetStore.OpenRead(SetsDir(jobFolder), f.Set ?? point.Stamp, point.Format.GetValueOrDefault(), point.Encrypted ? key : null, f.Path, sets);
     }
 
     /// <summary>True se esistono tutti i set da cui il punto legge i suoi file.</summary>

@@ -62,7 +62,8 @@ public sealed class RestoreService
         var m = LoadManifest(stamp);
         var result = new RestoreResult();
         void Fail(string path, Exception e) { result.Failed++; result.Errors.Add($"{path}: {e.Message}"); }
-        var open = OpenPoint(m, o.Password);
+        using var sets = new Storage.OpenSets();
+        var open = OpenPoint(m, o.Password, sets);
         foreach (var d in m.Directories.Where(d => Selected(o.Selection, d)))
             try { Directory.CreateDirectory(Target(m, d, o.TargetFolder)); }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Fail(d, e); }
@@ -98,7 +99,8 @@ public sealed class RestoreService
     {
         var m = LoadManifest(stamp);
         var result = new VerifyResult();
-        var open = OpenPoint(m, password);
+        using var sets = new Storage.OpenSets();
+        var open = OpenPoint(m, password, sets);
         long total = m.Files.Sum(f => f.Size), done = 0;
         foreach (var f in m.Files)
         {
@@ -118,13 +120,13 @@ public sealed class RestoreService
     }
 
     /// <summary>Da dove ogni modalità legge i dati dei file di un punto; qui si aggiungono le altre modalità.</summary>
-    private Func<ManifestFile, Stream> OpenPoint(Manifest m, string? password) => m.Mode switch
+    private Func<ManifestFile, Stream> OpenPoint(Manifest m, string? password, Storage.OpenSets sets) => m.Mode switch
     {
         BackupMode.Current => FromFiles(CurrentLocator(m.Stamp)),
         BackupMode.Mirror => InFolder(BackupLayout.MirrorDir),
         BackupMode.Snapshot => InFolder(Path.Combine(BackupLayout.SnapshotDir, m.Stamp)),
         BackupMode.Sync => InFolder(BackupLayout.SyncDir),
-        BackupMode.Full or BackupMode.Incremental or BackupMode.Differential => ChainReader(m, password),
+        BackupMode.Full or BackupMode.Incremental or BackupMode.Differential => ChainStore.Reader(_folder, m, password, sets),
         _ => throw new InvalidOperationException("Questo tipo di backup non si ripristina da qui: " + BackupModes.Name(m.Mode)),
     };
 
@@ -138,13 +140,6 @@ public sealed class RestoreService
         BackupMode.DiskImage => Imaging.ImageStore.HasChain(_folder, stamp),
         _ => true,
     };
-
-    /// <summary>Un punto di una catena: la password si controlla prima di leggere, i dati vengono dai set.</summary>
-    private Func<ManifestFile, Stream> ChainReader(Manifest m, string? password)
-    {
-        ChainStore.CheckPassword(_folder, password);
-        return f => ChainStore.OpenFile(_folder, m, f, password);
-    }
 
     /// <summary>Un punto i cui file sono file normali nel backup.</summary>
     private static Func<ManifestFile, Stream> FromFiles(Func<ManifestFile, string> locate) =>

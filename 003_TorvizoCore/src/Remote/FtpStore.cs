@@ -13,6 +13,7 @@ internal sealed class FtpStore : IRemoteStore
     {
         _base = spec.RemotePath;
         _c = new AsyncFtpClient(spec.Host.Trim(), spec.User, password, spec.Port > 0 ? spec.Port : 21);
+        _c.Encoding = System.Text.Encoding.UTF8;
         _c.Config.EncryptionMode = spec.Protocol == RemoteProtocol.Ftps ? FtpEncryptionMode.Explicit : FtpEncryptionMode.None;
         string? seen = null;
         _c.ValidateCertificate += (_, e) =>

@@ -26,43 +26,27 @@ public static class SetStore
         if (Directory.Exists(dir)) Directory.Delete(dir, true);
     }
 
-    /// <summary>key null: set non cifrato.</summary>
-    public static Stream OpenRead(string setsDir, string stamp, StorageFormat format, byte[]? key, string rel)
+    /// <summary>key null: set non cifrato; l'archivio ZIP si apre una volta e resta in sets.</summary>
+    public static Stream OpenRead(string setsDir, string stamp, StorageFormat format, byte[]? key, string rel, OpenSets sets)
     {
+        var path = PathOf(setsDir, stamp, format);
         if (format == StorageFormat.Folder)
         {
-            var fs = File.OpenRead(Path.Combine(PathOf(setsDir, stamp, format), BackupLayout.ToDisk(rel)));
+            var fs = File.OpenRead(Path.Combine(path, BackupLayout.ToDisk(rel)));
             return key is null ? fs : new DecryptStream(fs, key);
         }
-        var zip = ZipFile.OpenRead(PathOf(setsDir, stamp, format));
-        try
-        {
-            var entry = zip.GetEntry(EntryName(rel)) ?? throw new FileNotFoundException($"{rel} manca nell'archivio {stamp}.zip");
-            var s = entry.Open();
-            if (key is not null) s = new DeflateStream(new DecryptStream(s, key), CompressionMode.Decompress);
-            return new OwnerStream(s, zip);
-        }
-        catch
-        {
-            zip.Dispose();
-            throw;
-        }
+        if (!sets.TryGetValue(path, out var zip)) sets[path] = zip = ZipFile.OpenRead(path);
+        var s = (zip.GetEntry(EntryName(rel)) ?? throw new FileNotFoundException($"{rel} manca nell'archivio {stamp}.zip")).Open();
+        return key is null ? s : new DeflateStream(new DecryptStream(s, key), CompressionMode.Decompress);
     }
 
     internal static string EntryName(string rel) => rel.Replace('\\', '/');
+}
 
-    private sealed class OwnerStream(Stream inner, IDisposable owner) : SequentialStream
-    {
-        public override bool CanRead => true;
-        public override bool CanWrite => false;
-        public override int Read(Span<byte> buffer) => inner.Read(buffer);
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing) { inner.Dispose(); owner.Dispose(); }
-            base.Dispose(disposing);
-        }
-    }
+/// <summary>Gli archivi dei set aperti durante una verifica o un ripristino.</summary>
+public sealed class OpenSets : Dictionary<string, ZipArchive>, IDisposable
+{
+    public void Dispose() { foreach (var z in Values) z.Dispose(); }
 }
 
 public sealed class SetWriter : IDisposable
