@@ -97,7 +97,7 @@ internal sealed class PhoneBackupFolder
         finally { File.Delete(tmp); }
     }
 
-    /// <summary>Writes the restore point; unlisted files in inScope (null: all) count as missing.</summary>
+    /// <summary>Writes the restore point (Mirror: the only one); unlisted files in inScope (null: all) count as missing.</summary>
     public UsbBackupResult Finish(Func<string, bool>? inScope = null)
     {
         lock (_sync)
@@ -123,6 +123,7 @@ internal sealed class PhoneBackupFolder
                     files.Add(new ManifestFile { Path = rel, Size = fi.Length, MtimeUtc = fi.LastWriteTimeUtc, Hash = hash });
                 }
             BackupLayout.WriteManifest(Folder, new Manifest { Stamp = Stamp, Mode = _mode, CreatedUtc = DateTime.UtcNow, Files = files });
+            if (!_history) MirrorMode.DropOthers(Folder, Stamp);
             if (Directory.Exists(_tmp)) Directory.Delete(_tmp, true);
             return new UsbBackupResult(_copied, _versioned, _unchanged, missing, _listed.Count - _unchanged - _copied, _bytes, Stamp, Folder);
         }

@@ -11,6 +11,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using Torvizo.Core.Backup;
+using Torvizo.Core.Licensing;
 
 namespace Torvizo.Phone;
 
@@ -30,6 +31,7 @@ public sealed class PhoneServer : IAsyncDisposable
 
     private readonly PhoneStore _store;
     private readonly Func<string?> _destinationRoot;
+    private readonly Func<Module, bool> _isEnabled;
     private readonly int _port, _discoveryPort;
     private readonly X509Certificate2 _cert;
     private readonly ConcurrentDictionary<string, Pending> _pending = new();
@@ -38,10 +40,11 @@ public sealed class PhoneServer : IAsyncDisposable
     private UdpClient? _udp;
     private CancellationTokenSource? _stop;
 
-    public PhoneServer(PhoneStore store, Func<string?> destinationRoot, int port = 47820, int discoveryPort = 47821)
+    public PhoneServer(PhoneStore store, Func<string?> destinationRoot, Func<Module, bool> isEnabled, int port = 47820, int discoveryPort = 47821)
     {
         _store = store;
         _destinationRoot = destinationRoot;
+        _isEnabled = isEnabled;
         _port = port;
         _discoveryPort = discoveryPort;
         _cert = LoadCertificate(Path.Combine(store.Dir, "server.pfx"));
@@ -63,6 +66,7 @@ public sealed class PhoneServer : IAsyncDisposable
     public async Task StartAsync()
     {
         if (_app is not null) return;
+        if (!_isEnabled(Module.Phone)) throw new InvalidOperationException($"La funzione \"{ModuleInfo.Name(Module.Phone)}\" non è inclusa nella licenza attiva.");
         var b = WebApplication.CreateSlimBuilder();
         b.Logging.ClearProviders();
         b.WebHost.ConfigureKestrel(o =>

@@ -11,7 +11,7 @@ public class PhoneServerTests
 {
     private static async Task<(PhoneServer, HttpClient)> Start(TempDir tmp, PhoneStore store)
     {
-        var server = new PhoneServer(store, () => tmp.Sub("dest"), 0, 0) { BindAddress = IPAddress.Loopback };
+        var server = new PhoneServer(store, () => tmp.Sub("dest"), _ => true, 0, 0) { BindAddress = IPAddress.Loopback };
         await server.StartAsync();
         var handler = new HttpClientHandler
         {
@@ -47,6 +47,16 @@ public class PhoneServerTests
         var expired = await http.PostAsJsonAsync("/api/pair/qr", new PairQrRequest(qr.PairingId, qr.Code, "Galaxy", "S24"));
         Assert.Equal(HttpStatusCode.Gone, expired.StatusCode);
         Assert.Single(store.Devices);
+    }
+
+    [Fact]
+    public async Task ServerDoesNotStartInTheFreeEdition()
+    {
+        using var tmp = new TempDir();
+        var lic = new Torvizo.Core.Licensing.LicenseService(new Torvizo.Core.Common.AppPaths(tmp.Path));
+        await using var server = new PhoneServer(new PhoneStore(tmp.Sub("phone")), () => null, lic.IsEnabled, 0, 0);
+        await Assert.ThrowsAsync<InvalidOperationException>(server.StartAsync);
+        Assert.False(server.IsRunning);
     }
 
     [Fact]
@@ -116,11 +126,13 @@ public class PhoneServerTests
         Assert.Equal((1, 1, 0, 0), (r2.Copied, r2.Versioned, r2.Unchanged, r2.MissingOnPhone));
         Assert.True(File.Exists(Path.Combine(job, "Corrente", "Music", "b.mp3")));
 
-        // Mirror deletes what the phone no longer has.
+        // Mirror deletes what the phone no longer has and keeps only its last point.
         await Run(BackupMode.Mirror, PhoneCategory.Photos, PhoneCategory.Music);
         File.Delete(Path.Combine(phone, "DCIM", "Camera", "a.jpg"));
         var r4 = await Run(BackupMode.Mirror, PhoneCategory.Photos, PhoneCategory.Music);
         Assert.Equal((0, 1), (r4.Copied, r4.MissingOnPhone));
         Assert.False(File.Exists(Path.Combine(job, "Specchio", "DCIM", "Camera", "a.jpg")));
+        var svc = new RestoreService(new BackupLocation(job));
+        Assert.True(svc.Verify(Assert.Single(svc.ListPoints()).Stamp, null, new Progress<BackupProgress>(), default).IsOk);
     }
 }

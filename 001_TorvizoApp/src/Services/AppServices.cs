@@ -88,7 +88,7 @@ public sealed class AppServices : IAsyncDisposable
         if (Phone is { IsRunning: true }) return;
         if (Phone is null)
         {
-            var server = new PhoneServer(PhoneStore, () => ResolvePhoneDestination()?.RootPath);
+            var server = new PhoneServer(PhoneStore, () => ResolvePhoneDestination()?.RootPath, IsEnabled);
             server.PairingRequested += req => OnUi(() => Interaction.ShowPairing(req, server));
             Phone = server;
         }

@@ -30,9 +30,14 @@ public static class MirrorMode
     public static string Run(RunContext ctx)
     {
         var msg = LiveCopy.Run(ctx, BackupMode.Mirror, BackupLayout.MirrorDir, (file, _) => File.Delete(file));
-        foreach (var s in BackupLayout.Stamps(ctx.JobFolder).Where(s => s != ctx.Stamp))
-            File.Delete(BackupLayout.ManifestPath(ctx.JobFolder, s));
+        DropOthers(ctx.JobFolder, ctx.Stamp);
         return msg;
+    }
+
+    internal static void DropOthers(string folder, string stamp)
+    {
+        foreach (var s in BackupLayout.Stamps(folder).Where(s => s != stamp))
+            File.Delete(BackupLayout.ManifestPath(folder, s));
     }
 }
 
