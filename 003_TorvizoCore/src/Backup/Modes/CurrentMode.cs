@@ -33,10 +33,14 @@ public static class MirrorMode
         try { return LiveCopy.Run(ctx, BackupMode.Mirror, BackupLayout.MirrorDir, (file, _) => File.Delete(file)); }
         finally
         {
-            if (File.Exists(BackupLayout.ManifestPath(ctx.JobFolder, ctx.Stamp)))
-                foreach (var s in BackupLayout.Stamps(ctx.JobFolder).Where(s => s != ctx.Stamp))
-                    File.Delete(BackupLayout.ManifestPath(ctx.JobFolder, s));
+            if (File.Exists(BackupLayout.ManifestPath(ctx.JobFolder, ctx.Stamp))) DropOthers(ctx.JobFolder, ctx.Stamp);
         }
+    }
+
+    internal static void DropOthers(string folder, string stamp)
+    {
+        foreach (var s in BackupLayout.Stamps(folder).Where(s => s != stamp))
+            File.Delete(BackupLayout.ManifestPath(folder, s));
     }
 }
 
