@@ -1,5 +1,6 @@
 // Stand-in for the Windows storage management API (Get-Disk, New-Partition, Format-Volume, ...): it works
-// on the machine folder (see Machine.cs) and writes the partition table into disk<N>.img.
+// on the machine folder (see Machine.cs) and writes the partition table into disk<N>.img; exFAT comes from mkfs.exfat.
+using System.Diagnostics;
 using DiscUtils;
 using DiscUtils.Ntfs;
 using DiscUtils.Partitions;
@@ -88,6 +89,7 @@ public sealed partial class DiskManager
             using var img = OpenImage(d, true);
             if (name == "NTFS")
                 NtfsFileSystem.Format(new SubStream(img, p.Offset, p.Size), label, Geometry.FromCapacity(d.Size), p.Offset / 512, p.Size / 512).Dispose();
+            else if (name == "exFAT") WriteExfat(img, p);
             else
             {
                 img.Position = p.Offset;
@@ -100,7 +102,6 @@ public sealed partial class DiskManager
         {
             var p = Part(d, partition);
             p.Label = label;
-            if (name == "exFAT") (p.FileSystem, p.VolumeSerial) = ("exFAT", $"{Random.Shared.Next(0x10000):X4}-{Random.Shared.Next(0x10000):X4}");
             if (d.Style == PartitionStyle.Mbr) WriteTable(d);
         });
     }
@@ -290,12 +291,33 @@ public sealed partial class DiskManager
         if (p.Letter is not null) Directory.CreateDirectory(Machine.FolderOf(p));
     }
 
-    /// <summary>Prima azzera inizio e fine del disco.</summary>
+    /// <summary>mkfs.exfat su un file sparso grande quanto la partizione; se ne copia l'inizio, fino alla cartella principale.</summary>
+    private static void WriteExfat(FileStream img, MachinePartition p)
+    {
+        var tmp = Path.GetTempFileName();
+        try
+        {
+            using (var f = File.OpenWrite(tmp)) f.SetLength(p.Size);
+            using (var mk = Process.Start(new ProcessStartInfo("mkfs.exfat", [tmp]) { RedirectStandardOutput = true })!)
+            {
+                mk.WaitForExit();
+                if (mk.ExitCode != 0) throw new InvalidOperationException("Formattazione exFAT non riuscita (mkfs.exfat).");
+            }
+            using var fs = File.OpenRead(tmp);
+            var b = new byte[512];
+            fs.ReadExactly(b);
+            img.Position = p.Offset;
+            new SubStream(fs, 0, (BitConverter.ToUInt32(b, 88) + (BitConverter.ToUInt32(b, 96) - 1L << b[109])) << b[108]).CopyTo(img);
+        }
+        finally { File.Delete(tmp); }
+    }
+
+    /// <summary>Prima azzera l'inizio del disco e, se GPT o senza partizioni, la fine (GPT di riserva).</summary>
     private static void WriteTable(MachineDisk d)
     {
         using var img = OpenImage(d, true);
         var geometry = Geometry.FromCapacity(d.Size);
-        foreach (var at in new[] { 0, d.Size - 33 * 512 })
+        foreach (var at in d.Style == PartitionStyle.Mbr && d.Partitions.Count > 0 ? [0] : new[] { 0, d.Size - 33 * 512 })
         {
             img.Position = at;
             img.Write(new byte[34 * 512], 0, (int)Math.Min(34 * 512, d.Size - at));
