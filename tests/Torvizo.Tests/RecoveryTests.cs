@@ -45,7 +45,7 @@ public class RecoveryTests
     }
 
     [Fact]
-    public void Fat32_DeletedFileFoundAndExtractedIntact()
+    public void Fat32_DeletedFileFoundAndExtractedIntact_ThenWithoutTheEndOfItsLongNameUnderIts83Name()
     {
         using var tmp = new TempDir();
         using var img = new FileStream(tmp.Sub("fat.img"), FileMode.Create);
@@ -66,6 +66,9 @@ public class RecoveryTests
                 img.Write(before, i + 1, 31);
             }
         FindAndExtract(new StreamDevice(img), tmp, "Foto");
+        // un file nuovo riprende la prima voce liberata, con la fine del nome lungo
+        using (var fs = new FatFileSystem(img)) fs.OpenFile("Foto\\NUOVO.TXT", FileMode.Create).Dispose();
+        Assert.Equal("_OTOPE~1.JPG", Assert.Single(RecoveryService.ScanFileSystem(new StreamDevice(img), true), f => f.IsDeleted).Name);
     }
 
     [Fact]
