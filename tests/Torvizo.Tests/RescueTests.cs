@@ -92,6 +92,18 @@ public sealed class RescueTests : IDisposable
     }
 
     [Fact]
+    public async Task BootMenuEntry_MediaIsFoundWhereTheEntryPutIt()
+    {
+        var m = Machine.Load();
+        m.Disks.Add(new MachineDisk { Number = 0, System = true, Partitions = [new() { Number = 1, Letter = 'C', Boot = true, System = true }] });
+        m.Save();
+        Directory.CreateDirectory(_t.Sub("m", "volumes", "C", "EFI", "Microsoft", "Boot"));
+        File.WriteAllText(_t.Sub("m", "volumes", "C", "EFI", "Microsoft", "Boot", "BCD"), "{}");
+        new BootMenuEntry(_paths).Install(_svc, _o, await Prepare(_o), _paths.JobsFile, _ => { }, _ => { }, default);
+        Assert.Equal(_t.Sub("m", "volumes", "C", "TorvizoRescue", "Torvizo"), RescueEnvironment.MediaTorvizoDir);
+    }
+
+    [Fact]
     public void BitLockerUnlock_TakesOnlyTheRightPasswordOrRecoveryKey()
     {
         static string H(string s) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(s)));

@@ -12,15 +12,15 @@ public sealed class RescueMediaService(DiskManager disks, AppPaths paths)
     private const long MinDiskBytes = 7_000_000_000;
 
     private const string Launcher = "@echo off\r\nfor %%d in (C D E F G H I J K L M N O P Q R S T U V W Y Z) do " +
-        "if exist %%d:\\Torvizo\\manifest.json (start \"\" %%d:\\Torvizo\\app\\Torvizo.exe --rescue & exit /b)\r\n";
+        "for %%t in (Torvizo TorvizoRescue\\Torvizo) do if exist %%d:\\%%t\\manifest.json (start \"\" %%d:\\%%t\\app\\Torvizo.exe --rescue & exit /b)\r\n";
 
     public static string AppVersion => typeof(RescueMediaService).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
 
     public static IEnumerable<RescueMediaInfo> FindConnectedMedia()
     {
         foreach (var v in RescueHost.Volumes())
+        foreach (var dir in new[] { Path.Combine(v.Root, "Torvizo"), Path.Combine(v.Root, "TorvizoRescue", "Torvizo") })
         {
-            var dir = Path.Combine(v.Root, "Torvizo");
             if (RescueEnvironment.ReadManifest(dir) is not { } m) continue;
             yield return new RescueMediaInfo(v.Drive, m.AppVersion, NeedsRebuild(m.AppVersion), dir, m.CreatedUtc);
         }
@@ -87,7 +87,7 @@ public sealed class RescueMediaService(DiskManager disks, AppPaths paths)
         {
             ct.ThrowIfCancellationRequested();
             dst.Write(buf, 0, n);
-            progress((done += n) / (double)src.Length);
+            progress((done += n) * 100.0 / src.Length);
         }
     }, ct);
 
@@ -134,7 +134,7 @@ public sealed class RescueMediaService(DiskManager disks, AppPaths paths)
             var dst = Path.Combine(to, Path.GetRelativePath(from, f.FullName));
             Directory.CreateDirectory(Path.GetDirectoryName(dst)!);
             f.CopyTo(dst, true);
-            progress?.Invoke((done += f.Length) / total);
+            progress?.Invoke((done += f.Length) * 100 / total);
         }
     }
 }

@@ -132,9 +132,9 @@ public sealed partial class RescueMediaViewModel : PageViewModel
             await Task.Run(() => App.RescueMedia.WriteUsb(disk.Number, o, build, App.Paths.JobsFile,
                 s => OnUi(() => Status = s), p => OnUi(() => ReportProgress(p)), ct), ct);
         });
-        // Success is read from the status text: anything starting with "Errore" counts as a
-        // failure, so the message below is skipped and the media list is not refreshed.
-        if (!Status.StartsWith("Errore"))
+        // Success is read from the status text: anything starting with "Errore" or "Operazione annullata"
+        // counts as a failure, so the message below is skipped and the media list is not refreshed.
+        if (!Status.StartsWith("Errore") && !Status.StartsWith("Operazione annullata"))
         {
             Dialogs.Info("Supporto pronto", "La chiavetta di emergenza Torvizo è pronta. Per avviare il " +
                 "PC da questa chiavetta, al riavvio apri il menu di avvio (di solito F12, F11, F9 o Esc) e scegli la chiavetta.");
@@ -159,7 +159,7 @@ public sealed partial class RescueMediaViewModel : PageViewModel
             await App.RescueMedia.WriteIsoAsync(path, o, build, App.Paths.JobsFile,
                 s => OnUi(() => Status = s), p => OnUi(() => SetProgress(p)), ct);
         });
-        if (!Status.StartsWith("Errore"))
+        if (!Status.StartsWith("Errore") && !Status.StartsWith("Operazione annullata"))
             Dialogs.Info("ISO pronta", $"Il file ISO è stato creato in:\n{path}\n" +
                 "Puoi masterizzarlo su DVD o scriverlo su una chiavetta con uno strumento come Rufus.");
     }
