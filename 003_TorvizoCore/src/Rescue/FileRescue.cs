@@ -9,10 +9,13 @@ public static class FileRescue
     {
         var files = new List<(string From, string To, long Size)>();
         var errors = new List<string>();
+        var dests = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var folder in folders)
         {
             var root = Path.TrimEndingDirectorySeparator(folder);
-            var dest = Path.Combine(target, Path.GetFileName(root) is { Length: > 0 } n ? n : root.TrimEnd(':', '\\', '/'));
+            var name = Path.GetFileName(root) is { Length: > 0 } n ? n : root.TrimEnd(':', '\\', '/');
+            var dest = Path.Combine(target, name);
+            for (var k = 2; !dests.Add(dest); k++) dest = Path.Combine(target, $"{name} ({k})");
             if (Path.GetFullPath(dest).StartsWith(Path.GetFullPath(root) + Path.DirectorySeparatorChar))
                 throw new InvalidOperationException($"La destinazione è dentro la cartella da copiare: {folder}");
             var opts = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 };
