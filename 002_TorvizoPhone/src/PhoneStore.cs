@@ -58,9 +58,10 @@ public sealed class PhoneStore
             dev = new PairedDevice { Name = name, Model = model, TokenHash = Hash(token), FolderName = n };
             _devices.Add(dev);
             JsonFile.Write(_devicesFile, _devices);
+            dev = Clone(dev);
         }
         Changed?.Invoke();
-        return (Clone(dev), token);
+        return (dev, token);
     }
 
     /// <summary>Returns the device whose stored hash matches the raw token (constant-time-ish), touching last-seen.</summary>
