@@ -154,8 +154,10 @@ public partial class App : Application
         _window.Closing += (_, args) =>
         {
             // Uscita voluta (area di notifica/arresto di sistema): lascia procedere.
-            if (_exiting || !_services.Settings.CloseToTray || _services.Tray is null) return;
+            if (_exiting) return;
             args.Cancel = true;
+            // Without close-to-tray, ExitApp (after this handler) asks about a running backup and closes the window only on exit.
+            if (!_services.Settings.CloseToTray || _services.Tray is null) { Dispatcher.BeginInvoke(ExitApp); return; }
             _window.Hide();
             if (_services.Settings.Notifications)
                 _services.Tray?.ShowBalloon("Torvizo è ancora attivo", "I backup pianificati continuano. Fai doppio clic sull'icona per riaprire.", false);

@@ -46,7 +46,8 @@ public static class Autostart
         var exe = Environment.ProcessPath!;
         // The same account fills the trigger and the principal, so the task runs only at this
         // user's logon, with an interactive token.
-        var user = WindowsIdentity.GetCurrent().Name;
+        using var id = WindowsIdentity.GetCurrent();
+        var user = id.Name;
         // The header declares UTF-16, matching Encoding.Unicode below. PT0S removes the run time
         // limit, and IgnoreNew stops a second logon start while one instance runs.
         var xml =

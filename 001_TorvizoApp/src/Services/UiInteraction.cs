@@ -17,6 +17,7 @@ public sealed class UiInteraction : IBackupInteraction
     /// </summary>
     private readonly Dictionary<Guid, Window> _waiting = new();
     private Window? _pairingWindow;
+    private Action<PairedDevice>? _onPaired;
 
     public UiInteraction(System.Windows.Threading.Dispatcher dispatcher) => _dispatcher = dispatcher;
 
@@ -53,6 +54,8 @@ public sealed class UiInteraction : IBackupInteraction
     public void ShowPairing(PairingRequest req, PhoneServer server)
     {
         _pairingWindow?.Close();
+        // A rejected or superseded request's handler goes, so only this request's pairing notifies.
+        server.DevicePaired -= _onPaired;
         _pairingWindow = Dialogs.ShowPairing(req, () => server.RejectPairing(req.PairingId));
         // The delegate is declared before it is assigned so the handler can unsubscribe itself. It
         // reacts only to the first pairing raised after this call.
@@ -69,6 +72,6 @@ public sealed class UiInteraction : IBackupInteraction
                 AppServices.Current.Notify("Telefono associato", $"\"{d.Name}\" ora può fare il backup su questo PC.", false);
             });
         };
-        server.DevicePaired += onPaired;
+        server.DevicePaired += _onPaired = onPaired;
     }
 }

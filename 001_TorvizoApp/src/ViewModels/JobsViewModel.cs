@@ -57,8 +57,8 @@ namespace Torvizo.App.ViewModels
                 if (card == null) Jobs.Add(new JobCardViewModel(j));
                 else card.Update(j);
             }
-            // If the selected job was deleted, the old Selected is kept as a fallback.
-            Selected = Jobs.FirstOrDefault(j => j.Id == selectedId) ?? Selected;
+            // If the selected job was deleted, nothing stays selected.
+            Selected = Jobs.FirstOrDefault(j => j.Id == selectedId);
         }
         private bool HasSelection() => Selected != null;
 

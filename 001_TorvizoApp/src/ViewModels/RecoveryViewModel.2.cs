@@ -131,6 +131,7 @@ public sealed partial class RecoveryViewModel : PageViewModel
         if (target is null) return;
         var saved = 0;
         var failed = 0;
+        var done = false;
         await RunBusyAsync("Recupero dei file…", ct =>
         {
             foreach (var group in chosen.GroupBy(f => _deviceOf[f]))
@@ -139,8 +140,10 @@ public sealed partial class RecoveryViewModel : PageViewModel
                 saved += r.Saved;
                 failed += r.Failed;
             }
+            done = true;
             return Task.CompletedTask;
         }, indeterminate: true);
+        if (!done) return;
         Status = $"Recuperati {saved:N0} file in {target}" + (failed > 0 ? $", {failed} non recuperabili." : ".");
         Dialogs.Info("Recupero completato", Status);
     }

@@ -209,8 +209,8 @@ public sealed partial class RepairViewModel : PageViewModel
         }, keepStatus: false);
         if (ok)
         {
-            Status = "Dispositivo azzerato. Ora puoi prepararlo per l'uso.";
             await LoadAsync();
+            Status = "Dispositivo azzerato. Ora puoi prepararlo per l'uso.";
         }
     }
 

@@ -295,7 +295,7 @@ public sealed partial class RestoreViewModel : PageViewModel
     {
         // Asks only for encrypted backups, and only while no password is known. A cancelled or
         // empty entry stops the operation.
-        if (_service?.Info.Encrypted != true || _password is not null) return true;
+        if (_service?.Info.Encrypted != true || !string.IsNullOrEmpty(_password)) return true;
         _password = Dialogs.Input("Backup cifrato", "Inserisci la password del backup:",
             secret: true);
         return !string.IsNullOrEmpty(_password);
@@ -578,6 +578,7 @@ public sealed partial class RestoreViewModel : PageViewModel
         var target = TargetFolder;
         var saved = 0;
         var failed = 0;
+        var done = false;
         await RunBusyAsync("Estrazione dei file dall'immagine…", ct =>
         {
             foreach (var part in chosen)
@@ -586,8 +587,10 @@ public sealed partial class RestoreViewModel : PageViewModel
                 saved += r.Saved;
                 failed += r.Failed;
             }
+            done = true;
             return Task.CompletedTask;
         }, true);
+        if (!done) return;
         Status = $"Estratti {saved:N0} file in {target}" + (failed > 0 ? $", {failed} errori." : ".");
         Dialogs.Info("Estrazione completata", Status);
     }

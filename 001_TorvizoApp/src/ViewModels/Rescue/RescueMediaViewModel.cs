@@ -180,13 +180,13 @@ public sealed partial class RescueMediaViewModel : PageViewModel
             return;
 
         var o = MakeOptions();
-        await RunBusyAsync("Aggiornamento del supporto…", _ =>
+        await RunBusyAsync("Aggiornamento del supporto…", ct =>
         {
             App.RescueMedia.UpdateMedia(media, o, App.Paths.JobsFile,
-                p => OnUi(() => ReportProgress(p)), default);
+                p => OnUi(() => ReportProgress(p)), ct);
             return Task.CompletedTask;
         });
-        if (!Status.StartsWith("Errore"))
+        if (!Status.StartsWith("Errore") && !Status.StartsWith("Operazione annullata"))
             Status = $"Supporto in {media.Drive} aggiornato alla versione {RescueMediaService.AppVersion}.";
     }
 
