@@ -156,8 +156,10 @@ public sealed partial class RepairViewModel : PageViewModel
         }, keepStatus: true);
         ShowDiagnosis(diag);
         // Reload to pick up the changed attributes. The same disk stays selected, so the findings
-        // remain.
+        // remain, and so does the status of the removal.
+        var status = Status;
         await LoadAsync();
+        Status = status;
     }
 
     [RelayCommand]
@@ -246,13 +248,16 @@ public sealed partial class RepairViewModel : PageViewModel
         {
             letter = App.Repair.PrepareForUse(d.Number, fs, label);
             return Task.CompletedTask;
-        }, keepStatus: true);
+        }, keepStatus: false);
+        var status = Status;
         // Without a letter no dialog is shown, but the list is still reloaded.
         if (letter is not null)
         {
             Dialogs.Info("Dispositivo pronto", $"Il dispositivo è stato formattato in {fs} ed è disponibile come {letter}:.");
         }
         await LoadAsync();
+        // A failed run keeps its error shown after the reload.
+        if (status != "") Status = status;
     }
 
     // ---- chkdsk --------------------------------------------------------------------------------
