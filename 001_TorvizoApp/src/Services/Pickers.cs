@@ -7,7 +7,7 @@ using Torvizo.Core.Common;
 using Torvizo.Core.Rescue;
 
 /// <summary>
-/// Unico punto da cui si aprono le finestre per sfogliare cartelle e file; <c>SA-013</c>.
+/// Unico punto da cui si aprono le finestre per sfogliare cartelle e file.
 /// </summary>
 /// <remarks>
 /// Su nativo sono quelle di Windows; in WinPE il selettore di sistema non si apre, e se non si apre non si sceglie

@@ -220,7 +220,7 @@ public sealed class BackupEngine
         return jobFolder;
     }
 
-    /// <summary>La modalità del lavoro; qui si aggiungono le altre.</summary>
+    /// <summary>La modalità del lavoro.</summary>
     private static string RunMode(RunContext ctx) => ctx.Job.Mode switch
     {
         BackupMode.Current => CurrentMode.Run(ctx),

@@ -119,7 +119,7 @@ public sealed class RestoreService
         return result;
     }
 
-    /// <summary>Da dove ogni modalità legge i dati dei file di un punto; qui si aggiungono le altre modalità.</summary>
+    /// <summary>Da dove ogni modalità legge i dati dei file di un punto.</summary>
     private Func<ManifestFile, Stream> OpenPoint(Manifest m, string? password, Storage.OpenSets sets) => m.Mode switch
     {
         BackupMode.Current => FromFiles(CurrentLocator(m.Stamp)),
