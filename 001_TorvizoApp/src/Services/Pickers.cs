@@ -53,8 +53,7 @@ public static class Pickers
     /// <summary>Scegli un file; <c>null</c> se l'operatore annulla.</summary>
     public static string? File(string title, string? filter = null)
     {
-        var picked = Files(title, filter);
-        return picked?.FirstOrDefault();
+        return Files(title, filter)?.FirstOrDefault();
     }
 
     /// <summary>Scegli uno o piu' file.</summary>

@@ -1,15 +1,4 @@
-using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using Microsoft.Win32;
-using Torvizo.App.Services;
-using Torvizo.Core.Backup;
-using Torvizo.Core.Backup.Sources;
-using Torvizo.Core.Common;
-using Torvizo.Core.Common.Json;
-using Torvizo.Core.Security;
-using Torvizo.Core.Storage;
-using Torvizo.Phone;
 
 namespace Torvizo.App.ViewModels;
 

@@ -27,7 +27,7 @@ public sealed partial class DashboardViewModel : PageViewModel
         App.Jobs.Changed += () => OnUi(Reload);
         App.JobProgress += (id, p) =>
         {
-            var card = System.Linq.Enumerable.FirstOrDefault<JobCardViewModel>(Jobs, j => j.Id == id);
+            var card = Jobs.FirstOrDefault(j => j.Id == id);
             card?.ApplyProgress(p);
         };
         App.JobCompleted += (id, r) => Reload();

@@ -10,7 +10,7 @@ public sealed record DiskRow(DiskInfo Disk)
     /// <summary>
     /// Flags are appended in a fixed order, for example "… — GPT — disco di sistema — OFFLINE".
     /// </summary>
-    public string Details => $"{Core.Common.Fmt.Bytes(Disk.Size)} — {Disk.BusType} — {StyleName}"
+    public string Details => $"{Fmt.Bytes(Disk.Size)} — {Disk.BusType} — {StyleName}"
         + (Disk.IsProtected ? " — disco di sistema" : "")
         + (Disk.IsOffline ? " — OFFLINE" : "")
         + (Disk.IsReadOnly ? " — SOLA LETTURA" : "");
@@ -40,10 +40,10 @@ public sealed record PartitionRow(PartitionEntry Partition)
         + (Partition.IsSystem ? " (sistema)" : "")
         + (Partition.IsBoot ? " (avvio)" : "")
         + (Partition.IsActive ? " (attiva)" : "");
-    public string Size => Core.Common.Fmt.Bytes(Partition.Size);
+    public string Size => Fmt.Bytes(Partition.Size);
     /// <summary>
     /// The Free column stays blank when the partition has no volume.
     /// </summary>
-    public string Free => Partition.Volume is null ? "" : Core.Common.Fmt.Bytes(Partition.Volume.Free);
-    public string Offset => Core.Common.Fmt.Bytes(Partition.Offset);
+    public string Free => Partition.Volume is null ? "" : Fmt.Bytes(Partition.Volume.Free);
+    public string Offset => Fmt.Bytes(Partition.Offset);
 }

@@ -174,8 +174,7 @@ namespace Torvizo.App.ViewModels
             // The choice is detected by its "GPT" prefix, so the GPT option text must keep
             // starting with "GPT". Every other choice means MBR.
             var style = form.GetText("style").StartsWith("GPT") ? PartitionStyle.Gpt : PartitionStyle.Mbr;
-            var number = d.Number;
-            await DoAsync("Inizializzazione…", () => App.Disks.InitializeDisk(number, style));
+            await DoAsync("Inizializzazione…", () => App.Disks.InitializeDisk(d.Number, style));
         }
 
         [RelayCommand]
@@ -372,7 +371,7 @@ namespace Torvizo.App.ViewModels
                 // The 32 GiB limit is 34,359,738,368 bytes. It is computed from 32L because the
                 // same product in int would overflow. On this path the quick flag is not used.
                 // Math.Max keeps the percentage from dividing by a zero total.
-                Torvizo.Core.Disks.Fat32Formatter.FormatPartition(App.Disks, disk, partition, label, null,
+                Fat32Formatter.FormatPartition(App.Disks, disk, partition, label, null,
                     new Progress<(long Done, long Total)>(x => ReportProgress(100.0 * x.Done / Math.Max(1, x.Total))));
             }
             else

@@ -290,8 +290,8 @@ public sealed partial class JobEditorViewModel : ObservableObject
 
         SelectedSchedule = ScheduleOptions.First(o => o.Kind == job.Schedule.Kind);
         TimeText = job.Schedule.Time.ToString("HH:mm", CultureInfo.InvariantCulture);
-        foreach (var d in new[] { System.DayOfWeek.Monday, System.DayOfWeek.Tuesday, System.DayOfWeek.Wednesday,
-            System.DayOfWeek.Thursday, System.DayOfWeek.Friday, System.DayOfWeek.Saturday, System.DayOfWeek.Sunday })
+        foreach (var d in new[] { DayOfWeek.Monday, DayOfWeek.Tuesday, DayOfWeek.Wednesday,
+            DayOfWeek.Thursday, DayOfWeek.Friday, DayOfWeek.Saturday, DayOfWeek.Sunday })
             Days.Add(new DayOption(d, job.Schedule.Days.Contains(d)));
         // The interval is edited in whole hours: 90 minutes shows as 1, and anything under 60
         // minutes shows as the minimum of 1.
@@ -360,7 +360,7 @@ public sealed partial class JobEditorViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            Core.Common.Log.Warn($"Elenco dischi: {ex.Message}");
+            Log.Warn($"Elenco dischi: {ex.Message}");
             return;
         }
         if (load != _diskLoads) return;
@@ -434,7 +434,7 @@ public sealed partial class JobEditorViewModel : ObservableObject
             var count = await Task.Run(() =>
             {
                 using var store = RemoteStores.Create(spec);
-                return store.List("", System.Threading.CancellationToken.None).Count;
+                return store.List("", CancellationToken.None).Count;
             });
             RemoteTestResult = $"Collegamento riuscito ({count} file nella cartella remota).";
         }

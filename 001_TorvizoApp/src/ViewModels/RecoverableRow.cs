@@ -1,7 +1,4 @@
-using System.Windows;
-using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Torvizo.App.Services;
 using Torvizo.Core.Recovery;
 
 namespace Torvizo.App.ViewModels;

@@ -1,5 +1,3 @@
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 using Torvizo.Core.Backup;
 
 namespace Torvizo.App.ViewModels;

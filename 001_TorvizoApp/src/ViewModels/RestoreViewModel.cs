@@ -90,19 +90,18 @@ public sealed partial class RestoreViewModel : PageViewModel
         foreach (var job in App.Jobs.Jobs.Where(j =>
                      j.Mode is not (BackupMode.Payload or BackupMode.Clone)))
         {
-            var j = job;
             // I backup a cloud/rete non ci sono finché restano nello staging locale:
             // la sorgente scarica prima il punto scelto dal server.
-            if (j.Destination.Kind == DestinationKind.Remote)
-                Sources.Add(new RestoreSource($"{j.Name}  →  {j.Destination}",
-                    () => RemoteMirror.StagingLocation(App.Paths, j), j));
+            if (job.Destination.Kind == DestinationKind.Remote)
+                Sources.Add(new RestoreSource($"{job.Name}  →  {job.Destination}",
+                    () => RemoteMirror.StagingLocation(App.Paths, job), job));
             else
-                Sources.Add(new RestoreSource($"{j.Name}  →  {j.Destination}",
+                Sources.Add(new RestoreSource($"{job.Name}  →  {job.Destination}",
                     () =>
                     {
-                        var dest = App.Engine.Resolver.TryResolve(j.Destination);
-                        return dest is null ? null : new BackupLocation(Path.Combine(dest.RootPath, j.DestinationFolderName));
-                    }, j));
+                        var dest = App.Engine.Resolver.TryResolve(job.Destination);
+                        return dest is null ? null : new BackupLocation(Path.Combine(dest.RootPath, job.DestinationFolderName));
+                    }, job));
         }
 
         // I backup del telefono (sorgente fissa):

@@ -1,5 +1,3 @@
-#nullable enable
-
 using Torvizo.Core.Backup;
 
 namespace Torvizo.App.ViewModels;

@@ -14,7 +14,7 @@ public partial class JobsView : UserControl
     /// </summary>
     private void Grid_MouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
-        if (DataContext is JobsViewModel vm && ((ICommand)vm.EditCommand).CanExecute(null))
-            ((ICommand)vm.EditCommand).Execute(null);
+        if (DataContext is JobsViewModel vm && vm.EditCommand.CanExecute(null))
+            vm.EditCommand.Execute(null);
     }
 }
