@@ -152,7 +152,7 @@ namespace Torvizo.App.ViewModels
             return true;
         }
 
-        private async Task DoAsync(string status, Action action)
+        private async Task RunAndRefreshAsync(string status, Action action)
         {
             await RunBusyAsync(status, _ => { action(); return Task.CompletedTask; });
             await RefreshAsync();
@@ -174,7 +174,7 @@ namespace Torvizo.App.ViewModels
             // The choice is detected by its "GPT" prefix, so the GPT option text must keep
             // starting with "GPT". Every other choice means MBR.
             var style = form.GetText("style").StartsWith("GPT") ? PartitionStyle.Gpt : PartitionStyle.Mbr;
-            await DoAsync("Inizializzazione…", () => App.Disks.InitializeDisk(d.Number, style));
+            await RunAndRefreshAsync("Inizializzazione…", () => App.Disks.InitializeDisk(d.Number, style));
         }
 
         [RelayCommand]
@@ -185,7 +185,7 @@ namespace Torvizo.App.ViewModels
             if (!Dialogs.ConfirmTyped("Cancella tutto il disco",
                 $"Tutte le partizioni e i dati del disco {d.Number} ({d.FriendlyName}, {Fmt.Bytes(d.Size)}) verranno eliminati.",
                 "CANCELLA")) return;
-            await DoAsync("Cancellazione del disco…", () => App.Disks.ClearDisk(d.Number));
+            await RunAndRefreshAsync("Cancellazione del disco…", () => App.Disks.ClearDisk(d.Number));
         }
 
         [RelayCommand]
@@ -198,7 +198,7 @@ namespace Torvizo.App.ViewModels
             if (!Dialogs.ConfirmTyped($"Converti in {target}",
                 $"Per convertire il disco {d.Number} in {target} tutte le partizioni vengono eliminate. I dati andranno persi.", "CONVERTI"))
                 return;
-            await DoAsync("Conversione…", () => App.Disks.ConvertStyle(d.Number, target));
+            await RunAndRefreshAsync("Conversione…", () => App.Disks.ConvertStyle(d.Number, target));
         }
 
         [RelayCommand]
@@ -213,7 +213,7 @@ namespace Torvizo.App.ViewModels
                 d.IsOffline ? "Metti online" : "Metti offline", false)) return;
             // The current offline flag is passed as the new online state: an offline disk is
             // brought online and an online disk is taken offline.
-            await DoAsync(d.IsOffline ? "Messa online…" : "Messa offline…", () => App.Disks.SetDiskOnline(d.Number, d.IsOffline));
+            await RunAndRefreshAsync(d.IsOffline ? "Messa online…" : "Messa offline…", () => App.Disks.SetDiskOnline(d.Number, d.IsOffline));
         }
 
         [RelayCommand]
@@ -266,11 +266,11 @@ namespace Torvizo.App.ViewModels
 
             // On cancellation nothing is reported and Status keeps its last value.
             if (result == null || result.Cancelled) return;
-            var sb = result.BadSectorOffsets.Count == 0 ? "Nessun settore illeggibile. Durata " + Fmt.Duration(result.Elapsed) + "." :
+            var message = result.BadSectorOffsets.Count == 0 ? "Nessun settore illeggibile. Durata " + Fmt.Duration(result.Elapsed) + "." :
                 $"ATTENZIONE: {result.BadSectorOffsets.Count} settori illeggibili. Copia subito i dati importanti (Recupero dati → Crea immagine).";
-            if (result.SlowBlocks.Count > 0) sb += $"\n{result.SlowBlocks.Count} zone con lettura molto lenta (possibile degrado).";
-            Status = sb;
-            Dialogs.Info("Test di superficie completato", sb);
+            if (result.SlowBlocks.Count > 0) message += $"\n{result.SlowBlocks.Count} zone con lettura molto lenta (possibile degrado).";
+            Status = message;
+            Dialogs.Info("Test di superficie completato", message);
         }
 
         [RelayCommand]
@@ -352,7 +352,7 @@ namespace Torvizo.App.ViewModels
             var label = form.GetText("label");
 
             // Creating and formatting run in one busy step followed by one refresh.
-            await DoAsync("Creazione partizione…", () =>
+            await RunAndRefreshAsync("Creazione partizione…", () =>
             {
                 var partition = App.Disks.CreatePartition(d.Number, size, null, true, false);
                 FormatInternal(d.Number, partition, fs, label, true);
@@ -404,7 +404,7 @@ namespace Torvizo.App.ViewModels
             var label = form.GetText("label");
             var quick = form.GetBool("quick");
 
-            await DoAsync("Formattazione…", () => FormatInternal(d.Number, p.PartitionNumber, fs, label, quick));
+            await RunAndRefreshAsync("Formattazione…", () => FormatInternal(d.Number, p.PartitionNumber, fs, label, quick));
         }
 
         [RelayCommand]
@@ -415,7 +415,7 @@ namespace Torvizo.App.ViewModels
             var p = SelectedPartition!.Partition;
             if (!Dialogs.ConfirmTyped("Elimina partizione",
                 $"La partizione {p.PartitionNumber} ({Fmt.Bytes(p.Size)}) del disco {d.Number} e i suoi dati verranno eliminati.", "ELIMINA")) return;
-            await DoAsync("Eliminazione…", () => App.Disks.DeletePartition(d.Number, p.PartitionNumber));
+            await RunAndRefreshAsync("Eliminazione…", () => App.Disks.DeletePartition(d.Number, p.PartitionNumber));
         }
 
         [RelayCommand]
@@ -458,7 +458,7 @@ namespace Torvizo.App.ViewModels
                 "durante l'operazione può danneggiarli: se sono importanti fai prima un backup.", "Ridimensiona", false))
                 return;
 
-            await DoAsync("Ridimensionamento…", () => App.Disks.ResizePartition(d.Number, p.PartitionNumber, target));
+            await RunAndRefreshAsync("Ridimensionamento…", () => App.Disks.ResizePartition(d.Number, p.PartitionNumber, target));
         }
 
         [RelayCommand]
@@ -474,7 +474,7 @@ namespace Torvizo.App.ViewModels
             // input passes null, which removes the letter.
             char? letter = input.Trim().Length == 0 ? null : char.ToUpperInvariant(input.Trim()[0]);
 
-            await DoAsync("Cambio lettera…", () => App.Disks.SetDriveLetter(d.Number, p.PartitionNumber, letter));
+            await RunAndRefreshAsync("Cambio lettera…", () => App.Disks.SetDriveLetter(d.Number, p.PartitionNumber, letter));
         }
 
         [RelayCommand]
@@ -486,7 +486,7 @@ namespace Torvizo.App.ViewModels
             var input = Dialogs.Input("Etichetta del volume", "Nuova etichetta:", p.Volume?.Label ?? "");
             if (input == null) return;
             // The label is trimmed, and an empty label is passed through as is.
-            await DoAsync("Cambio etichetta…", () => App.Disks.SetLabel(d.Number, p.PartitionNumber, input.Trim()));
+            await RunAndRefreshAsync("Cambio etichetta…", () => App.Disks.SetLabel(d.Number, p.PartitionNumber, input.Trim()));
         }
 
         [RelayCommand]
@@ -499,7 +499,7 @@ namespace Torvizo.App.ViewModels
                 $"Al prossimo avvio il PC cercherà il sistema nella partizione {p.PartitionNumber} del disco {d.Number}. " +
                 "Se la partizione non contiene un sistema avviabile, il computer potrebbe non partire più (si risolve con Riparazione avvio).",
                 "Imposta attiva", true)) return;
-            await DoAsync("Impostazione partizione attiva…", () => App.Disks.SetActive(d.Number, p.PartitionNumber));
+            await RunAndRefreshAsync("Impostazione partizione attiva…", () => App.Disks.SetActive(d.Number, p.PartitionNumber));
         }
     }
 }

@@ -43,7 +43,7 @@ public sealed partial class JobEditorViewModel : ObservableObject
         new(BackupMode.Clone, "Clonazione disco", "Copia diretta di un disco o di una partizione su un altro disco, che verrà sovrascritto.", Module.Clone),
     ];
     public IReadOnlyList<ModeOption> Modes => AllModes;
-    private BackupMode M => SelectedMode.Mode;
+    private BackupMode Mode => SelectedMode.Mode;
 
     /// <summary>
     /// Changing the mode shows and hides panels, so every property that depends on the mode is
@@ -60,24 +60,24 @@ public sealed partial class JobEditorViewModel : ObservableObject
     /// them.
     /// </summary>
     public string ModeDescription => SelectedMode.Description + (SelectedMode.Licensed ? "" : "\nNon inclusa nella licenza attiva.");
-    public bool ShowSources => BackupModes.IsFileLevel(M);
-    public bool ShowDiskSource => M is BackupMode.DiskImage or BackupMode.Clone;
-    public bool ShowCloneTarget => M == BackupMode.Clone;
-    public bool ShowDestination => M != BackupMode.Clone;
-    public bool ShowRemoteChoice => BackupModes.IsChain(M) || M == BackupMode.DiskImage;
-    public bool ShowChainOptions => BackupModes.IsChain(M);
-    public bool ShowImageOptions => M == BackupMode.DiskImage;
-    public bool ShowHistoryDays => M == BackupMode.Current;
-    public bool ShowKeepCount => M is BackupMode.Snapshot or BackupMode.DiskImage || BackupModes.IsChain(M);
-    public bool ShowSyncOptions => M == BackupMode.Sync;
-    public bool ShowEncryption => BackupModes.IsChain(M) || M == BackupMode.DiskImage;
-    public bool ShowFileOptions => BackupModes.IsFileLevel(M);
-    public bool ShowContinuous => BackupModes.IsFileLevel(M);
+    public bool ShowSources => BackupModes.IsFileLevel(Mode);
+    public bool ShowDiskSource => Mode is BackupMode.DiskImage or BackupMode.Clone;
+    public bool ShowCloneTarget => Mode == BackupMode.Clone;
+    public bool ShowDestination => Mode != BackupMode.Clone;
+    public bool ShowRemoteChoice => BackupModes.IsChain(Mode) || Mode == BackupMode.DiskImage;
+    public bool ShowChainOptions => BackupModes.IsChain(Mode);
+    public bool ShowImageOptions => Mode == BackupMode.DiskImage;
+    public bool ShowHistoryDays => Mode == BackupMode.Current;
+    public bool ShowKeepCount => Mode is BackupMode.Snapshot or BackupMode.DiskImage || BackupModes.IsChain(Mode);
+    public bool ShowSyncOptions => Mode == BackupMode.Sync;
+    public bool ShowEncryption => BackupModes.IsChain(Mode) || Mode == BackupMode.DiskImage;
+    public bool ShowFileOptions => BackupModes.IsFileLevel(Mode);
+    public bool ShowContinuous => BackupModes.IsFileLevel(Mode);
     public bool ShowRemoteFields => DestRemote && ShowRemoteChoice;
     public bool ShowLocalDestination => !ShowRemoteFields;
-    public string SourcesHint => M == BackupMode.Sync ? "Cartella da sincronizzare (una sola)" : "Cosa salvare";
-    public string DestinationTitle => M == BackupMode.Sync ? "Cartella con cui sincronizzare" : "Dove salvare";
-    public string ShadowText => BackupModes.IsFileLevel(M)
+    public string SourcesHint => Mode == BackupMode.Sync ? "Cartella da sincronizzare (una sola)" : "Cosa salvare";
+    public string DestinationTitle => Mode == BackupMode.Sync ? "Cartella con cui sincronizzare" : "Dove salvare";
+    public string ShadowText => BackupModes.IsFileLevel(Mode)
         ? "Copia anche i file aperti (Volume Shadow Copy, richiede amministratore)"
         : "Leggi i volumi in uso tramite copia shadow (consigliato, anche per il disco di Windows)";
 
@@ -323,9 +323,9 @@ public sealed partial class JobEditorViewModel : ObservableObject
     {
         // Sync works on a single folder: only one may be picked and it replaces any existing
         // source.
-        var folders = Pickers.Folders("Cartelle", multiselect: M != BackupMode.Sync);
+        var folders = Pickers.Folders("Cartelle", multiselect: Mode != BackupMode.Sync);
         if (folders is null) return;
-        if (M == BackupMode.Sync) Sources.Clear();
+        if (Mode == BackupMode.Sync) Sources.Clear();
         foreach (var f in folders)
             if (!Sources.Contains(f, StringComparer.OrdinalIgnoreCase)) Sources.Add(f);
     }

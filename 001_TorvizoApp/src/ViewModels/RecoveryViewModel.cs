@@ -26,7 +26,7 @@ public sealed partial class RecoveryViewModel : PageViewModel
 
     private readonly List<RecoverableRow> _all = [];
     private readonly Dictionary<RecoverableFile, BlockDevice> _deviceOf = [];
-    private BlockDevice? _open;
+    private BlockDevice? _openDevice;
 
     public RecoveryViewModel() => ShowsDisks(ShowSources);
 
@@ -80,8 +80,8 @@ public sealed partial class RecoveryViewModel : PageViewModel
     private async Task Scan()
     {
         if (!RequireAdmin() || SelectedSource is not { } source) return;
-        _open?.Dispose();
-        _open = null;
+        _openDevice?.Dispose();
+        _openDevice = null;
         _deviceOf.Clear();
         _all.Clear();
         Rows.Clear();
@@ -89,7 +89,7 @@ public sealed partial class RecoveryViewModel : PageViewModel
         var found = new List<(BlockDevice dev, RecoverableFile file)>();
         await RunBusyAsync("Scansione in corso…", ct =>
         {
-            var dev = _open = source.Open();
+            var dev = _openDevice = source.Open();
             var parts = source.IsWholeDisk
                 ? PartitionTable.Read(dev).Where(p => p.FileSystem != FileSystemType.Unknown)
                     .Select(p => (BlockDevice)new SubDevice(dev, p.Offset, p.Length, p.ToString())).ToList()

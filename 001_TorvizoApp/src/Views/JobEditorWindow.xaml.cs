@@ -47,8 +47,8 @@ public partial class JobEditorWindow : Window
     private void Save_Click(object sender, RoutedEventArgs e)
     {
         // All three password fields are copied before TryBuild, so validation sees current input.
-        _vm.NewPassword = Password1.Password;
-        _vm.NewPasswordConfirm = Password2.Password;
+        _vm.NewPassword = NewPasswordBox.Password;
+        _vm.NewPasswordConfirm = NewPasswordConfirmBox.Password;
         _vm.RemotePasswordInput = RemotePassword.Password;
         var error = _vm.TryBuild(out var built);
         // A validation error keeps the dialog open for correction.

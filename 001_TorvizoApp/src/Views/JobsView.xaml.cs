@@ -12,7 +12,7 @@ public partial class JobsView : UserControl
     /// Double-clicking anywhere in the view edits through the same command as the edit button, so
     /// the selection and enable rules stay the same.
     /// </summary>
-    private void Grid_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+    private void JobsView_MouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
         if (DataContext is JobsViewModel vm && vm.EditCommand.CanExecute(null))
             vm.EditCommand.Execute(null);

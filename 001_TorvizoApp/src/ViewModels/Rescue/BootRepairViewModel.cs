@@ -47,7 +47,7 @@ public sealed partial class BootRepairViewModel : PageViewModel
     /// "UEFI" gives true, "BIOS (MBR)" gives false, and any other text, including "Automatico",
     /// gives null.
     /// </summary>
-    private bool? Firmware => FirmwareMode switch { "UEFI" => true, "BIOS (MBR)" => false, _ => null };
+    private bool? Uefi => FirmwareMode switch { "UEFI" => true, "BIOS (MBR)" => false, _ => null };
 
     [RelayCommand]
     private async Task Rebuild()
@@ -56,7 +56,7 @@ public sealed partial class BootRepairViewModel : PageViewModel
         // Drive and firmware are read before the confirmation dialog, so the repair uses the
         // values shown when the button was pressed.
         var drive = Selected.Drive;
-        var fw = Firmware;
+        var uefi = Uefi;
         if (!Dialogs.Confirm(
                 "Ricostruire i file di avvio?",
                 $"Per {Selected.Display}: verranno ricreati boot manager, configurazione di avvio (BCD) e file EFI " +
@@ -69,7 +69,7 @@ public sealed partial class BootRepairViewModel : PageViewModel
         {
             // The progress callback can run away from the UI thread, so each line is appended
             // through OnUi, with one newline per line.
-            var msg = await BootRepair.RebuildBootFiles(drive, fw,
+            var msg = await BootRepair.RebuildBootFiles(drive, uefi,
                 l => OnUi(() => Output += l + Environment.NewLine), ct);
             // The message returned by the operation becomes the page status, also set through
             // OnUi.
