@@ -18,7 +18,6 @@ public static class RescueSession
     /// </summary>
     public static AppPaths CreatePaths()
     {
-        var local = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "Torvizo");
         var mediaTorvizo = RescueEnvironment.MediaTorvizoDir;
         string? logs = null;
         if (mediaTorvizo is not null)
@@ -30,13 +29,13 @@ public static class RescueSession
             try { Directory.CreateDirectory(dir); var probe = Path.Combine(dir, ".scrittura"); File.WriteAllText(probe, ""); File.Delete(probe); logs = dir; }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         }
-        var paths = new AppPaths(local, logs);
+        var paths = new AppPaths(AppPaths.DefaultRoot, logs);
         // lavori salvati sulla chiavetta: li copio in locale, mai sopra a quelli gia' presenti
-        var mediaData = mediaTorvizo is null ? null : Path.Combine(mediaTorvizo, "data", "jobs.json");
+        var mediaJobsFile = mediaTorvizo is null ? null : Path.Combine(mediaTorvizo, "data", "jobs.json");
         // File.Copy does not overwrite here, so if a jobs file appears in the meantime, the
         // resulting IOException is swallowed and the local file wins.
-        if (mediaData is not null && File.Exists(mediaData) && !File.Exists(paths.JobsFile))
-            { try { File.Copy(mediaData, paths.JobsFile); } catch (IOException) { } }
+        if (mediaJobsFile is not null && File.Exists(mediaJobsFile) && !File.Exists(paths.JobsFile))
+            { try { File.Copy(mediaJobsFile, paths.JobsFile); } catch (IOException) { } }
         return paths;
     }
 

@@ -8,6 +8,7 @@ using Torvizo.Core.Disks;
 using Torvizo.Core.Imaging;
 using Torvizo.Core.Recovery;
 using Torvizo.Core.Remote;
+using Torvizo.Phone;
 
 namespace Torvizo.App.ViewModels;
 
@@ -108,7 +109,7 @@ public sealed partial class RestoreViewModel : PageViewModel
         var phoneDest = App.ResolvePhoneDestination();
         if (phoneDest is not null)
         {
-            var phoneRoot = Path.Combine(phoneDest.RootPath, "Telefoni");
+            var phoneRoot = Path.Combine(phoneDest.RootPath, PhoneServer.PhonesDir);
             foreach (var (loc, info) in BackupLocation.Discover(phoneRoot))
             {
                 Sources.Add(new RestoreSource(
