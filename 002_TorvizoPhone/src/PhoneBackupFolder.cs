@@ -41,7 +41,7 @@ internal sealed class PhoneBackupFolder
     }
 
     /// <summary>True when the file must be copied.</summary>
-    public bool Check(string phonePath, long size, DateTime mtimeUtc)
+    public bool NeedsCopy(string phonePath, long size, DateTime mtimeUtc)
     {
         lock (_sync)
         {

@@ -153,7 +153,7 @@ public sealed class PhoneServer : IAsyncDisposable
         var folder = new PhoneBackupFolder(Path.Combine(root, PhonesDir, device.FolderName), device.Name, device.Id, BackupMode.Current);
         var needed = new ConcurrentDictionary<string, PhoneFileInfo>();
         foreach (var f in r.Files ?? [])
-            if (folder.Check(f.Path, f.Size, MtimeUtc(f))) needed[f.Path] = f;
+            if (folder.NeedsCopy(f.Path, f.Size, MtimeUtc(f))) needed[f.Path] = f;
         var id = Guid.NewGuid().ToString("N");
         _sessions[id] = new Session(device.Id, folder, needed);
         return Results.Json(new BackupStartResponse(id, needed.Keys.ToList(), r.Files?.Count ?? 0, needed.Values.Sum(f => f.Size)));

@@ -27,7 +27,7 @@ public static class UsbPhoneBackup
     {
         var tops = categories.SelectMany(c => Folders[c]).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var folder = new PhoneBackupFolder(Path.Combine(destinationRoot, PhoneServer.PhonesDir, Fmt.SafeFileName(phone.Name)), phone.Name, null, mode);
-        var needed = tops.SelectMany(t => UsbPhones.Files(phone.Id, t)).Where(f => folder.Check(f.Path, f.Size, f.MtimeUtc)).ToList();
+        var needed = tops.SelectMany(t => UsbPhones.Files(phone.Id, t)).Where(f => folder.NeedsCopy(f.Path, f.Size, f.MtimeUtc)).ToList();
         long total = needed.Sum(f => f.Size), done = 0;
         foreach (var f in needed)
         {

@@ -169,7 +169,7 @@ public sealed class BackupEngine
             info.Encrypted = job.Archive.Encrypt && (BackupModes.IsChain(job.Mode) || job.Mode == BackupMode.DiskImage);
             BackupLayout.WriteInfo(jobFolder, info);
         }
-        var stamp = dest is null ? DateTime.UtcNow.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) : BackupLayout.NewStamp(jobFolder);
+        var stamp = dest is null ? DateTime.UtcNow.ToString(BackupLayout.StampFormat, CultureInfo.InvariantCulture) : BackupLayout.NewStamp(jobFolder);
         var log = new RunLog(Path.Combine(_paths.LogsDir, $"{Fmt.SafeFileName(job.Name)} {stamp} {job.Id.ToString("N")[..8]}.log"));
         run.LogFile = log.File;
         try

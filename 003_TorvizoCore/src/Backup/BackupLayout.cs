@@ -60,7 +60,7 @@ public static class BackupLayout
     public const string PointsDir = "punti";
     public const string CurrentDir = "Corrente", HistoryDir = "Storico", MirrorDir = "Specchio", SnapshotDir = "Snapshot",
         SyncDir = "Sincronizzata", TrashDir = "Cestino", SetsDir = "Set", ImagesDir = "Immagini";
-    private const string StampFormat = "yyyyMMdd-HHmmss";
+    internal const string StampFormat = "yyyyMMdd-HHmmss";
 
     /// <summary>Sempre successivo a quelli già presenti.</summary>
     public static string NewStamp(string jobFolder)

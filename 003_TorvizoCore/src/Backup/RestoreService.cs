@@ -46,8 +46,8 @@ public sealed class RestoreService
     public List<RestorePoint> ListPoints()
     {
         // Letti una volta per tutti i punti: quelli già sul server remoto e lo storico rimosso (Current).
-        var list = Path.Combine(_folder, Remote.RemoteMirror.ServerPointsFile);
-        var onServer = File.Exists(list) ? File.ReadAllLines(list).ToHashSet() : [];
+        var serverPointsFile = Path.Combine(_folder, Remote.RemoteMirror.ServerPointsFile);
+        var onServer = File.Exists(serverPointsFile) ? File.ReadAllLines(serverPointsFile).ToHashSet() : [];
         var purged = Info.Mode == BackupMode.Current ? CurrentMode.PurgedStamp(_folder) : "";
         return BackupLayout.Stamps(_folder).Select(s => new RestorePoint
         {

@@ -80,7 +80,7 @@ public static class Fat32Formatter
         var chunk = new byte[1 << 20];
         for (var f = 0; f < 2; f++)
         {
-            var start = (Reserved + f * fatSectors) * (long)Sector;
+            var start = (Reserved + f * fatSectors) * Sector;
             var end = start + fatSectors * Sector;
             for (var pos = start; pos < end; pos += chunk.Length)
             {
@@ -102,6 +102,6 @@ public static class Fat32Formatter
             name.CopyTo(root, 0);
             root[11] = 0x08;
         }
-        Put((Reserved + 2 * fatSectors) * (long)Sector, root);
+        Put((Reserved + 2 * fatSectors) * Sector, root);
     }
 }

@@ -128,7 +128,7 @@ public sealed class ImageDevice : BlockDevice
                 var f = File.OpenRead(path);
                 _files.Add(f);
                 var r = new BinaryReader(f);
-                if (!r.ReadBytes(4).AsSpan().SequenceEqual(ImageStore.Magic)) throw new InvalidDataException($"{path} non è un'immagine di Torvizo.");
+                if (!r.ReadBytes(ImageStore.Magic.Length).AsSpan().SequenceEqual(ImageStore.Magic)) throw new InvalidDataException($"{path} non è un'immagine di Torvizo.");
                 var h = JsonSerializer.Deserialize<ImageHeader>(r.ReadBytes(r.ReadInt32()), JsonFile.Options)!;
                 if (_files.Count == 1) (Header, _map) = (h, new Entry?[h.Blocks]);
                 f.Position = f.Length - 12;

@@ -89,7 +89,7 @@ internal static class FileOps
         if (!Directory.Exists(dir)) return null;
         foreach (var d in Directory.GetDirectories(dir).Select(Path.GetFileName).Order(StringComparer.Ordinal))
         {
-            if (!DateTime.TryParseExact(d, "yyyyMMdd-HHmmss", CultureInfo.InvariantCulture,
+            if (!DateTime.TryParseExact(d, BackupLayout.StampFormat, CultureInfo.InvariantCulture,
                 DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var t) || t >= cutoffUtc) continue;
             Directory.Delete(Path.Combine(dir, d!), true);
             last = d;
