@@ -49,7 +49,7 @@ public class ChainModeTests
         var s2 = Run(job, dst);
         Assert.Equal(["a.txt", "c.txt"], SetFiles(t, Path.Combine(s2, "src")));
         var p2 = BackupLayout.ReadManifest(dst, s2);
-        Assert.Equal((ChainSetType?)ChainSetType.Incremental, p2.SetType);
+        Assert.Equal(ChainSetType.Incremental, p2.SetType);
         Assert.Equal(s1, p2.BaseStamp);
         Assert.Equal(["src\\a.txt:" + s2, "src\\c.txt:" + s2, "src\\d.txt:" + s1], p2.Files.Select(f => f.Path + ":" + f.Set).Order());
         Assert.Equal("a2", Read(dst, p2, "src\\a.txt"));
@@ -60,12 +60,12 @@ public class ChainModeTests
         var s3 = Run(job, dst);
         Assert.Equal(["a.txt", "c.txt", "d.txt"], SetFiles(t, Path.Combine(s3, "src")));
         var p3 = BackupLayout.ReadManifest(dst, s3);
-        Assert.Equal((ChainSetType?)ChainSetType.Differential, p3.SetType);
+        Assert.Equal(ChainSetType.Differential, p3.SetType);
         Assert.Equal(s1, p3.BaseStamp);
         Assert.Equal("d3", Read(dst, p3, "src\\d.txt"));
     }
 
-    private sealed class Sync(Action<BackupProgress> report) : IProgress<BackupProgress>
+    private sealed class InlineProgress(Action<BackupProgress> report) : IProgress<BackupProgress>
     {
         public void Report(BackupProgress p) => report(p);
     }
@@ -84,7 +84,7 @@ public class ChainModeTests
         var zip = Path.Combine(e.Folder(job), "Set", stamp + ".zip");
         foreach (var n in names) File.Delete(e.Src(n));
         // Tolto (su Windows: bloccato) dopo il primo file, l'archivio già aperto dà ancora il secondo.
-        var r = service.Restore(stamp, new RestoreOptions(), new Sync(p => { if (p.FilesDone == 1) try { File.Delete(zip); } catch (IOException) { } }), default);
+        var r = service.Restore(stamp, new RestoreOptions(), new InlineProgress(p => { if (p.FilesDone == 1) try { File.Delete(zip); } catch (IOException) { } }), default);
         Assert.Equal(2, r.Restored);
     }
 
@@ -124,7 +124,7 @@ public class ChainModeTests
         var key = PasswordKey.Derive("password-giusta", BackupLayout.ReadInfo(dst)!.KeySalt!);
         var ms = new MemoryStream();
         using (var enc = new EncryptStream(ms, key)) enc.Write(new byte[70000]);
-        var cut = new MemoryStream(ms.ToArray()[..(4 + 8 + 65536 + 16)]);
+        var cut = new MemoryStream(ms.ToArray()[..(4 + 8 + Gcm.Chunk + Gcm.Tag)]);
         Assert.Throws<InvalidDataException>(() => new DecryptStream(cut, key).CopyTo(Stream.Null));
     }
 

@@ -64,7 +64,7 @@ public class PhoneServerTests
     {
         using var tmp = new TempDir();
         var store = new PhoneStore(tmp.Sub("phone"));
-        var (device, token) = store.AddDevice("Pixel", "Pixel 8");
+        var (_, token) = store.AddDevice("Pixel", "Pixel 8");
         var (server, http) = await Start(tmp, store);
         await using var _ = server;
 
@@ -89,12 +89,12 @@ public class PhoneServerTests
         var second = await Session(token, ("DCIM/a.jpg", "foto nuova"));
         Assert.Equal((1, 1, 0, 1, 0), (second.Uploaded, second.Versioned, second.Unchanged, second.MissingOnPhone, second.Failed));
 
-        var job = tmp.Sub("dest", "Telefoni", "Pixel");
-        Assert.Equal("foto nuova", File.ReadAllText(Path.Combine(job, "Corrente", "DCIM", "a.jpg")));
-        Assert.Equal("foto", File.ReadAllText(Path.Combine(job, "Storico", second.Stamp, "DCIM", "a.jpg")));
-        Assert.True(File.Exists(Path.Combine(job, "Corrente", "Download", "b.pdf")));
-        Assert.Equal(2, BackupLayout.ReadManifest(job, second.Stamp).Files.Count);
-        Assert.Equal("Pixel", BackupLayout.ReadInfo(job)!.JobName);
+        var jobFolder = tmp.Sub("dest", "Telefoni", "Pixel");
+        Assert.Equal("foto nuova", File.ReadAllText(Path.Combine(jobFolder, "Corrente", "DCIM", "a.jpg")));
+        Assert.Equal("foto", File.ReadAllText(Path.Combine(jobFolder, "Storico", second.Stamp, "DCIM", "a.jpg")));
+        Assert.True(File.Exists(Path.Combine(jobFolder, "Corrente", "Download", "b.pdf")));
+        Assert.Equal(2, BackupLayout.ReadManifest(jobFolder, second.Stamp).Files.Count);
+        Assert.Equal("Pixel", BackupLayout.ReadInfo(jobFolder)!.JobName);
         Assert.Equal("1 nuovi/modificati, 0 invariati, 1 non più sul telefono", store.Devices.Single().LastBackupSummary);
 
         var bad = await Assert.ThrowsAsync<HttpRequestException>(() => Session("token-sbagliato", ("DCIM/a.jpg", "x")));
@@ -115,7 +115,7 @@ public class PhoneServerTests
         var usb = Assert.Single(UsbPhoneBackup.Connected());
 
         Task<UsbBackupResult> Run(BackupMode mode, params PhoneCategory[] c) => UsbPhoneBackup.RunAsync(usb, c, mode, tmp.Sub("dest"));
-        var job = tmp.Sub("dest", "Telefoni", "Galaxy");
+        var jobFolder = tmp.Sub("dest", "Telefoni", "Galaxy");
 
         var r1 = await Run(BackupMode.Current, PhoneCategory.Photos, PhoneCategory.Music);
         Assert.Equal((2, 0, 0, 0), (r1.Copied, r1.Unchanged, r1.MissingOnPhone, r1.Failed));
@@ -124,15 +124,15 @@ public class PhoneServerTests
         // Music is not chosen this time: its file, gone from the phone, is neither counted nor touched.
         var r2 = await Run(BackupMode.Current, PhoneCategory.Photos);
         Assert.Equal((1, 1, 0, 0), (r2.Copied, r2.Versioned, r2.Unchanged, r2.MissingOnPhone));
-        Assert.True(File.Exists(Path.Combine(job, "Corrente", "Music", "b.mp3")));
+        Assert.True(File.Exists(Path.Combine(jobFolder, "Corrente", "Music", "b.mp3")));
 
         // Mirror deletes what the phone no longer has and keeps only its last point.
         await Run(BackupMode.Mirror, PhoneCategory.Photos, PhoneCategory.Music);
         File.Delete(Path.Combine(phone, "DCIM", "Camera", "a.jpg"));
         var r4 = await Run(BackupMode.Mirror, PhoneCategory.Photos, PhoneCategory.Music);
         Assert.Equal((0, 1), (r4.Copied, r4.MissingOnPhone));
-        Assert.False(File.Exists(Path.Combine(job, "Specchio", "DCIM", "Camera", "a.jpg")));
-        var svc = new RestoreService(new BackupLocation(job));
+        Assert.False(File.Exists(Path.Combine(jobFolder, "Specchio", "DCIM", "Camera", "a.jpg")));
+        var svc = new RestoreService(new BackupLocation(jobFolder));
         Assert.True(svc.Verify(Assert.Single(svc.ListPoints()).Stamp, null, new Progress<BackupProgress>(), default).IsOk);
     }
 }

@@ -9,7 +9,7 @@ namespace Torvizo.Tests;
 [Collection("Machine")]
 public class RepairTests
 {
-    private static DiskManager Machine(TempDir tmp, MachineDisk disk, bool writeDenied = false)
+    private static DiskManager SetUpMachine(TempDir tmp, MachineDisk disk, bool writeDenied = false)
     {
         Environment.SetEnvironmentVariable("TORVIZO_MACHINE", tmp.Path);
         new Machine { RemovableWriteDenied = writeDenied, Disks = [disk] }.Save();
@@ -20,7 +20,7 @@ public class RepairTests
     public void Fat32Formatter_Over32GiB_IsReadBackByDiscUtils()
     {
         using var tmp = new TempDir();
-        var disks = Machine(tmp, new MachineDisk { Number = 2, Name = "HDD", Serial = "H", Size = 40L << 30, Removable = true });
+        var disks = SetUpMachine(tmp, new MachineDisk { Number = 2, Name = "HDD", Serial = "H", Size = 40L << 30, Removable = true });
         disks.InitializeDisk(2, PartitionStyle.Mbr);
         var part = disks.CreatePartition(2, null, null, true, false);
 
@@ -28,7 +28,7 @@ public class RepairTests
 
         var p = disks.GetDisk(2).Partitions.Single();
         Assert.Equal(("FAT32", "ARCHIVIO"), (p.Volume!.FileSystem, p.Volume.Label));
-        using var img = File.Open(Core.Disks.Machine.DiskImagePath(2), FileMode.Open);
+        using var img = File.Open(Machine.DiskImagePath(2), FileMode.Open);
         using var fat = new FatFileSystem(new SubStream(img, p.Offset, p.Size));
         Assert.Equal(FatType.Fat32, fat.FatVariant);
         using (var f = fat.OpenFile("prova.txt", FileMode.Create)) f.Write("ciao"u8);
@@ -39,7 +39,7 @@ public class RepairTests
     public void Wipe_OnWriteProtectedDevice_Throws_UntilSoftwareProtectionIsRemoved_ThenPrepareForUse()
     {
         using var tmp = new TempDir();
-        var repair = new RepairService(Machine(tmp, new MachineDisk { Number = 1, Name = "USB", Serial = "U", Size = 256 << 20, Removable = true, ReadOnly = true }, true));
+        var repair = new RepairService(SetUpMachine(tmp, new MachineDisk { Number = 1, Name = "USB", Serial = "U", Size = 256 << 20, Removable = true, ReadOnly = true }, true));
 
         Assert.Throws<DeviceWriteProtectedException>(() => repair.Wipe(1, WipeMode.Quick, null, default));
         var diagnosis = repair.Diagnose(1);
@@ -61,12 +61,12 @@ public class RepairTests
     public void PrepareForUse_ExFat_DeletedFileFoundAndExtractedIntact()
     {
         using var tmp = new TempDir();
-        var disks = Machine(tmp, new MachineDisk { Number = 1, Name = "USB", Serial = "U", Size = 256 << 20, Removable = true });
+        var disks = SetUpMachine(tmp, new MachineDisk { Number = 1, Name = "USB", Serial = "U", Size = 256 << 20, Removable = true });
         new RepairService(disks).PrepareForUse(1, "exFAT", "Chiavetta");
         var p = disks.GetDisk(1).Partitions.Single();
         Assert.Equal("exFAT", p.Volume!.FileSystem);
         var data = Encoding.UTF8.GetBytes(string.Concat(Enumerable.Range(0, 3000).Select(i => $"{i},")));
-        using (var img = File.Open(Core.Disks.Machine.DiskImagePath(1), FileMode.Open))
+        using (var img = File.Open(Machine.DiskImagePath(1), FileMode.Open))
         {
             var b = new byte[512];
             img.Position = p.Offset;
